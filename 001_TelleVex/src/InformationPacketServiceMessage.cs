@@ -77,7 +77,7 @@ namespace TelleVex
 
 			// Only service-to-client messages carry an endpoint and data block; other types stop
 			// after the 8-byte header.
-			if ( Type != InformationPacketServiceMessageType.ServiceToClient )
+			if ( Type != InformationPacketServiceMessageType.ForwardPacket )
 			{
 				DataBlockLength = 0;
 				DataBlock = null;

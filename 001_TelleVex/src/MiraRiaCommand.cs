@@ -83,5 +83,8 @@ namespace TelleVex
         /// Targetのファイルのハッシュ値を返す
         /// </summary>
         GetFileHash = 0x25,
+
+        DeleteNode = 0x26,
+        SetNodeSource = 0x27,
     }
 }

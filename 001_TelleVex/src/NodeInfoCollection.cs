@@ -4,7 +4,6 @@ using System.Linq;
 using System.Collections.ObjectModel;
 using System.Threading;
 using System.Xml.Serialization;
-using Mvds;
 using TelleVex.MiraRia;
 
 #pragma warning disable CS1591

@@ -41,7 +41,7 @@ namespace TelleVex.MiraRia
             int i;
             int bodyOfs = 0;
             // The header ends at the first CRLF CRLF, and the body starts right after it.
-            for (i = 0; i < actLength - 4; i++)
+            for (i = 0; i <= actLength - 4; i++)
             {
                 if (headData[i] == '\r' && headData[i + 1] == '\n' &&
                     headData[i + 2] == '\r' && headData[i + 3] == '\n')

@@ -625,7 +625,7 @@ namespace TelleVex.Properties {
         /// </summary>
         public static string Status_RxNotSupportRes {
             get {
-                return ResourceManager.GetString("Status_RxNotSupportRes", resourceCulture);
+                return ResourceManager.GetString("Status_RxNotSupportResolution", resourceCulture);
             }
         }
         
@@ -846,6 +846,15 @@ namespace TelleVex.Properties {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Delete node.
+        /// </summary>
+        public static string MirariaCmd_DeleteNode {
+            get {
+                return ResourceManager.GetString("MirariaCmd_DeleteNode", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Factory defulat setting.
         /// </summary>
         public static string MirariaCmd_FactoryDefault {
@@ -1004,6 +1013,15 @@ namespace TelleVex.Properties {
         public static string MiraRiaCmd_SetSystemTime {
             get {
                 return ResourceManager.GetString("MiraRiaCmd_SetSystemTime", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Set node source {0}.
+        /// </summary>
+        public static string MirariaCmd_SetNodeSource {
+            get {
+                return ResourceManager.GetString("MirariaCmd_SetNodeSource", resourceCulture);
             }
         }
         

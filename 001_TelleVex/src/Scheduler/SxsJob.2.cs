@@ -273,9 +273,9 @@ namespace TelleVex.Scheduler
             // finished and this would return false.
             switch (internalState)
             {
-                case SxsJobState.Success:
+                case SxsJobState.Complete:
                 case SxsJobState.Failed:
-                case SxsJobState.Cancel:
+                case SxsJobState.Canceled:
                 case SxsJobState.Pause:
                     // The error count starts again from zero, so a requeued job gets its full
                     // RetryLimit once more.
@@ -393,8 +393,8 @@ namespace TelleVex.Scheduler
                 switch (internalState)
                 {
                     case SxsJobState.Failed:
-                    case SxsJobState.Cancel:
-                    case SxsJobState.Success:
+                    case SxsJobState.Canceled:
+                    case SxsJobState.Complete:
                         return false;
                     default:
                         return true;

@@ -1,4 +1,3 @@
-using TelleVex.RpcModel;
 
 
 namespace Finder

@@ -81,7 +81,7 @@ namespace Finder
 
             // On failure the error is shown but start-up goes on, and the handlers below are still
             // attached to myInfoPacketListener.
-            if (InformationPacketListenerFactory.CreateStartedListener(out myInfoPacketListener) != InformationPacketListenerResult.InformationPacketListenerResult_Success)
+            if (InformationPacketListenerFactory.CreateStartedListener(out myInfoPacketListener) != InformationPacketListenerResult.OK)
             {
                 MessageBox.Show( Finder.Properties.Resources.SocketOpenFailedMessage, Finder.Properties.Resources.SocketOpenFailedTitle,MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
@@ -197,16 +197,16 @@ namespace Finder
 
                 //IF Not Master and Remote Slave
                 //Not get NodeList
-                if (n.Routing.IsRemoteNode && (n.Type == NodeType.WirelessSlave))
+                if (n.Routing.IsRemoteNode && (n.Type == NodeType.RX))
                 {
                     continue;
                 }
                 switch (n.Type)
                 {
-                    case NodeType.Master:
-                    case NodeType.WirelessSlave:
-                    case NodeType.LinkSwitch:
-                    case NodeType.OtherVeriTy:
+                    case NodeType.TX:
+                    case NodeType.RX:
+                    case NodeType.BR:
+                    case NodeType.StaticEntry:
                         // Static nodes are skipped here, so the static priority branch below is
                         // reached only from other callers.
                         if (n.Routing.IsStaticNode == false)
@@ -240,7 +240,7 @@ namespace Finder
                 // The later checks override this, so a static Master ends up with the static
                 // priority.
                 int Priority = Finder.Properties.Settings.Default.JobPriority_DataDefault; //Lowest Prio
-                if (node.Type == NodeType.Master)
+                if (node.Type == NodeType.TX)
                 {
                     Priority = Finder.Properties.Settings.Default.JobPriority_DataMaster;
                 }
@@ -261,7 +261,7 @@ namespace Finder
             else
             {
                 job.RunTime = DateTime.Now;
-                job.State = SxsJobState.ConstWait;
+                job.State = SxsJobState.Queued;
             }
         }
 

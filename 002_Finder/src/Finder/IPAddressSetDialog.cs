@@ -99,7 +99,7 @@ namespace Finder
         {
             MethodInvoker InvokeDelegate = null;
 		    string result = "";
-		    if( e.ResultCode == MiraRiaResultCode.TELLEVEX_COMPLETE )
+		    if( e.ResultCode == MiraRiaResultCode.OK )
             {
 			    result = Finder.Properties.Resources.SetIPAddrComplete;
             }
@@ -132,7 +132,7 @@ namespace Finder
         void galredexIp_OnJobCompleteEvent(object sender, SxsJobEventArgs e)
         {
             MethodInvoker InvokeDelegate = null;
-		    if( e.ResultCode != MiraRiaResultCode.TELLEVEX_COMPLETE  )
+		    if( e.ResultCode != MiraRiaResultCode.OK  )
 		    {
 		
 			    try

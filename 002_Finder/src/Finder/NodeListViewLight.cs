@@ -125,13 +125,13 @@ namespace Finder
                 // Other node types keep the default image.
                 switch (node.Type)
                 {
-                    case NodeType.Sensor:
+                    case NodeType.TX:
                         item.ImageIndex = 0;
                         break;
-                    case NodeType.Router:
+                    case NodeType.RX:
                         item.ImageIndex = 2;
                         break;
-                    case NodeType.Server:
+                    case NodeType.BR:
                         item.ImageIndex = 4;
                         break;
                 }

@@ -201,7 +201,7 @@ namespace ManagerBaseComponents
             {
                 if (Environment.OSVersion.Version.Major >= 5)
                 {
-                    IntPtr header = Win32ApiHelper.SendMessage(this.Handle, Win32ApiHelper.LVM_GETHEADER, 0, 0);
+                    IntPtr header = Win32ApiHelper.SendMessage(this.Handle, (int)Win32ApiHelper.ListViewMessage.GetHeader, 0, 0);
                     for (int i = 0; i < Columns.Count; i++)
                     {
                         Win32ApiHelper.HeaderItem item = new Win32ApiHelper.HeaderItem();

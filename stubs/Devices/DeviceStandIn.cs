@@ -88,14 +88,21 @@ namespace Stubs.Devices
 
         #region Announcements
 
+        /// <summary>Each node announces every interval, the nodes spread over it as independent devices are.</summary>
         private void AnnounceLoop()
         {
+            var next = new Dictionary<Node, DateTime>();
             while (!stopping)
             {
                 Node[] nodes;
                 lock (Nodes) nodes = Nodes.Where(n => n.Announces).ToArray();
-                foreach (var node in nodes)
+                for (int i = 0; i < nodes.Length; i++)
                 {
+                    var node = nodes[i];
+                    DateTime due;
+                    if (!next.TryGetValue(node, out due)) due = DateTime.Now.AddMilliseconds(i * AnnounceIntervalMs / nodes.Length);
+                    if (due > DateTime.Now) { next[node] = due; continue; }
+                    next[node] = due.AddMilliseconds(AnnounceIntervalMs);
                     try
                     {
                         using (var udp = new UdpClient(new IPEndPoint(node.Address, 0)))
@@ -109,7 +116,7 @@ namespace Stubs.Devices
                         Console.Error.WriteLine("{0}: cannot announce from {1}: {2}", node.HostName, node.Address, e.Message);
                     }
                 }
-                for (int waited = 0; waited < AnnounceIntervalMs && !stopping; waited += 50) Thread.Sleep(50);
+                Thread.Sleep(50);
             }
         }
 

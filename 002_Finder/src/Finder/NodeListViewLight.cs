@@ -34,8 +34,10 @@ namespace Finder
 
         protected override void OnDrawSubItem(DrawListViewSubItemEventArgs e)
         {
-            // Subitems take the row's colour so custom-drawn text matches it.
-            e.SubItem.ForeColor = e.Item.ForeColor;
+            // Subitems take the row's colour so custom-drawn text matches it. Set only when it
+            // differs: under Mono setting it repaints the row, which would draw it again forever.
+            if (e.SubItem.ForeColor != e.Item.ForeColor)
+                e.SubItem.ForeColor = e.Item.ForeColor;
             switch (e.ColumnIndex)
             {
                 case (int)ColumnIndex.Status:

@@ -2,6 +2,7 @@ using System;
 using System.Net;
 using System.Text;
 using System.Threading;
+using Stubs.Devices;
 using TelleVex.MiraRia;
 using Xunit;
 
@@ -12,28 +13,16 @@ namespace TelleVex.Tests
     /// </summary>
     public class NodeListTests
     {
-        /// <summary>A v200 announcement laid out as ../shared/protocols.md gives it.</summary>
-        internal static byte[] V200Packet(ushort typeBitmap, string mac, string host, short rssi, uint expire, ushort videoStatus, string sdp)
+        internal static Node Device(string type, string mac, string model = "VX-T1", short rssi = -40)
         {
-            var b = new byte[116 + sdp.Length];
-            b[1] = 0x02;
-            b[4] = (byte)(typeBitmap >> 8); b[5] = (byte)typeBitmap;
-            var m = mac.Split(':');
-            for (int i = 0; i < 6; i++) b[18 + i] = Convert.ToByte(m[i], 16);
-            b[24] = (byte)(rssi >> 8); b[25] = (byte)rssi;
-            b[60] = (byte)(expire >> 24); b[61] = (byte)(expire >> 16); b[62] = (byte)(expire >> 8); b[63] = (byte)expire;
-            Encoding.ASCII.GetBytes(host, 0, host.Length, b, 64);
-            b[80] = 0x10;
-            b[96] = (byte)(videoStatus >> 8); b[97] = (byte)videoStatus;
-            b[112] = (byte)(sdp.Length >> 8); b[113] = (byte)sdp.Length;
-            Encoding.ASCII.GetBytes(sdp, 0, sdp.Length, b, 116);
-            return b;
+            return new Node { Type = type, Model = model, Mac = mac, Address = IPAddress.Loopback, HostName = "master", Rssi = rssi };
         }
 
-        internal static InformationPacket Announce(string ip, ushort typeBitmap, string mac, uint expire)
+        /// <summary>A v200 announcement as the device stand-in sends it, received from ip.</summary>
+        internal static InformationPacket Announce(string ip, string type, string mac, uint expire)
         {
             var pkt = new InformationPacket();
-            Assert.True(pkt.Parse(V200Packet(typeBitmap, mac, "master", -40, expire, 3, "v=0\r\nc=IN IP4 0.0.0.0\r\nd=fw-1.0.0:rpc-2.2.0:pd-VX-T1")));
+            Assert.True(pkt.Parse(DeviceStandIn.Announcement(Device(type, mac), expire, 1)));
             pkt.IpAddress = IPAddress.Parse(ip);
             return pkt;
         }
@@ -59,7 +48,7 @@ namespace TelleVex.Tests
             nodes.NodeInfoAddedEvent += (s, e) => added += e.Nodes.Length;
 
             nodes.SuspendEventReport();
-            var node = nodes.UpdateItem(Announce("127.0.0.2", 0x0001, "00:11:22:33:44:55", 0));
+            var node = nodes.UpdateItem(Announce("127.0.0.2", "TX", "00:11:22:33:44:55", 0));
             Assert.Equal(0, added);
             Assert.True(nodes.FlushEventReport());
             Assert.Equal(1, added);
@@ -77,7 +66,7 @@ namespace TelleVex.Tests
             Assert.True(node.Routing.IsDirectNode);
 
             // A second announcement updates the same node in place.
-            nodes.UpdateItem(Announce("127.0.0.9", 0x0001, "00:11:22:33:44:55", 0));
+            nodes.UpdateItem(Announce("127.0.0.9", "TX", "00:11:22:33:44:55", 0));
             Assert.Single(nodes);
             Assert.Equal("127.0.0.9", node.IpAddress.ToString());
         }
@@ -87,13 +76,13 @@ namespace TelleVex.Tests
         {
             var pkt = new InformationPacket();
             Assert.False(pkt.Parse(new byte[] { 0, 2, 0, 0, 0, 1 }));
-            var bad = V200Packet(1, "00:11:22:33:44:55", "h", 0, 0, 0, "d=pd-X");
+            var bad = DeviceStandIn.Announcement(Device("TX", "00:11:22:33:44:55"), 0, 1);
             bad[0] = 0x7F;
             Assert.False(pkt.Parse(bad));
-            bad = V200Packet(1, "00:11:22:33:44:55", "h", 0, 0, 0, "d=pd-X");
-            bad[113] = 200; // SDP length past the datagram
+            bad = DeviceStandIn.Announcement(Device("TX", "00:11:22:33:44:55"), 0, 1);
+            bad[113] += 1; // SDP length past the datagram
             Assert.False(pkt.Parse(bad));
-            Assert.True(pkt.Parse(V200Packet(2, "00:11:22:33:44:55", "h", 0, 0, 0, "")));
+            Assert.True(pkt.Parse(DeviceStandIn.Announcement(Device("RX", "00:11:22:33:44:55", ""), 0, 1)));
             Assert.Equal("[5G]", pkt.ModelName);
             Assert.Equal(NodeType.RX, pkt.Type);
         }
@@ -102,7 +91,7 @@ namespace TelleVex.Tests
         public void NodeListReplyMakesRemoteChildrenAndDropsMissingOnes()
         {
             var nodes = new NodeInfoCollection();
-            var master = nodes.UpdateItem(Announce("127.0.0.2", 0x0001, "00:11:22:33:44:55", 0));
+            var master = nodes.UpdateItem(Announce("127.0.0.2", "TX", "00:11:22:33:44:55", 0));
             var request = new RepliedGetNodeList(master, Header + MasterRow + Slave1Row + Slave2Row);
             request.UpdateNodeInformationEvent += nodes.GetNodeList_Callback;
             request.Receive();
@@ -141,7 +130,7 @@ namespace TelleVex.Tests
             var offline = new ManualResetEventSlim();
             NodeInfo[] reported = null;
             nodes.NodeOnlineStatusChangedEvent += (s, e) => { reported = e.Nodes; offline.Set(); };
-            var node = nodes.UpdateItem(Announce("127.0.0.2", 0x0001, "00:11:22:33:44:55", 1));
+            var node = nodes.UpdateItem(Announce("127.0.0.2", "TX", "00:11:22:33:44:55", 1));
             node.Visible = true;
 
             nodes.StartBackgroundService(200);
@@ -160,7 +149,7 @@ namespace TelleVex.Tests
             // Coming back is held back until the flush, like every other event.
             reported = null;
             nodes.SuspendEventReport();
-            nodes.UpdateItem(Announce("127.0.0.2", 0x0001, "00:11:22:33:44:55", 1));
+            nodes.UpdateItem(Announce("127.0.0.2", "TX", "00:11:22:33:44:55", 1));
             Assert.Null(reported);
             nodes.FlushEventReport();
             Assert.Equal(new[] { node }, reported);

@@ -2,7 +2,8 @@
 // DeviceStandIn plays every node it is given: each announcing node sends a v200 announcement to
 // the finder's UDP port from its own address, and every node answers the HTTP RPC
 // (http://{address}/miraria?C=...) on port 80 by the address asked, or by the MAC named in T=
-// when a master relays for a slave. Wire formats: ../shared/protocols.md.
+// when a master relays for a slave. It also answers the IP address requests broadcast to UDP
+// port 19541 that name one of its nodes. Wire formats: ../shared/protocols.md.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -26,6 +27,7 @@ namespace Stubs.Devices
         public bool Announces = true;
         public short Rssi;
         public ushort VideoStatus = 3;  // video input detected and output
+        public readonly Dictionary<string, string> Config = new Dictionary<string, string>();
         public readonly DateTime Started = DateTime.Now;
 
         /// <summary>TYPE,MODEL,MAC,ADDRESS,HOSTNAME[,MASTER-HOSTNAME][,silent]</summary>
@@ -64,8 +66,10 @@ namespace Stubs.Devices
         public int AnnounceIntervalMs = 3000;
         public uint ExpireSeconds;      // announced expire time; 0 means the finder's default of 10
         public int HttpPort = 80;
+        public const int SetIpAddressPort = 19541;
 
         private TcpListener http;
+        private UdpClient setIpAddress;
         private Thread announcer;
         private volatile bool stopping;
         private uint sequence;
@@ -75,6 +79,8 @@ namespace Stubs.Devices
             http = new TcpListener(IPAddress.Any, HttpPort);
             http.Start();
             http.BeginAcceptTcpClient(OnAccept, null);
+            setIpAddress = new UdpClient(new IPEndPoint(IPAddress.Any, SetIpAddressPort)) { EnableBroadcast = true };
+            setIpAddress.BeginReceive(OnSetIpAddressRequest, null);
             announcer = new Thread(AnnounceLoop) { IsBackground = true, Name = "announcer" };
             announcer.Start();
         }
@@ -83,6 +89,7 @@ namespace Stubs.Devices
         {
             stopping = true;
             if (http != null) http.Stop();
+            if (setIpAddress != null) setIpAddress.Close();
             if (announcer != null) announcer.Join();
         }
 
@@ -143,6 +150,46 @@ namespace Stubs.Devices
             PutWord(b, 112, sdp.Length);
             Encoding.ASCII.GetBytes(sdp, 0, sdp.Length, b, 116);
             return b;
+        }
+
+        #endregion
+
+        #region IP address requests (UDP 19541)
+
+        /// <summary>
+        /// 88 bytes: 00 01 00 01, "SET IP_ADDR:", 01 06, the MAC and the new IPv4 address. A
+        /// request naming one of the nodes is answered with a datagram back to its sender; the
+        /// address itself changes through SetConfigData.
+        /// </summary>
+        private void OnSetIpAddressRequest(IAsyncResult ar)
+        {
+            var from = new IPEndPoint(IPAddress.Any, 0);
+            byte[] request;
+            try
+            {
+                request = setIpAddress.EndReceive(ar, ref from);
+            }
+            catch (ObjectDisposedException)
+            {
+                return; // stopped
+            }
+            catch (SocketException)
+            {
+                request = new byte[0];
+            }
+            if (request.Length >= 28 && Encoding.ASCII.GetString(request, 4, 12) == "SET IP_ADDR:")
+            {
+                bool known;
+                lock (Nodes) known = Nodes.Any(n => n.MacBytes.SequenceEqual(request.Skip(18).Take(6)));
+                if (known) setIpAddress.Send(request, request.Length, from);
+            }
+            try
+            {
+                setIpAddress.BeginReceive(OnSetIpAddressRequest, null);
+            }
+            catch (ObjectDisposedException)
+            {
+            }
         }
 
         #endregion
@@ -243,9 +290,36 @@ namespace Stubs.Devices
             {
                 case "GetNodeList":
                     return GetNodeList(node);
+                case "SetConfigData":
+                    return SetConfigData(node, body);
                 default:
                     return "40\r\ncommand not found\r\n";
             }
+        }
+
+        /// <summary>
+        /// Keeps the KEY=VALUE lines it is sent. 0102 is the node's IP address: the node announces
+        /// and answers from the new address when it is in 127.0.0.0/8.
+        /// </summary>
+        private string SetConfigData(Node node, byte[] body)
+        {
+            var lines = Encoding.ASCII.GetString(body).Split(new[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries);
+            if (lines.Length == 0) return "42\r\nno data\r\n";
+            if (lines.Any(l => l.IndexOf('=') <= 0)) return "43\r\nnot KEY=VALUE\r\n";
+            lock (Nodes)
+            {
+                foreach (var line in lines)
+                {
+                    node.Config[line.Substring(0, line.IndexOf('='))] = line.Substring(line.IndexOf('=') + 1);
+                }
+                IPAddress address;
+                string value;
+                if (node.Config.TryGetValue("0102", out value) && IPAddress.TryParse(value, out address) && address.GetAddressBytes()[0] == 127)
+                {
+                    node.Address = address;
+                }
+            }
+            return "20\r\n";
         }
 
         private string GetNodeList(Node node)

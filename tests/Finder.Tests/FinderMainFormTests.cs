@@ -6,7 +6,8 @@ using Xunit;
 
 namespace Finder.Tests
 {
-    public class FinderMainFormTests : IClassFixture<FinderUnderTest>
+    [Collection("Finder")]
+    public class FinderMainFormTests
     {
         private readonly FinderUnderTest finder;
 
@@ -26,11 +27,12 @@ namespace Finder.Tests
             Assert.Equal(new[] { "VX-R1", "127.0.0.4", "00:11:22:33:44:77", "Video playing / Your connected remote smartNode", "-55" }, Row("00:11:22:33:44:77"));
 
             var lone = finder.Devices.Nodes.Single(n => n.HostName == "lone");
+            int shown = finder.Rows().Length;
             lone.Announces = false;
             try
             {
                 Assert.True(finder.WaitFor(() => finder.Rows().All(r => r[2] != "00:11:22:33:44:66")), "a silent node stayed in the list");
-                Assert.Equal(3, finder.Rows().Length);
+                Assert.Equal(shown - 1, finder.Rows().Length);
             }
             finally
             {

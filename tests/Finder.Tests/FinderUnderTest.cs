@@ -11,10 +11,15 @@ using Xunit;
 
 namespace Finder.Tests
 {
+    [CollectionDefinition("Finder")]
+    public class FinderCollection : ICollectionFixture<FinderUnderTest>
+    {
+    }
+
     /// <summary>
     /// Finder's main window on its own UI thread, with the device stand-in playing a master TX
-    /// (127.0.0.2) that lists a silent RX slave (127.0.0.4), a lone RX (127.0.0.3) and a TX on the
-    /// private network's address (10.77.0.1). Runs under Xvfb in the private network namespace, with MONO_IOMAP=all.
+    /// (127.0.0.2) that lists a silent RX slave (127.0.0.4), two lone RXs (127.0.0.3 and .5) and a
+    /// TX on the private network's address (10.77.0.1). Runs under Xvfb in the private network namespace, with MONO_IOMAP=all.
     /// </summary>
     public sealed class FinderUnderTest : IDisposable
     {
@@ -30,7 +35,8 @@ namespace Finder.Tests
                 "TX,VX-T1,00:11:22:33:44:55,127.0.0.2,master",
                 "RX,VX-R1,00:11:22:33:44:66,127.0.0.3,lone",
                 "RX,VX-R1,00:11:22:33:44:77,127.0.0.4,slave2,master,silent",
-                "TX,VX-T2,00:11:22:33:44:88,10.77.0.1,edge" })
+                "TX,VX-T2,00:11:22:33:44:88,10.77.0.1,edge",
+                "RX,VX-R2,00:11:22:33:44:99,127.0.0.5,movable" })
             {
                 Devices.Nodes.Add(Node.Parse(spec, Devices.Nodes));
             }
@@ -85,6 +91,14 @@ namespace Finder.Tests
                 if (condition()) return true;
             }
             return false;
+        }
+
+        /// <summary>The open form of type T, once it shows.</summary>
+        public T OpenForm<T>() where T : Form
+        {
+            T form = null;
+            Assert.True(WaitFor(() => (form = OnUi(() => Application.OpenForms.OfType<T>().FirstOrDefault())) != null), typeof(T).Name + " did not open");
+            return form;
         }
 
         public void Dispose()

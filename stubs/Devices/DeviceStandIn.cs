@@ -2,8 +2,9 @@
 // DeviceStandIn plays every node it is given: each announcing node sends a v200 announcement to
 // the finder's UDP port from its own address, and every node answers the HTTP RPC
 // (http://{address}/miraria?C=...) on port 80 by the address asked, or by the MAC named in T=
-// when a master relays for a slave. It also answers the IP address requests broadcast to UDP
-// port 19541 that name one of its nodes. Wire formats: ../shared/protocols.md.
+// when a master relays for a slave (Commands.cs). It also answers the IP address requests
+// broadcast to UDP port 19541 that name one of its nodes, and takes the time information packets
+// sent to a node's address on UDP port 50000. Wire formats: ../shared/protocols.md.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -15,61 +16,19 @@ using System.Threading;
 
 namespace Stubs.Devices
 {
-    /// <summary>One node the stand-in plays.</summary>
-    public class Node
+    public partial class DeviceStandIn : IDisposable
     {
-        public string Type;         // TX, RX, BR or BX
-        public string Model;
-        public string Mac;          // 00:11:22:33:44:55
-        public IPAddress Address;
-        public string HostName;
-        public Node Master;         // the TX that lists this node in its node list, or null
-        public bool Announces = true;
-        public short Rssi;
-        public ushort VideoStatus = 3;  // video input detected and output
-        public readonly Dictionary<string, string> Config = new Dictionary<string, string>();
-        public readonly DateTime Started = DateTime.Now;
-
-        /// <summary>TYPE,MODEL,MAC,ADDRESS,HOSTNAME[,MASTER-HOSTNAME][,silent]</summary>
-        public static Node Parse(string spec, IList<Node> known)
-        {
-            var f = spec.Split(',');
-            if (f.Length < 5) throw new FormatException("node: TYPE,MODEL,MAC,ADDRESS,HOSTNAME[,MASTER][,silent]: " + spec);
-            var node = new Node { Type = f[0].ToUpperInvariant(), Model = f[1], Mac = f[2].ToUpperInvariant(), Address = IPAddress.Parse(f[3]), HostName = f[4] };
-            node.Rssi = (short)(node.Type == "TX" ? -40 : -55);
-            foreach (var extra in f.Skip(5))
-            {
-                if (extra == "silent") node.Announces = false;
-                else node.Master = known.First(n => n.HostName == extra);
-            }
-            return node;
-        }
-
-        public byte[] MacBytes { get { return Mac.Split(':', '-').Select(x => Convert.ToByte(x, 16)).ToArray(); } }
-
-        public uint UptimeSeconds { get { return (uint)(DateTime.Now - Started).TotalSeconds; } }
-
-        /// <summary>The node's row in a GetNodeList reply.</summary>
-        public string NodeListRow()
-        {
-            return string.Join(",", Type, Model, Mac, Address, HostName, "VA" + (Type == "TX" ? "D" : ""), "0",
-                "1.0.0", "2.2.0", "0", VideoStatus.ToString("X"), "0", Rssi, UptimeSeconds);
-        }
-    }
-
-    public class DeviceStandIn : IDisposable
-    {
-        public const string NodeListHeader = "Node Type,Model Name,MAC Address,IP Address,Host Name,Service,Group Number,F/W Version,RPC Version,NodeStatus,VideoStatus,AudioStatus,RSSI,Uptime";
-
         public readonly List<Node> Nodes = new List<Node>();
         public IPEndPoint FinderEndpoint = new IPEndPoint(IPAddress.Loopback, 50000);
         public int AnnounceIntervalMs = 3000;
         public uint ExpireSeconds;      // announced expire time; 0 means the finder's default of 10
         public int HttpPort = 80;
         public const int SetIpAddressPort = 19541;
+        public const int InformationPacketPort = 50000;
 
         private TcpListener http;
         private UdpClient setIpAddress;
+        private readonly Dictionary<IPAddress, UdpClient> timeInfo = new Dictionary<IPAddress, UdpClient>();
         private Thread announcer;
         private volatile bool stopping;
         private uint sequence;
@@ -91,6 +50,7 @@ namespace Stubs.Devices
             if (http != null) http.Stop();
             if (setIpAddress != null) setIpAddress.Close();
             if (announcer != null) announcer.Join();
+            lock (timeInfo) foreach (var socket in timeInfo.Values) socket.Close();
         }
 
         #region Announcements
@@ -102,7 +62,9 @@ namespace Stubs.Devices
             while (!stopping)
             {
                 Node[] nodes;
-                lock (Nodes) nodes = Nodes.Where(n => n.Announces).ToArray();
+                lock (Nodes) nodes = Nodes.ToArray();
+                foreach (var node in nodes) ListenForTimeInformation(node.Address);
+                nodes = nodes.Where(n => n.Announces).ToArray();
                 for (int i = 0; i < nodes.Length; i++)
                 {
                     var node = nodes[i];
@@ -129,6 +91,7 @@ namespace Stubs.Devices
 
         static void PutWord(byte[] b, int at, int v) { b[at] = (byte)(v >> 8); b[at + 1] = (byte)v; }
         static void PutDword(byte[] b, int at, uint v) { PutWord(b, at, (int)(v >> 16)); PutWord(b, at + 2, (int)v); }
+        static uint GetDword(byte[] b, int at) { return (uint)(b[at] << 24 | b[at + 1] << 16 | b[at + 2] << 8 | b[at + 3]); }
 
         /// <summary>A v200 announcement of the node: 116 bytes of header, big-endian, then the SDP.</summary>
         public static byte[] Announcement(Node node, uint expireSeconds, uint sequence)
@@ -137,6 +100,7 @@ namespace Stubs.Devices
             var b = new byte[116 + sdp.Length];
             PutDword(b, 0, 0x00020000);
             PutWord(b, 4, node.Type == "TX" ? 0x0001 : node.Type == "RX" ? 0x0002 : node.Type == "BR" ? 0x0006 : 0x0007);
+            PutWord(b, 6, node.Status);
             PutDword(b, 8, sequence);
             Array.Copy(node.MacBytes, 0, b, 18, 6);
             PutWord(b, 24, node.Rssi);
@@ -150,6 +114,57 @@ namespace Stubs.Devices
             PutWord(b, 112, sdp.Length);
             Encoding.ASCII.GetBytes(sdp, 0, sdp.Length, b, 116);
             return b;
+        }
+
+        /// <summary>
+        /// Time information packets (SetTimeInfoPacket) come to the node's address on UDP port
+        /// 50000, beside the finder's own socket on that port: the address-bound socket gets them.
+        /// </summary>
+        private void ListenForTimeInformation(IPAddress address)
+        {
+            lock (timeInfo)
+            {
+                if (stopping || timeInfo.ContainsKey(address)) return;
+                var socket = new UdpClient();
+                socket.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+                try
+                {
+                    socket.Client.Bind(new IPEndPoint(address, InformationPacketPort));
+                }
+                catch (SocketException e)
+                {
+                    Console.Error.WriteLine("cannot take time information at {0}: {1}", address, e.Message);
+                }
+                timeInfo[address] = socket;
+                if (socket.Client.IsBound) socket.BeginReceive(OnTimeInformation, socket);
+            }
+        }
+
+        /// <summary>A v200 packet whose NTP time (seconds since 1900 at offset 40) the node takes.</summary>
+        private void OnTimeInformation(IAsyncResult ar)
+        {
+            var socket = (UdpClient)ar.AsyncState;
+            var from = new IPEndPoint(IPAddress.Any, 0);
+            byte[] packet;
+            try
+            {
+                packet = socket.EndReceive(ar, ref from);
+                socket.BeginReceive(OnTimeInformation, socket);
+            }
+            catch (ObjectDisposedException)
+            {
+                return;
+            }
+            if (packet.Length < 116 || GetDword(packet, 0) >> 16 != 2) return;
+            var local = timeInfo.First(t => t.Value == socket).Key;
+            var time = new DateTime(1900, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(GetDword(packet, 40));
+            lock (Nodes)
+            {
+                foreach (var node in Nodes.Where(n => n.Address.Equals(local)))
+                {
+                    node.State["TimeInformation"] = time.ToString("s") + "Z";
+                }
+            }
         }
 
         #endregion
@@ -194,7 +209,7 @@ namespace Stubs.Devices
 
         #endregion
 
-        #region HTTP RPC
+        #region HTTP
 
         private void OnAccept(IAsyncResult ar)
         {
@@ -219,35 +234,30 @@ namespace Stubs.Devices
                 {
                     var stream = client.GetStream();
                     var local = ((IPEndPoint)client.Client.LocalEndPoint).Address;
-                    string requestLine, header;
+                    string requestLine = ReadLine(stream), header;
                     var headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-                    requestLine = ReadLine(stream);
                     while ((header = ReadLine(stream)).Length > 0)
                     {
                         int colon = header.IndexOf(':');
                         if (colon > 0) headers[header.Substring(0, colon).Trim()] = header.Substring(colon + 1).Trim();
                     }
-                    string length, expect;
-                    if (headers.TryGetValue("Expect", out expect) && expect.StartsWith("100"))
+                    string value;
+                    if (headers.TryGetValue("Expect", out value) && value.StartsWith("100"))
                     {
                         var go = Encoding.ASCII.GetBytes("HTTP/1.1 100 Continue\r\n\r\n");
                         stream.Write(go, 0, go.Length);
                     }
-                    var body = new byte[headers.TryGetValue("Content-Length", out length) ? int.Parse(length) : 0];
-                    for (int read = 0; read < body.Length;)
-                    {
-                        int n = stream.Read(body, read, body.Length - read);
-                        if (n <= 0) break;
-                        read += n;
-                    }
+                    byte[] body;
+                    if (headers.TryGetValue("Transfer-Encoding", out value) && value.Contains("chunked")) body = ReadChunked(stream);
+                    else body = ReadExactly(stream, headers.TryGetValue("Content-Length", out value) ? int.Parse(value) : 0);
 
                     var target = requestLine.Split(' ')[1];
                     var query = target.Contains('?') ? target.Substring(target.IndexOf('?') + 1) : "";
                     var args = query.Split('&').Where(p => p.Contains('='))
-                        .ToDictionary(p => p.Substring(0, p.IndexOf('=')), p => Uri.UnescapeDataString(p.Substring(p.IndexOf('=') + 1)));
-                    var reply = Encoding.UTF8.GetBytes(Answer(local, args, body));
+                        .Select(p => new KeyValuePair<string, string>(p.Substring(0, p.IndexOf('=')), Uri.UnescapeDataString(p.Substring(p.IndexOf('=') + 1)))).ToList();
+                    var reply = Answer(local, args, body);
 
-                    var head = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Type: text/plain\r\nContent-Length: " + reply.Length + "\r\nConnection: close\r\n\r\n");
+                    var head = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Type: application/octet-stream\r\nContent-Length: " + reply.Length + "\r\nConnection: close\r\n\r\n");
                     stream.Write(head, 0, head.Length);
                     stream.Write(reply, 0, reply.Length);
                 }
@@ -268,71 +278,30 @@ namespace Stubs.Devices
             return line.ToString();
         }
 
-        /// <summary>The reply body to one RPC request, asked at the local address.</summary>
-        public string Answer(IPAddress local, IDictionary<string, string> args, byte[] body)
+        private static byte[] ReadExactly(Stream stream, int length)
         {
-            Node node, asked;
-            lock (Nodes)
+            var body = new byte[length];
+            for (int read = 0; read < length;)
             {
-                asked = Nodes.FirstOrDefault(n => n.Address.Equals(local));
-                node = asked;
-                string mac;
-                if (args.TryGetValue("T", out mac))
-                {
-                    node = Nodes.FirstOrDefault(n => n.Mac.Replace(":", "") == mac.ToUpperInvariant());
-                }
+                int n = stream.Read(body, read, length - read);
+                if (n <= 0) throw new IOException("request body cut short");
+                read += n;
             }
-            if (asked == null || node == null) return "41\r\nnode not found\r\n";
-
-            string command;
-            args.TryGetValue("C", out command);
-            switch (command)
-            {
-                case "GetNodeList":
-                    return GetNodeList(node);
-                case "SetConfigData":
-                    return SetConfigData(node, body);
-                default:
-                    return "40\r\ncommand not found\r\n";
-            }
+            return body;
         }
 
-        /// <summary>
-        /// Keeps the KEY=VALUE lines it is sent. 0102 is the node's IP address: the node announces
-        /// and answers from the new address when it is in 127.0.0.0/8.
-        /// </summary>
-        private string SetConfigData(Node node, byte[] body)
+        private static byte[] ReadChunked(Stream stream)
         {
-            var lines = Encoding.ASCII.GetString(body).Split(new[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries);
-            if (lines.Length == 0) return "42\r\nno data\r\n";
-            if (lines.Any(l => l.IndexOf('=') <= 0)) return "43\r\nnot KEY=VALUE\r\n";
-            lock (Nodes)
+            var body = new MemoryStream();
+            int size;
+            while ((size = Convert.ToInt32(ReadLine(stream).Split(';')[0].Trim(), 16)) > 0)
             {
-                foreach (var line in lines)
-                {
-                    node.Config[line.Substring(0, line.IndexOf('='))] = line.Substring(line.IndexOf('=') + 1);
-                }
-                IPAddress address;
-                string value;
-                if (node.Config.TryGetValue("0102", out value) && IPAddress.TryParse(value, out address) && address.GetAddressBytes()[0] == 127)
-                {
-                    node.Address = address;
-                }
+                var chunk = ReadExactly(stream, size);
+                body.Write(chunk, 0, size);
+                ReadLine(stream);
             }
-            return "20\r\n";
-        }
-
-        private string GetNodeList(Node node)
-        {
-            var reply = new StringBuilder("20\r\n" + NodeListHeader + "\r\n" + node.NodeListRow() + "\r\n");
-            lock (Nodes)
-            {
-                foreach (var slave in Nodes.Where(n => n.Master == node))
-                {
-                    reply.Append(slave.NodeListRow() + "\r\n");
-                }
-            }
-            return reply.ToString();
+            while (ReadLine(stream).Length > 0) { }
+            return body.ToArray();
         }
 
         #endregion

@@ -2,7 +2,8 @@
 // state. Replies start with the two-digit result code of MiraRiaResultCode: 20 done, 30 accepted
 // (asynchronous: polled with GetAsyncResult, answered 31 while running, then 21), 32 one line a
 // target for a multiple-target request, and the device errors 40 (unknown command), 41 (unknown
-// node), 42 (no body), 43 (bad body), 45 (unknown asynchronous id).
+// node), 42 (no body), 43 (bad body), 45 (unknown asynchronous id, or its node is gone), 52 (not
+// now: a video adjustment in maintenance mode).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -18,9 +19,10 @@ namespace Stubs.Devices
 
         class AsyncCommand
         {
+            public Node Node;
             public string Progress;
             public bool Polled;
-            public Action Complete;
+            public Func<string> Complete;
         }
 
         private readonly Dictionary<uint, AsyncCommand> asyncCommands = new Dictionary<uint, AsyncCommand>();
@@ -100,14 +102,15 @@ namespace Stubs.Devices
                 case "BasicAuthorization":
                     return Reply("20\r\n");
                 case "RestartSystem":
-                    return Reply(Async(node, "restarting", immediate, () => { node.Started = DateTime.Now; Count(node, "Restarts"); }));
+                    return Reply(Async(node, "restarting", immediate, () => { node.Started = DateTime.Now; return Count(node, "Restarts"); }));
                 case "FactoryDefault":
-                    return Reply(Async(node, "restoring factory settings", immediate, () => { node.ResetConfig(); Count(node, "FactoryDefaults"); }));
+                    return Reply(Async(node, "restoring factory settings", immediate, () => { node.ResetConfig(); return Count(node, "FactoryDefaults"); }));
                 case "VideoControl":
                     switch (text)
                     {
                         case "STARTAUTOADJUST":
-                            return Reply(Async(node, "adjusting video", immediate, () => Count(node, "VideoAdjusts")));
+                            return Reply(Async(node, "adjusting video", immediate, () =>
+                                (node.VideoStatus & 0x10) != 0 ? "52\r\nin maintenance mode\r\n" : Count(node, "VideoAdjusts")));
                         case "STARTMAINTENANCEMODE":
                             node.VideoStatus |= 0x10;
                             return Reply("20\r\n");
@@ -157,25 +160,26 @@ namespace Stubs.Devices
             return "20\r\n";
         }
 
-        void Count(Node node, string key)
+        string Count(Node node, string key)
         {
             string n;
             lock (Nodes) node.State[key] = ((node.State.TryGetValue(key, out n) ? int.Parse(n) : 0) + 1).ToString();
+            return "21\r\n";
         }
 
         /// <summary>Accepts a command that runs on: 30 and its id, then 31 and the progress, then 21.</summary>
-        string Async(Node node, string progress, bool immediate, Action complete)
+        string Async(Node node, string progress, bool immediate, Func<string> complete)
         {
             if (immediate)
             {
-                complete();
-                return "20\r\n";
+                var result = complete();
+                return result.StartsWith("21") ? "20\r\n" : result;
             }
             lock (asyncCommands)
             {
                 uint id = ++lastAsyncId;
                 node.Status |= 1;   // restarting: it keeps announcing, marked busy
-                asyncCommands[id] = new AsyncCommand { Progress = progress, Complete = () => { node.Status &= unchecked((ushort)~1); complete(); } };
+                asyncCommands[id] = new AsyncCommand { Node = node, Progress = progress, Complete = () => { node.Status &= unchecked((ushort)~1); return complete(); } };
                 return string.Format("30\r\n{0:X}\r\n", id);
             }
         }
@@ -188,6 +192,13 @@ namespace Stubs.Devices
             {
                 if (!uint.TryParse(idText, NumberStyles.HexNumber, null, out id) || !asyncCommands.TryGetValue(id, out command))
                     return "45\r\nunknown id " + idText + "\r\n";
+                bool gone;
+                lock (Nodes) gone = !Nodes.Contains(command.Node);
+                if (gone)
+                {
+                    asyncCommands.Remove(id);
+                    return "45\r\nnode gone\r\n";
+                }
                 if (!command.Polled)
                 {
                     command.Polled = true;
@@ -195,8 +206,7 @@ namespace Stubs.Devices
                 }
                 asyncCommands.Remove(id);
             }
-            command.Complete();
-            return "21\r\n";
+            return command.Complete();
         }
 
         string GetNodeList(Node node)

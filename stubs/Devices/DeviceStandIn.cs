@@ -35,11 +35,12 @@ namespace Stubs.Devices
 
         public void Start()
         {
+            // Threads of its own, not the thread pool, which the library's requests block on.
             http = new TcpListener(IPAddress.Any, HttpPort);
             http.Start();
-            http.BeginAcceptTcpClient(OnAccept, null);
+            new Thread(AcceptLoop) { IsBackground = true, Name = "http" }.Start();
             setIpAddress = new UdpClient(new IPEndPoint(IPAddress.Any, SetIpAddressPort)) { EnableBroadcast = true };
-            setIpAddress.BeginReceive(OnSetIpAddressRequest, null);
+            new Thread(SetIpAddressLoop) { IsBackground = true, Name = "set ip address" }.Start();
             announcer = new Thread(AnnounceLoop) { IsBackground = true, Name = "announcer" };
             announcer.Start();
         }
@@ -136,33 +137,33 @@ namespace Stubs.Devices
                     Console.Error.WriteLine("cannot take time information at {0}: {1}", address, e.Message);
                 }
                 timeInfo[address] = socket;
-                if (socket.Client.IsBound) socket.BeginReceive(OnTimeInformation, socket);
+                if (socket.Client.IsBound) new Thread(() => TimeInformationLoop(address, socket)) { IsBackground = true }.Start();
             }
         }
 
-        /// <summary>A v200 packet whose NTP time (seconds since 1900 at offset 40) the node takes.</summary>
-        private void OnTimeInformation(IAsyncResult ar)
+        /// <summary>v200 packets whose NTP time (seconds since 1900 at offset 40) the node takes.</summary>
+        private void TimeInformationLoop(IPAddress local, UdpClient socket)
         {
-            var socket = (UdpClient)ar.AsyncState;
-            var from = new IPEndPoint(IPAddress.Any, 0);
-            byte[] packet;
-            try
+            while (true)
             {
-                packet = socket.EndReceive(ar, ref from);
-                socket.BeginReceive(OnTimeInformation, socket);
-            }
-            catch (ObjectDisposedException)
-            {
-                return;
-            }
-            if (packet.Length < 116 || GetDword(packet, 0) >> 16 != 2) return;
-            var local = timeInfo.First(t => t.Value == socket).Key;
-            var time = new DateTime(1900, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(GetDword(packet, 40));
-            lock (Nodes)
-            {
-                foreach (var node in Nodes.Where(n => n.Address.Equals(local)))
+                var from = new IPEndPoint(IPAddress.Any, 0);
+                byte[] packet;
+                try
                 {
-                    node.State["TimeInformation"] = time.ToString("s") + "Z";
+                    packet = socket.Receive(ref from);
+                }
+                catch (Exception e) when (e is ObjectDisposedException || e is SocketException)
+                {
+                    return;
+                }
+                if (packet.Length < 116 || GetDword(packet, 0) >> 16 != 2) continue;
+                var time = new DateTime(1900, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(GetDword(packet, 40));
+                lock (Nodes)
+                {
+                    foreach (var node in Nodes.Where(n => n.Address.Equals(local)))
+                    {
+                        node.State["TimeInformation"] = time.ToString("s") + "Z";
+                    }
                 }
             }
         }
@@ -176,34 +177,30 @@ namespace Stubs.Devices
         /// request naming one of the nodes is answered with a datagram back to its sender; the
         /// address itself changes through SetConfigData.
         /// </summary>
-        private void OnSetIpAddressRequest(IAsyncResult ar)
+        private void SetIpAddressLoop()
         {
-            var from = new IPEndPoint(IPAddress.Any, 0);
-            byte[] request;
-            try
+            while (!stopping)
             {
-                request = setIpAddress.EndReceive(ar, ref from);
-            }
-            catch (ObjectDisposedException)
-            {
-                return; // stopped
-            }
-            catch (SocketException)
-            {
-                request = new byte[0];
-            }
-            if (request.Length >= 28 && Encoding.ASCII.GetString(request, 4, 12) == "SET IP_ADDR:")
-            {
-                bool known;
-                lock (Nodes) known = Nodes.Any(n => n.MacBytes.SequenceEqual(request.Skip(18).Take(6)));
-                if (known) setIpAddress.Send(request, request.Length, from);
-            }
-            try
-            {
-                setIpAddress.BeginReceive(OnSetIpAddressRequest, null);
-            }
-            catch (ObjectDisposedException)
-            {
+                var from = new IPEndPoint(IPAddress.Any, 0);
+                byte[] request;
+                try
+                {
+                    request = setIpAddress.Receive(ref from);
+                }
+                catch (ObjectDisposedException)
+                {
+                    return; // stopped
+                }
+                catch (SocketException)
+                {
+                    continue;
+                }
+                if (request.Length >= 28 && Encoding.ASCII.GetString(request, 4, 12) == "SET IP_ADDR:")
+                {
+                    bool known;
+                    lock (Nodes) known = Nodes.Any(n => n.MacBytes.SequenceEqual(request.Skip(18).Take(6)));
+                    if (known) setIpAddress.Send(request, request.Length, from);
+                }
             }
         }
 
@@ -211,19 +208,21 @@ namespace Stubs.Devices
 
         #region HTTP
 
-        private void OnAccept(IAsyncResult ar)
+        private void AcceptLoop()
         {
-            TcpClient client;
-            try
+            while (true)
             {
-                client = http.EndAcceptTcpClient(ar);
-                http.BeginAcceptTcpClient(OnAccept, null);
+                TcpClient client;
+                try
+                {
+                    client = http.AcceptTcpClient();
+                }
+                catch (Exception)
+                {
+                    return; // stopped
+                }
+                new Thread(() => Serve(client)) { IsBackground = true }.Start();
             }
-            catch (Exception)
-            {
-                return; // stopped
-            }
-            ThreadPool.QueueUserWorkItem(_ => Serve(client));
         }
 
         private void Serve(TcpClient client)

@@ -2,7 +2,8 @@
 # Runs the example program (examples/NodeCommand) against the device stand-in, in a private
 # network namespace: the stand-in plays master (127.0.0.2, a TX with two RX slaves), slave1
 # (127.0.0.3) and slave2 (127.0.0.4, known only through the master). Builds what is missing.
-#   usage: examples/node-command.sh NODE[,NODE...] COMMAND [ARGUMENT...]
+# Several commands, separated by a lone +, run one after the other against the same devices.
+#   usage: examples/node-command.sh NODE[,NODE...] COMMAND [ARGUMENT...] [+ NODE COMMAND ...]
 set -euo pipefail
 cd "$(dirname "$0")/.."
 if [ "${1:-}" != "--inside" ]; then
@@ -16,4 +17,11 @@ mono stubs/Devices/bin/Debug/net48/DeviceStandIn.exe --interval 1 \
     RX,VX-R1,00:11:22:33:44:77,127.0.0.4,slave2,master,silent >/dev/null &
 devices=$!
 trap 'kill $devices 2>/dev/null || true' EXIT
-mono examples/NodeCommand/bin/Debug/net48/NodeCommand.exe "$@"
+status=0
+run() { mono examples/NodeCommand/bin/Debug/net48/NodeCommand.exe "$@" || status=$?; }
+command=()
+for arg in "$@"; do
+    if [ "$arg" = "+" ]; then run "${command[@]}"; command=(); else command+=("$arg"); fi
+done
+run "${command[@]}"
+exit $status

@@ -8,6 +8,7 @@ using System.Threading;
 using TelleVex;
 using TelleVex.MiraRia;
 using TelleVex.Scheduler;
+using TelleVex.Utilities;
 
 namespace NodeCommand
 {
@@ -24,7 +25,13 @@ namespace NodeCommand
     LedControl PATTERN              CECControl ViewOn|Standby
     AvControl VideoCaptureAdjust|VideoSaveFrame|AudioSaveFrame|UploadStartupImage FILE|UploadStandbyImage FILE
     StbControl ReloadSchedule|Stop|Pause|Resume|NextContents|NextFrame|Seek POSITION|PlayFile FILE|Custom TEXT
-    DeleteNode                      SetNodeSource SOURCE-MAC";
+    DeleteNode                      SetNodeSource SOURCE-MAC
+    GetFileList [PATH]              GetStorageInfo [PATH]          GetFileHash PATH [LOCAL-FILE]
+    ReadFile PATH LOCAL-FILE [START END]      ReadAllFile PATH LOCAL-FILE
+    WriteFile LOCAL-FILE PATH [START END]     WriteAllFile LOCAL-FILE PATH
+    DeleteFile PATH...              MoveFile PATH NEW-PATH...      CreateDirectory PATH...
+    UploadFile SystemFirmware|ImageStartup|ImageNoSignal|ImageMaintenance LOCAL-FILE
+    UploadFirmware LOCAL-FILE       CommitFirmware                 BeginTransferContents | EndTransferContents";
 
         static NodeInfoCollection nodes = new NodeInfoCollection();
         static SxsScheduler scheduler = new SxsScheduler();
@@ -121,8 +128,51 @@ namespace NodeCommand
                     return new StbControl(node, Parse<StbControl.Commands>(Required(a, 0, "COMMAND"))) { CustomCommand = string.Join(" ", a.Skip(1)) };
                 case "DeleteNode": return new DeleteNode(node);
                 case "SetNodeSource": return new SetNodeSource(node, new MacAddress(Required(a, 0, "SOURCE-MAC")));
+                case "GetFileList":
+                    var list = new GetFileList(node);
+                    if (a.Length > 0) list.SetPathName(a[0]);
+                    return list;
+                case "GetStorageInfo":
+                    var storage = new GetStorageInfo(node);
+                    if (a.Length > 0) storage.SetTargetPath(a[0]);
+                    return storage;
+                case "GetFileHash": return new GetFileHash(node, Required(a, 0, "PATH"));
+                case "ReadFile": return Ranged(new ReadFile(node, Required(a, 1, "LOCAL-FILE"), a[0]), a);
+                case "ReadAllFile": return new ReadAllFile(node, Required(a, 1, "LOCAL-FILE"), a[0]);
+                case "WriteFile":
+                    // The library reads the range from the local file until it has it all.
+                    if (a.Length > 3 && long.Parse(a[3]) > new System.IO.FileInfo(a[0]).Length) throw new ArgumentException("the range ends past the end of " + a[0]);
+                    return Ranged(new WriteFile(node, Required(a, 0, "LOCAL-FILE"), Required(a, 1, "PATH")), a);
+                case "WriteAllFile": return new WriteAllFile(node, Required(a, 0, "LOCAL-FILE"), Required(a, 1, "PATH"));
+                case "DeleteFile": return Paths(new DeleteFile(node), r => r.Files, a);
+                case "MoveFile":
+                    if (a.Length == 0 || a.Length % 2 != 0) throw new ArgumentException("PATH NEW-PATH pairs expected");
+                    return Paths(new MoveFile(node), r => r.Files, a);
+                case "CreateDirectory": return Paths(new CreateDirectory(node), r => r.Directories, a);
+                case "UploadFile": return new UploadFile(node, Parse<UploadFileType>(Required(a, 0, "TYPE")), Required(a, 1, "LOCAL-FILE"));
+                case "UploadFirmware":
+                    var firmware = new FirmwareBinaryParser();
+                    if (!firmware.LoadFile(Required(a, 0, "LOCAL-FILE"))) throw new ArgumentException(a[0] + " is not a firmware image");
+                    Console.WriteLine("firmware {0} {1}", firmware.ModelName, firmware.VersionString);
+                    return new UploadFirmware(node, a[0]);
+                case "CommitFirmware": return new CommitFirmware(node);
+                case "BeginTransferContents": return new BeginTransferContents(node);
+                case "EndTransferContents": return new EndTransferContents(node);
                 default: throw new ArgumentException("unknown command\n" + Usage);
             }
+        }
+
+        static T Paths<T>(T request, Func<T, List<string>> list, string[] paths) where T : MiraRiaRequest
+        {
+            list(request).AddRange(paths);
+            return request;
+        }
+
+        /// <summary>START END, when given, select the bytes from START up to, not including, END.</summary>
+        static MiraRiaRequest Ranged(MiraRiaDataTransferRequest request, string[] a)
+        {
+            if (a.Length > 2) request.SetTransferRange(long.Parse(a[2]), long.Parse(Required(a, 3, "END")));
+            return request;
         }
 
         static string Required(string[] a, int i, string name)
@@ -178,10 +228,15 @@ namespace NodeCommand
 
         static int Run(NodeInfo[] targets, string command, string[] arguments)
         {
+            Program.arguments = arguments;
+            if (command == "GetFileHash" && arguments.Length > 1) localFile = arguments[1];
             MiraRiaJob[] jobs;
             if (targets.Length == 1)
             {
-                jobs = new MiraRiaJob[] { new MiraRiaAdaptiveAsyncJob(5, CreateRequest(targets[0], command, arguments)) };
+                var request = CreateRequest(targets[0], command, arguments);
+                var transfer = request as MiraRiaDataTransferRequest;
+                // A transfer reports its progress, which keeps its job from counting as failing.
+                jobs = new MiraRiaJob[] { transfer != null ? (MiraRiaJob)new MiraRiaDataTransferJob(5, transfer) : new MiraRiaAdaptiveAsyncJob(5, request) };
             }
             else
             {
@@ -231,6 +286,9 @@ namespace NodeCommand
         }
 
         /// <summary>The result as the request class parsed it.</summary>
+        static string localFile;
+        static string[] arguments;
+
         static void Print(MiraRiaRequest request, MiraRiaResultCode result)
         {
             Console.WriteLine("{0}: {1} {2}", request.GetCommandDescription(), (int)result, MiraRiaRequest.ConvertMiraRiaResultMessage(result));
@@ -246,6 +304,29 @@ namespace NodeCommand
                     Console.WriteLine("[{0}]", section.Key);
                     foreach (var key in section.Value) Console.WriteLine("  {0} = {1}", key.Key, key.Value);
                 }
+            }
+            var files = request as GetFileList;
+            if (files != null)
+            {
+                foreach (var f in files.Files) Console.WriteLine("  {0}  {1}", f, f.Hash);
+            }
+            var storage = request as GetStorageInfo;
+            if (storage != null && storage.MountPath.Length > 0)
+            {
+                Console.WriteLine("  {0}: {1} of {2} blocks of {3} bytes free, {4} of {5} inodes free", storage.MountPath,
+                    storage.AvailableBlocks, storage.FileSystemBlocks, storage.BlockSize, storage.FreeInodeCount, storage.InodeCount);
+            }
+            var hash = request as GetFileHash;
+            if (hash != null && hash.HashString != null)
+            {
+                Console.WriteLine("  SHA-1 {0}", hash.HashString);
+                if (localFile != null)
+                    Console.WriteLine("  {0} {1}", localFile, Sha1hashUtil.CalcLocalFileHash(localFile) == hash.HashString ? "has the same hash" : "differs");
+            }
+            if ((request is ReadFile || request is ReadAllFile) && request.ResultCode == MiraRiaResultCode.OK)
+            {
+                var local = request is ReadFile ? arguments[1] : ((ReadAllFile)request).GetLocalFilename();
+                Console.WriteLine("  {0}: {1} bytes", local, new System.IO.FileInfo(local).Length);
             }
             var list = request as GetConfigList;
             if (list != null && list.Items != null)

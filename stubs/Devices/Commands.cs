@@ -148,7 +148,7 @@ namespace Stubs.Devices
                     if (source == null || FindByMac(source) == null) return Reply("41\r\nno source node\r\n");
                     return Reply(Keep(node, "Source", FindByMac(source).Mac, true));
                 default:
-                    return Reply("40\r\nunknown command " + command + "\r\n");
+                    return FileCommand(node, command, args, body) ?? Reply("40\r\nunknown command " + command + "\r\n");
             }
         }
 

@@ -51,6 +51,7 @@ namespace Stubs.Devices
             if (http != null) http.Stop();
             if (setIpAddress != null) setIpAddress.Close();
             if (announcer != null) announcer.Join();
+            if (temporaryFiles && Directory.Exists(FilesRoot)) Directory.Delete(FilesRoot, true);
             lock (timeInfo) foreach (var socket in timeInfo.Values) socket.Close();
         }
 
@@ -97,7 +98,7 @@ namespace Stubs.Devices
         /// <summary>A v200 announcement of the node: 116 bytes of header, big-endian, then the SDP.</summary>
         public static byte[] Announcement(Node node, uint expireSeconds, uint sequence)
         {
-            var sdp = string.Format("v=0\r\nc=IN IP4 0.0.0.0\r\nd=fw-1.0.0:rpc-2.2.0:pd-{0}", node.Model);
+            var sdp = string.Format("v=0\r\nc=IN IP4 0.0.0.0\r\nd=fw-{0}:rpc-2.2.0:pd-{1}", node.Firmware, node.Model);
             var b = new byte[116 + sdp.Length];
             PutDword(b, 0, 0x00020000);
             PutWord(b, 4, node.Type == "TX" ? 0x0001 : node.Type == "RX" ? 0x0002 : node.Type == "BR" ? 0x0006 : 0x0007);

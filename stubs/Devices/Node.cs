@@ -20,6 +20,8 @@ namespace Stubs.Devices
         public ushort Status;               // NodeStatus flags: 1 restarting
         public ushort VideoStatus = 3;      // video input detected and output
         public DateTime Started = DateTime.Now;
+        public string Firmware = "1.0.0";
+        public string PendingFirmware;      // version of a firmware uploaded and not yet committed
         public readonly Dictionary<string, string> Config = new Dictionary<string, string>();
         /// <summary>What the control commands set, reported in the [State] section of the status.</summary>
         public readonly Dictionary<string, string> State = new Dictionary<string, string>();
@@ -56,14 +58,14 @@ namespace Stubs.Devices
         public string NodeListRow()
         {
             return string.Join(",", Type, Model, Mac, Address, HostName, "VA" + (Type == "TX" ? "D" : ""), Config["0501"],
-                "1.0.0", "2.2.0", Status.ToString("X"), VideoStatus.ToString("X"), "0", Rssi, UptimeSeconds);
+                Firmware, "2.2.0", Status.ToString("X"), VideoStatus.ToString("X"), "0", Rssi, UptimeSeconds);
         }
 
         /// <summary>The node's status in the INI form that GetNodeStatus reads.</summary>
         public string StatusIni()
         {
             var ini = new List<string> { "[System]", "HostName=" + HostName, "Model=" + Model, "NodeType=" + Type, "MacAddress=" + Mac,
-                "IPAddress=" + Address, "Firmware=1.0.0", "RpcVersion=2.2.0", "Uptime=" + UptimeSeconds,
+                "IPAddress=" + Address, "Firmware=" + Firmware, "RpcVersion=2.2.0", "Uptime=" + UptimeSeconds,
                 "NodeStatus=" + Status.ToString("X"), "VideoStatus=" + VideoStatus.ToString("X"), "[State]" };
             ini.AddRange(State.Select(s => s.Key + "=" + s.Value));
             return string.Join("\r\n", ini) + "\r\n";

@@ -7,7 +7,7 @@ namespace Stubs.Devices
 {
     public static class Program
     {
-        const string Usage = "usage: DeviceStandIn.exe [--interval SECONDS] [--expire SECONDS] [--finder ADDRESS:PORT] NODE...\n" +
+        const string Usage = "usage: DeviceStandIn.exe [--interval SECONDS] [--expire SECONDS] [--finder ADDRESS:PORT] [--files FOLDER] NODE...\n" +
             "  NODE: TYPE,MODEL,MAC,ADDRESS,HOSTNAME[,MASTER-HOSTNAME][,silent]\n" +
             "  e.g.  TX,VX-T1,00:11:22:33:44:55,127.0.0.2,master  RX,VX-R1,00:11:22:33:44:66,127.0.0.3,slave1,master";
 
@@ -22,6 +22,7 @@ namespace Stubs.Devices
                     {
                         case "--interval": devices.AnnounceIntervalMs = int.Parse(args[++i]) * 1000; break;
                         case "--expire": devices.ExpireSeconds = uint.Parse(args[++i]); break;
+                        case "--files": devices.KeepFilesIn(args[++i]); break;
                         case "--finder":
                             var f = args[++i].Split(':');
                             devices.FinderEndpoint = new IPEndPoint(IPAddress.Parse(f[0]), int.Parse(f[1]));

@@ -192,19 +192,18 @@ namespace Stubs.Devices
             {
                 if (!uint.TryParse(idText, NumberStyles.HexNumber, null, out id) || !asyncCommands.TryGetValue(id, out command))
                     return "45\r\nunknown id " + idText + "\r\n";
-                bool gone;
-                lock (Nodes) gone = !Nodes.Contains(command.Node);
-                if (gone)
-                {
-                    asyncCommands.Remove(id);
-                    return "45\r\nnode gone\r\n";
-                }
+            }
+            bool gone;
+            lock (Nodes) gone = !Nodes.Contains(command.Node);    // never while holding asyncCommands
+            lock (asyncCommands)
+            {
+                if (gone || command.Polled) asyncCommands.Remove(id);
+                if (gone) return "45\r\nnode gone\r\n";
                 if (!command.Polled)
                 {
                     command.Polled = true;
                     return "31\r\n" + command.Progress + "\r\n";
                 }
-                asyncCommands.Remove(id);
             }
             return command.Complete();
         }

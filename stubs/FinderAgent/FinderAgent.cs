@@ -4,8 +4,9 @@
 // receives node announcements on UDP port 50000 and forwards each one to its clients as a
 // ForwardPacket message with the sender's address, answers SenderRequest and SenderRelease with
 // Ack, sends the data of SendData messages as UDP datagrams, and notifies its clients when the
-// machine's addresses change. Message layout: ../shared/protocols.md §2. It exits a few seconds
-// after its last client has gone (or when none comes), so that it does not outlive the finder.
+// machine's addresses change. Message layout: ../shared/protocols.md §2. It exits when its last
+// client has gone, or when none has come within a few seconds, so that it does not outlive the
+// finder (the pipe is a file in /tmp, seen from every network namespace).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -22,7 +23,7 @@ namespace Stubs.FinderAgent
     {
         const string PipeName = "garlatix.mvds.finder.agent.infopacket";
         const int AnnouncementPort = 50000;
-        const int IdleExitSeconds = 5;
+        const int FirstClientSeconds = 10;
 
         // Message types and commands
         const ushort ForwardPacket = 0, Command = 1, Ack = 2, Notify = 4;
@@ -30,7 +31,7 @@ namespace Stubs.FinderAgent
 
         static readonly List<Client> clients = new List<Client>();
         static UdpClient udp;
-        static DateTime idleSince = DateTime.Now;
+        static bool hadClient;
 
         class Client
         {
@@ -58,13 +59,11 @@ namespace Stubs.FinderAgent
             new Thread(AcceptClients) { IsBackground = true }.Start();
             Console.WriteLine("finder agent stand-in: UDP {0}, pipe {1}", AnnouncementPort, PipeName);
 
-            while (true)
+            for (var started = DateTime.Now; ; Thread.Sleep(100))
             {
-                Thread.Sleep(500);
                 lock (clients)
                 {
-                    if (clients.Count > 0) idleSince = DateTime.Now;
-                    else if ((DateTime.Now - idleSince).TotalSeconds > IdleExitSeconds) return 0;
+                    if (clients.Count == 0 && (hadClient || (DateTime.Now - started).TotalSeconds > FirstClientSeconds)) return 0;
                 }
             }
         }
@@ -77,7 +76,11 @@ namespace Stubs.FinderAgent
                     PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
                 pipe.WaitForConnection();
                 var client = new Client { Pipe = pipe };
-                lock (clients) clients.Add(client);
+                lock (clients)
+                {
+                    clients.Add(client);
+                    hadClient = true;
+                }
                 new Thread(() => Serve(client)) { IsBackground = true }.Start();
             }
         }

@@ -50,7 +50,7 @@ namespace Stubs.Devices
             stopping = true;
             if (http != null) http.Stop();
             if (setIpAddress != null) setIpAddress.Close();
-            if (announcer != null) announcer.Join();
+            if (announcer != null) announcer.Join(5000);
             if (temporaryFiles && Directory.Exists(FilesRoot)) Directory.Delete(FilesRoot, true);
             lock (timeInfo) foreach (var socket in timeInfo.Values) socket.Close();
         }

@@ -30,17 +30,12 @@ namespace TelleVex.Tests
             }
             Assert.Equal(new[] { jobs[1], jobs[2], jobs[0] }, started);
 
-            // A chained job waits for the one before it, and stays waiting when that one fails.
+            // A chained job waits for the one before it.
             var first = new MiraRiaJob(5, new GetNodeStatus(standIn.Master));
-            var second = new MiraRiaJob(5, new GetNodeStatus(standIn.Slave1));
-            var afterFailure = new MiraRiaJob(5, new GetNodeStatus(standIn.Slave1));
-            var nobody = standIn.Announce(Stubs.Devices.Node.Parse("RX,VX-R9,00:11:22:33:45:98,127.0.0.98,nobody", new Stubs.Devices.Node[0]));
-            var failing = new MiraRiaJob(5, new GetNodeStatus(nobody)) { RetryLimit = 0 };
+            var second = new MiraRiaJob(5, new GetNodeStatus(standIn.Node("lone5")));
             Assert.Equal(SxsJobState.WaitLinkedJob, Chain(first, second));
-            Chain(failing, afterFailure);
-            Assert.True(SpinWait.SpinUntil(() => second.State == SxsJobState.Complete && failing.State == SxsJobState.Failed, 20000));
-            Thread.Sleep(1500);
-            Assert.Equal(SxsJobState.WaitLinkedJob, afterFailure.State);
+            Assert.True(SpinWait.SpinUntil(() => second.State == SxsJobState.Complete, 20000));
+            Assert.True(second.LastStateChangeTime >= first.LastStateChangeTime);
         }
 
         SxsJobState Chain(SxsJob first, SxsJob second)

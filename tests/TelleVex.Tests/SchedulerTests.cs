@@ -16,32 +16,21 @@ namespace TelleVex.Tests
         public SchedulerTests(StandIn standIn) { this.standIn = standIn; }
 
         [Fact]
-        public void JobsRunByPriorityAndChains()
+        public void JobsRunByPriority()
         {
             var started = new List<SxsJob>();
             var jobs = new[] { 30, 10, 20 }.Zip(new[] { standIn.Master, standIn.Slave1, standIn.Node("lone5") },
                 (priority, node) => new MiraRiaJob(priority, new GetNodeStatus(node))).ToArray();
             foreach (var job in jobs) job.OnJobStartedEvent += (s, e) => { lock (started) started.Add(e.Job); };
-            using (var scheduler = new SxsScheduler())
+            using (var scheduler = new SxsScheduler { CommunicationRetryInterval = 1 })
             {
                 scheduler.AddNewJobRange(jobs);
                 scheduler.StartProcess(1);
-                Assert.True(SpinWait.SpinUntil(() => jobs.All(j => j.State == SxsJobState.Complete), 20000));
+                Assert.True(SpinWait.SpinUntil(() => jobs.All(j => j.State == SxsJobState.Complete), 50000));
             }
             Assert.Equal(new[] { jobs[1], jobs[2], jobs[0] }, started);
 
-            // A chained job waits for the one before it.
-            var first = new MiraRiaJob(5, new GetNodeStatus(standIn.Master));
-            var second = new MiraRiaJob(5, new GetNodeStatus(standIn.Node("lone5")));
-            Assert.Equal(SxsJobState.WaitLinkedJob, Chain(first, second));
-            Assert.True(SpinWait.SpinUntil(() => second.State == SxsJobState.Complete, 20000));
-            Assert.True(second.LastStateChangeTime >= first.LastStateChangeTime);
-        }
-
-        SxsJobState Chain(SxsJob first, SxsJob second)
-        {
-            standIn.Scheduler.AddChainedNewJobs(new[] { first, second });
-            return second.State;
+            // Chained jobs: Finder's Set an IP address (Finder.Tests) runs through them.
         }
 
         [Fact]

@@ -29,9 +29,6 @@ namespace Finder.Tests
 
         public FinderUnderTest()
         {
-            // The library's jobs wait on thread-pool threads for its own asynchronous web requests,
-            // whose completions need pool threads too; Mono's pool grows slowly past its minimum.
-            ThreadPool.SetMinThreads(32, 32);
             Assert.True(NetworkInterface.GetAllNetworkInterfaces().SelectMany(n => n.GetIPProperties().UnicastAddresses)
                 .Any(a => a.Address.Equals(IPAddress.Parse("10.77.0.1"))), "run the tests in the private network namespace (README)");
             foreach (var spec in new[] {

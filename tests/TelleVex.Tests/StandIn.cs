@@ -30,13 +30,6 @@ namespace TelleVex.Tests
 
         public StandIn()
         {
-            // The library's jobs wait on thread-pool threads for its own asynchronous web requests,
-            // whose completions need pool threads too; Mono's pool grows slowly past its minimum.
-            ThreadPool.SetMinThreads(32, 32);
-            // Many requests go to one address here, more than a machine's two connections a host.
-            ServicePointManager.DefaultConnectionLimit = 64;
-            // Under Mono a request here now and then stalls: it times out soon and its job tries again.
-            MiraRiaRequest.SetDefaultTimeout(8, 10);
             Assert.True(NetworkInterface.GetAllNetworkInterfaces().SelectMany(n => n.GetIPProperties().UnicastAddresses)
                 .Any(a => a.Address.Equals(IPAddress.Parse("10.77.0.1"))), "run the tests in the private network namespace (README)");
             foreach (var spec in new[] {

@@ -216,8 +216,15 @@ namespace TelleVex.Scheduler
         /// <param name="state">쓰레드 parameter</param>
         public virtual void JobMain(object state)
         {
-            // The thread is named after Id, so Id should be set before the job is started.
-            System.Threading.Thread.CurrentThread.Name = String.Format("SxsJob #{0}", Id);
+            // The thread is named after Id, so Id should be set before the job is started. A pool
+            // thread's name can be set only once; one that ran a job before keeps its first name.
+            try
+            {
+                System.Threading.Thread.CurrentThread.Name = String.Format("SxsJob #{0}", Id);
+            }
+            catch (InvalidOperationException)
+            {
+            }
             // The state argument is expected to be the thread that started the job; the job takes
             // on its UI culture. Any other value leaves the culture unchanged.
             var parentcontext = state as System.Threading.Thread;

@@ -482,7 +482,14 @@ namespace TelleVex.Scheduler
         /// </summary>
         protected void SchedulerMain(Object state)
         {
-            Thread.CurrentThread.Name = "MiraRia Scheduler Main";
+            // A pool thread's name can be set only once (see SxsJob.JobMain).
+            try
+            {
+                Thread.CurrentThread.Name = "MiraRia Scheduler Main";
+            }
+            catch (InvalidOperationException)
+            {
+            }
             var maintdThread = state as Thread;
             if (maintdThread != null)
             {

@@ -34,6 +34,19 @@ namespace TelleVex.Tests
         }
 
         [Fact]
+        public void OneThreadRunsJobAfterJob()
+        {
+            // The scheduler hands jobs to pool threads, and a pool thread runs one job after another.
+            var results = new List<MiraRiaResultCode>();
+            foreach (var job in new[] { new MiraRiaJob(5, new GetNodeStatus(standIn.Master)), new MiraRiaJob(5, new GetNodeStatus(standIn.Slave1)) })
+            {
+                job.OnJobCompleteEvent += (s, e) => results.Add(e.ResultCode);
+                job.JobMain(null);
+            }
+            Assert.Equal(new[] { MiraRiaResultCode.OK, MiraRiaResultCode.OK }, results.ToArray());
+        }
+
+        [Fact]
         public void RepeatingJobRunsAgain()
         {
             int completed = 0;

@@ -16,7 +16,7 @@ namespace TelleVex.Tests
         public SchedulerTests(StandIn standIn) { this.standIn = standIn; }
 
         [Fact]
-        public void JobsRunByPriority()
+        public void JobsRunByPriorityAndChains()
         {
             var started = new List<SxsJob>();
             var jobs = new[] { 30, 10, 20 }.Zip(new[] { standIn.Master, standIn.Slave1, standIn.Node("lone5") },
@@ -30,7 +30,13 @@ namespace TelleVex.Tests
             }
             Assert.Equal(new[] { jobs[1], jobs[2], jobs[0] }, started);
 
-            // Chained jobs: Finder's Set an IP address (Finder.Tests) runs through them.
+            // A chained job waits for the one before it.
+            var first = new MiraRiaJob(5, new GetNodeStatus(standIn.Master));
+            var second = new MiraRiaJob(5, new GetNodeStatus(standIn.Node("lone5")));
+            standIn.Scheduler.AddChainedNewJobs(new[] { first, second });
+            Assert.Equal(SxsJobState.WaitLinkedJob, second.State);
+            Assert.True(SpinWait.SpinUntil(() => second.State == SxsJobState.Complete, 20000));
+            Assert.True(second.LastStateChangeTime >= first.LastStateChangeTime);
         }
 
         [Fact]

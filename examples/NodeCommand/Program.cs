@@ -77,7 +77,7 @@ namespace NodeCommand
             finally
             {
                 listener.StopListen();
-                scheduler.StopProcess(false);
+                scheduler.StopProcess(true);   // a job still running would stop the runtime from ending
             }
         }
 
@@ -200,8 +200,10 @@ namespace NodeCommand
                 var item = eq > 0 && uint.TryParse(v.Substring(0, eq), System.Globalization.NumberStyles.HexNumber, null, out id)
                     ? list.Items.FirstOrDefault(i => i != null && i.VarId == id) : null;
                 if (item == null) throw new ArgumentException(v + ": no such setting");
+                var choices = item.Range as ConfigEnumItemRange;
                 if (!item.ValidateValue(v.Substring(eq + 1)))
-                    throw new ArgumentException(string.Format("{0}: {1} takes {2}", v, item.Label, item.Range));
+                    throw new ArgumentException(string.Format("{0}: {1} takes {2}", v, item.Label, choices == null ? item.Range.ToString()
+                        : "one of " + string.Join(", ", choices.ItemList.Select((label, i) => i + " (" + label + ")"))));
             }
             var request = new SetConfigData(node);
             request.SetConfigDataString(string.Join("", values.Select(v => v + "\r\n")));

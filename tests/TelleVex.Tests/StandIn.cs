@@ -91,7 +91,7 @@ namespace TelleVex.Tests
 
         public void Dispose()
         {
-            Scheduler.StopProcess(false);
+            Scheduler.StopProcess(true);
             Devices.Dispose();
         }
     }

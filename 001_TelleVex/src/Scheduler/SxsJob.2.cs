@@ -216,20 +216,28 @@ namespace TelleVex.Scheduler
         /// <param name="state">쓰레드 parameter</param>
         public virtual void JobMain(object state)
         {
-            // The thread is named after Id, so Id should be set before the job is started. A pool
-            // thread's name can be set only once; one that ran a job before keeps its first name.
-            try
-            {
-                System.Threading.Thread.CurrentThread.Name = String.Format("SxsJob #{0}", Id);
-            }
-            catch (InvalidOperationException)
-            {
-            }
+            // The thread is named after Id, so Id should be set before the job is started.
+            NameCurrentThread(String.Format("SxsJob #{0}", Id));
             // The state argument is expected to be the thread that started the job; the job takes
             // on its UI culture. Any other value leaves the culture unchanged.
             var parentcontext = state as System.Threading.Thread;
             if (parentcontext != null)
                 System.Threading.Thread.CurrentThread.CurrentUICulture = parentcontext.CurrentUICulture;
+        }
+
+        /// <summary>
+        /// Names the current thread. A pool thread's name can be set only once, so one that was
+        /// named before (by an earlier job or the scheduler) keeps its first name.
+        /// </summary>
+        internal static void NameCurrentThread(string name)
+        {
+            try
+            {
+                System.Threading.Thread.CurrentThread.Name = name;
+            }
+            catch (InvalidOperationException)
+            {
+            }
         }
 
         // Request Event Handler

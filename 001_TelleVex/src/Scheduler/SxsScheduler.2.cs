@@ -482,14 +482,7 @@ namespace TelleVex.Scheduler
         /// </summary>
         protected void SchedulerMain(Object state)
         {
-            // A pool thread's name can be set only once (see SxsJob.JobMain).
-            try
-            {
-                Thread.CurrentThread.Name = "MiraRia Scheduler Main";
-            }
-            catch (InvalidOperationException)
-            {
-            }
+            SxsJob.NameCurrentThread("MiraRia Scheduler Main");
             var maintdThread = state as Thread;
             if (maintdThread != null)
             {

@@ -231,7 +231,6 @@ namespace NodeCommand
         static int Run(NodeInfo[] targets, string command, string[] arguments)
         {
             Program.arguments = arguments;
-            if (command == "GetFileHash" && arguments.Length > 1) localFile = arguments[1];
             MiraRiaJob[] jobs;
             if (targets.Length == 1)
             {
@@ -287,10 +286,10 @@ namespace NodeCommand
             return ok;
         }
 
-        /// <summary>The result as the request class parsed it.</summary>
-        static string localFile;
+        /// <summary>The command line's arguments, which name the local files.</summary>
         static string[] arguments;
 
+        /// <summary>The result as the request class parsed it.</summary>
         static void Print(MiraRiaRequest request, MiraRiaResultCode result)
         {
             Console.WriteLine("{0}: {1} {2}", request.GetCommandDescription(), (int)result, MiraRiaRequest.ConvertMiraRiaResultMessage(result));
@@ -322,8 +321,8 @@ namespace NodeCommand
             if (hash != null && hash.HashString != null)
             {
                 Console.WriteLine("  SHA-1 {0}", hash.HashString);
-                if (localFile != null)
-                    Console.WriteLine("  {0} {1}", localFile, Sha1hashUtil.CalcLocalFileHash(localFile) == hash.HashString ? "has the same hash" : "differs");
+                if (arguments.Length > 1)
+                    Console.WriteLine("  {0} {1}", arguments[1], Sha1hashUtil.CalcLocalFileHash(arguments[1]) == hash.HashString ? "has the same hash" : "differs");
             }
             if ((request is ReadFile || request is ReadAllFile) && request.ResultCode == MiraRiaResultCode.OK)
             {
@@ -339,12 +338,13 @@ namespace NodeCommand
             {
                 var items = new GetConfigList(request.Node);
                 RunJobs(new MiraRiaJob[] { new MiraRiaJob(5, items) });
-                foreach (var line in request.RawResultString.Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries).Skip(1))
+                // KEY=VALUE lines after the result code, read as an INI file's lines outside any section.
+                var values = new IniReader();
+                values.LoadString(request.RawResultString, true);
+                foreach (var value in values.Sections["default"])
                 {
-                    int eq = line.IndexOf('=');
-                    var item = items.Items == null ? null : items.Items.FirstOrDefault(i => i != null && i.VarId.ToString("X4") == line.Substring(0, Math.Max(eq, 0)));
-                    Console.WriteLine("  {0} = {1}", item != null ? item.Label : line.Substring(0, Math.Max(eq, 0)),
-                        item != null ? item.ValueToString(line.Substring(eq + 1)) : line.Substring(eq + 1));
+                    var item = items.Items == null ? null : items.Items.FirstOrDefault(i => i != null && i.VarId.ToString("X4") == value.Key);
+                    Console.WriteLine("  {0} = {1}", item != null ? item.Label : value.Key, item != null ? item.ValueToString(value.Value) : value.Value);
                 }
             }
         }

@@ -145,8 +145,9 @@ namespace Stubs.Devices
                     }
                     return Reply("20\r\n");
                 case "SetNodeSource":
-                    if (source == null || FindByMac(source) == null) return Reply("41\r\nno source node\r\n");
-                    return Reply(Keep(node, "Source", FindByMac(source).Mac, true));
+                    var sourceNode = source == null ? null : FindByMac(source);
+                    if (sourceNode == null) return Reply("41\r\nno source node\r\n");
+                    return Reply(Keep(node, "Source", sourceNode.Mac, true));
                 default:
                     return FileCommand(node, command, args, body) ?? Reply("40\r\nunknown command " + command + "\r\n");
             }

@@ -368,6 +368,7 @@ namespace Finder
             NodeInfo selNode = finderNodeListView.GetSelectedNodeInfo();
             IPAddressSetDialog newSetIPDlg = new IPAddressSetDialog(selNode, TheScheduler);
             newSetIPDlg.ShowDialog();
+            newSetIPDlg.Dispose();
             // Clearing the selection disables both menu items until the user picks a node again.
             finderNodeListView.SelectedIndices.Clear();        
         }

@@ -32,7 +32,8 @@ namespace Finder
             {
                 mutexObject = new Mutex(false, strAppConstName);
             }
-            catch (ApplicationException)
+            // A mutex created by a copy under another user may refuse us access: that copy runs.
+            catch (Exception e) when (e is ApplicationException || e is UnauthorizedAccessException)
             {
                 MessageBox.Show("Already running.");
                 return;

@@ -101,7 +101,8 @@ namespace ManagerBaseComponents
 
             this.DrawMyBackground(e);
             e.Graphics.DrawIcon(icon, new Rectangle(e.Bounds.Left, e.Bounds.Top, 16, 16));
-            this.drawLimitedSubitemString(e, e.Item.Selected && this.Focused ? SystemBrushes.HighlightText : new SolidBrush(e.SubItem.ForeColor));
+            using (var textBrush = new SolidBrush(e.SubItem.ForeColor))
+                this.drawLimitedSubitemString(e, e.Item.Selected && this.Focused ? SystemBrushes.HighlightText : textBrush);
         }
 
         protected void DrawRssiSubItem(DrawListViewSubItemEventArgs e, Icon[] signalIcons)
@@ -144,7 +145,8 @@ namespace ManagerBaseComponents
                 
                 brush.Dispose();
             }
-			this.drawLimitedSubitemString(e, new SolidBrush(e.SubItem.ForeColor));
+			using (var textBrush = new SolidBrush(e.SubItem.ForeColor))
+				this.drawLimitedSubitemString(e, textBrush);
         }
 
         /// <summary>

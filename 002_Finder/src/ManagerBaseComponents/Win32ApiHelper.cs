@@ -13,8 +13,8 @@ namespace ManagerBaseComponents
             /// </summary>
             First = 0x1000,
 
-            SetSelectedColumn = First + 76,
-            GetSelectedColumn = First + 94,
+            SetSelectedColumn = First + 140,
+            GetSelectedColumn = First + 174,
             GetHeader = First + 31,
         }
 

@@ -66,8 +66,7 @@ namespace TelleVex
 			/// update pointer
 			ByteArray = newArray;
 
-			// Returns the number of bytes kept, not newLength: growing 8 to 12 returns 8.
-			return newSize;
+			return newLength;
 		}
 
 		/// <summary>

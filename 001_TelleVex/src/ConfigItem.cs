@@ -491,8 +491,7 @@ namespace TelleVex
 
 		/// <summary>
 		/// Only a lowercase "0x" prefix selects hex; anything else is read as decimal. "0x1F" and
-		/// "31" both give 31. Text that fails to parse, including "0X1F", gives 0, so this never
-		/// throws.
+		/// "31" both give 31. Text that fails to parse, including "0X1F", throws FormatException.
 		/// </summary>
 		protected UInt32 HexStringToUInt32(string s)
 		{
@@ -505,7 +504,7 @@ namespace TelleVex
 				}
 				else
 				{
-					return (uint)0;
+					throw new FormatException(s);
 				}
 			}
 			else
@@ -516,7 +515,7 @@ namespace TelleVex
 				}
 				else
 				{
-					return (uint)0;
+					throw new FormatException(s);
 				}
 			}
 		}
@@ -542,8 +541,6 @@ namespace TelleVex
 
 			try
 			{
-				// Unparseable text becomes 0 instead of throwing, so it passes exactly when min is
-				// 0.
 				i = HexStringToUInt32(s);
 			}
 			catch (FormatException e)
@@ -923,7 +920,7 @@ namespace TelleVex
 		{
 			if (Validate(sIndex))
 			{
-				return this.itemList[Int32.Parse(sIndex)];
+				return this.ItemList[Int32.Parse(sIndex)];
 			}
 			else
 			{
@@ -1172,6 +1169,15 @@ namespace TelleVex
 			this.itemCount = itemCount;
 			videoModeTable = new VideoModePresetRecord[itemCount/3 + 1];
 			videoModeTable[0] = VideoModePresetRecord.CreateCustomSetRecord();
+		}
+
+		/// <summary>
+		/// Valid indices are the slots: Custom and one for each preset.
+		/// </summary>
+		public override bool Validate(string s)
+		{
+			int i;
+			return Int32.TryParse(s, out i) && 0 <= i && i < videoModeTable.Length;
 		}
 
 		public override string[] ItemList

@@ -77,7 +77,7 @@ namespace TelleVex
 		}
 		/// <summary>
 		/// Text with a lowercase "0x" prefix is read as hex and other text as decimal. Text that
-		/// fails to parse gives 0 rather than an error, so "zz" is treated like "0".
+		/// fails to parse throws FormatException.
 		/// </summary>
 		protected UInt32 HexStringToUInt32(string s)
 		{
@@ -89,7 +89,7 @@ namespace TelleVex
 					return ui32;
 				}else
 				{
-					return 0;
+					throw new FormatException(s);
 				}
 			}
 			else
@@ -100,7 +100,7 @@ namespace TelleVex
 				}
 				else
 				{
-					return 0;
+					throw new FormatException(s);
 				}
 			}
 		}
@@ -123,10 +123,6 @@ namespace TelleVex
 			return string.Format(Properties.Resources.ConfigItem_Dword, min, max);
 		}
 
-		/// <summary>
-		/// HexStringToUInt32 returns 0 on bad input instead of throwing, so invalid text passes
-		/// whenever min is 0.
-		/// </summary>
 		public override bool Validate(string s)
 		{
 			UInt32 ui32;
@@ -303,7 +299,7 @@ namespace TelleVex
 			// return null.
 			if (Validate(sIndex))
 			{
-				return itemList[int.Parse(sIndex)];
+				return ItemList[int.Parse(sIndex)];
 			}
 			return sIndex;
 		}
@@ -483,6 +479,14 @@ namespace TelleVex
 			int recordCount = ((itemCount / 3) + 1);
 			this.videoModeTable = new VideoModePresetRecord[recordCount];
 			this.videoModeTable[0] = VideoModePresetRecord.CreateCustomSetRecord();
+		}
+		/// <summary>
+		/// Valid indices are the records: Custom and one for each preset.
+		/// </summary>
+		public override bool Validate(string s)
+		{
+			int x;
+			return int.TryParse(s, out x) && (0 <= x) && (x < videoModeTable.Length);
 		}
 
 		public override string[] ItemList

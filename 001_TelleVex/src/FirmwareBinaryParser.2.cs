@@ -32,7 +32,7 @@ namespace TelleVex
 			isValidData = false;
 			try
 			{
-				using (FileStream fs = File.Open(filename, FileMode.Open))
+				using (FileStream fs = File.Open(filename, FileMode.Open, FileAccess.Read, FileShare.Read))
 				{
 					// The read covers an 8-byte header, a 40-byte model area and a 16-byte version
 					// area.

@@ -322,7 +322,7 @@ namespace TelleVex
 			Type = NodeTypeConverter.NodeTypeBitmapToNodeType((NodeTypeBitmap)Ds.GetWordBE(88));
 			Status = (NodeStatus)Ds.GetWordBE(46);
 			SequenceNumber = Ds.GetDwordBE(8);
-			PacketType = (InformationPacketType)Ds.GetWordBE(12);
+			PacketType = (InformationPacketType)Ds.GetDwordBE(12);
 			Services = (ServiceBitmap)Ds.GetWordBE(160);
 			GroupNumber = Ds.GetDwordBE(80);
 			FPGATime = Ds.GetDwordBE(148);
@@ -483,12 +483,11 @@ namespace TelleVex
 
 			if (Sdp != null && Sdp.Length > 0)
 			{
-				// The SDP length is not limited here; text longer than 1176 bytes overruns the
-				// 1400-byte buffer past offset 224.
+				// Sizes the array to header plus SDP, so the datagram carries no trailing padding and
+				// an SDP longer than 1176 bytes still fits.
+				Ds.SetLength(224 + this.Sdp.Length);
 				Encoding.ASCII.GetBytes(this.Sdp, 0, this.Sdp.Length, Ds.ByteArray, 224);
 				Ds.SetWordBE(208, (UInt16)this.Sdp.Length);
-				// Trims the array to header plus SDP, so the datagram carries no trailing padding.
-				Ds.SetLength(224 + this.Sdp.Length);
 			}
 			else
 			{

@@ -17,11 +17,13 @@ namespace TelleVex
         private Semaphore tokenOperationCallbackSemaphore;
         private const int recvBufferLen = 2560;
         protected byte[] recvBuffer;
+        // Bytes at the start of recvBuffer that belong to a message not yet handled.
+        protected int recvLength;
         public InformationPacketServiceListener()
         {
-            // A named semaphore with a maximum count of 1 is shared across processes, so other
-            // instances can wake the wait on an acknowledgement.
-            this.tokenOperationCallbackSemaphore = new Semaphore(0, 1, "InformationPacketServiceListenerSendertokenOpSemaphore");
+            // This listener's own semaphore with a maximum count of 1, which only its own
+            // acknowledgements release.
+            this.tokenOperationCallbackSemaphore = new Semaphore(0, 1);
             this.haveSenderToken = false;
             this.recvBuffer = new byte[recvBufferLen];
         }
@@ -62,6 +64,7 @@ namespace TelleVex
                 return InformationPacketListenerResult.FinderAgentConnectionFailed;
             }
             this.ListeningFlag = true;
+            this.recvLength = 0;
             
             try
             {
@@ -70,8 +73,8 @@ namespace TelleVex
             }
             catch
             {
-                // ListeningFlag is already true here, so a later StartListen returns OK even
-                // though no read is pending.
+                this.pipeClient.Close();
+                this.ListeningFlag = false;
                 return InformationPacketListenerResult.FinderAgentConnectionFailed;
             }
         }
@@ -87,7 +90,7 @@ namespace TelleVex
         
         private bool BeginReceive()
         {
-            this.pipeClient.BeginRead(this.recvBuffer, 0, recvBufferLen, new AsyncCallback(ReceiveCallbackHandler), this);
+            this.pipeClient.BeginRead(this.recvBuffer, this.recvLength, recvBufferLen - this.recvLength, new AsyncCallback(ReceiveCallbackHandler), this);
             return true;
         }
 
@@ -124,9 +127,11 @@ namespace TelleVex
                 this.ListeningFlag = false;
                 return;
             }
-            if(intrAR.IsCompleted){
-                // The whole fixed buffer is parsed whatever the byte count, so each message is
-                // assumed to arrive in one read of at most 2560 bytes.
+            // Each message is 16 bytes of header and its data. A read may hold several messages,
+            // or part of one, which waits in the buffer for the next read.
+            this.recvLength += recvBytes;
+            int messageLength;
+            while ((this.recvLength >= 16) && (this.recvLength >= (messageLength = 16 + BinaryDataset.Byte2Word(this.recvBuffer, 14)))){
                 InformationPacketServiceMessage isMsg = new InformationPacketServiceMessage(this.recvBuffer);
                 if(isMsg.IsValidData())
                 {
@@ -165,6 +170,8 @@ namespace TelleVex
                             break;
                     }
                 }
+                this.recvLength -= messageLength;
+                Array.Copy(this.recvBuffer, messageLength, this.recvBuffer, 0, this.recvLength);
             }
 
             if (this.StopFlag)
@@ -227,8 +234,8 @@ namespace TelleVex
             catch(Exception e)
             {
                 Type eType = e.GetType();                
+                return false;
             }
-            // Waits even when the write failed, in which case no acknowledgement may ever arrive.
             this.tokenOperationCallbackSemaphore.WaitOne();
             return true;
         }

@@ -19,15 +19,16 @@ namespace TelleVex
         protected static string PIPE_NAME = "garlatix.mvds.finder.agent.infopacket";
         protected NamedPipeClientStream pipeClient;
         protected byte[] recvBuffer;
+        // Bytes at the start of recvBuffer that belong to a message not yet handled.
+        protected int recvLength;
         
         private Semaphore tokenOperationCallbackSemaphore;
 
         public InformationPacketServiceListener() : base()
         {
-            // Named system-wide semaphore, initially 0 with a maximum of 1. Token requests block
+            // This listener's own semaphore, initially 0 with a maximum of 1. Token requests block
             // on it until the receive loop sees the matching Ack and releases it.
-            this.tokenOperationCallbackSemaphore = new Semaphore(0, 1, 
-                "InformationPacketServiceListenerSendertokenOpSemaphore");
+            this.tokenOperationCallbackSemaphore = new Semaphore(0, 1);
             this.haveSenderToken= false;
             this.recvBuffer= new byte[recvBufferLen];
         }
@@ -68,11 +69,14 @@ namespace TelleVex
             }
 
             this.ListeningFlag= true;
+            this.recvLength= 0;
             try
             {
                 BeginReceive();
                 return InformationPacketListenerResult.OK;
             }catch{
+                this.pipeClient.Close();
+                this.ListeningFlag= false;
                 return InformationPacketListenerResult.FinderAgentConnectionFailed;
             }
         }
@@ -91,7 +95,7 @@ namespace TelleVex
 
         private bool BeginReceive()
         {
-            this.pipeClient.BeginRead(this.recvBuffer, 0, InformationPacketServiceListener.recvBufferLen, 
+            this.pipeClient.BeginRead(this.recvBuffer, this.recvLength, InformationPacketServiceListener.recvBufferLen - this.recvLength, 
                 InformationPacketServiceListener.ReceiveCallbackHandler, this);
             return true;
         }
@@ -121,10 +125,13 @@ namespace TelleVex
                 return;
             }
 
-            // valid receive case
-            if (intrAR.IsCompleted == true) {
-                // The message is parsed from the shared buffer, which the next read will
-                // overwrite. This is safe because the read is only reissued after parsing.
+            // valid receive case: each message is 16 bytes of header and its data. A read may hold
+            // several messages, or part of one, which waits in the buffer for the next read.
+            this.recvLength+= ReadBytes;
+            int messageLength;
+            while (this.recvLength >= 16 && this.recvLength >= (messageLength= 16 + BinaryDataset.Byte2Word(this.recvBuffer, 14))) {
+                // The message is parsed from the start of the shared buffer, and the bytes after
+                // it are moved there once it has been handled.
                 InformationPacketServiceMessage Message= new InformationPacketServiceMessage(this.recvBuffer);
 
                 if (Message.IsValidData()) {
@@ -166,6 +173,8 @@ namespace TelleVex
                     break;
                 }
             }
+                this.recvLength-= messageLength;
+                Array.Copy(this.recvBuffer, messageLength, this.recvBuffer, 0, this.recvLength);
             }
 
             // StopFlag is checked only here, between reads, so a stop takes effect after the next
@@ -243,6 +252,7 @@ namespace TelleVex
             catch(Exception e)
             {
                 e.GetType();
+                return false;
             }
             
             // Waits for the SenderRelease Ack under the same rules as RequestSenderToken.

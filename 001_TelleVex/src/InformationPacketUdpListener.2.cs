@@ -22,8 +22,7 @@ namespace TelleVex
         }
         ~InformationPacketUdpListener()
         {
-            // The finalizer only asks the receive loop to stop; the socket is closed by the next
-            // receive callback.
+            // The finalizer closes the socket if it is still listening.
             this.StopListen();
         }
 
@@ -46,6 +45,7 @@ namespace TelleVex
                 Type eType = e.GetType();
                 return InformationPacketListenerResult.UdpSocketOpenFailed;
             }
+            this.StopFlag = false;
             this.ListeningFlag = true;
             this.BeginReceive();
             NetworkChange.NetworkAddressChanged +=new NetworkAddressChangedEventHandler(NetworkChange_NetworkAddressChanged);
@@ -60,11 +60,16 @@ namespace TelleVex
 
         public override bool StopListen()
         {
-            if (this.ListeningFlag)
+            lock (this)
             {
-                // Stopping is deferred: the client is closed only once the pending receive
-                // completes, so until a datagram arrives the socket stays open.
-                this.StopFlag = true;
+                if (this.ListeningFlag)
+                {
+                    // Closing the client ends the pending receive, whose callback then returns.
+                    this.StopFlag = true;
+                    NetworkChange.NetworkAddressChanged -= NetworkChange_NetworkAddressChanged;
+                    this.client.Close();
+                    this.ListeningFlag = false;
+                }
             }
             return true;
         }
@@ -98,8 +103,14 @@ namespace TelleVex
             }
             catch
             {
-                // A failed receive ends the loop for good: no further BeginReceive is issued and
-                // ListeningFlag stays true.
+                // A receive ended by StopListen, or left from a client since replaced, just ends.
+                // Otherwise the client is closed, so that StartListen can listen anew.
+                if (this.StopFlag || intrAR != this.myAR)
+                {
+                    return;
+                }
+                this.client.Close();
+                this.ListeningFlag = false;
                 OnListenerError();
                 return;
             }
@@ -112,16 +123,18 @@ namespace TelleVex
                 this.OnReceiveInformationPacket(args);
             }
 
-            // The stop flag is checked after handling a packet, so the datagram that wakes a
-            // stopping listener is still delivered.
-            if (this.StopFlag)
+            // A stop requested while the datagram was handled has closed the client already.
+            lock (this)
             {
-                this.client.Close();
-                this.ListeningFlag = false;
-            }
-            else
-            {
-                this.BeginReceive();
+                if (this.StopFlag)
+                {
+                    this.client.Close();
+                    this.ListeningFlag = false;
+                }
+                else
+                {
+                    this.BeginReceive();
+                }
             }
         }
 

@@ -26,7 +26,7 @@ namespace TelleVex
         ~InformationPacketUdpListener()
         {
             
-            // Only requests a stop; the socket itself is closed in ReceivePacket.
+            // Closes the socket if it is still listening.
             this.StopListen();
             
         }
@@ -49,6 +49,7 @@ namespace TelleVex
 				Type t = e.GetType();
 				return InformationPacketListenerResult.UdpSocketOpenFailed;
 			}
+			this.StopFlag = false;
 			this.ListeningFlag = true;
 			this.BeginReceive();
 
@@ -68,11 +69,16 @@ namespace TelleVex
 
         public override bool StopListen()
         {
-            if (this.ListeningFlag)
+            lock (this)
             {
-                // Only sets a request. The socket closes after the next datagram is handled, and
-                // ListeningFlag stays true until then.
-                this.StopFlag = true;
+                if (this.ListeningFlag)
+                {
+                    // Closing the socket ends the pending receive, whose callback then returns.
+                    this.StopFlag = true;
+                    NetworkChange.NetworkAddressChanged -= NetworkChange_NetworkAddressChanged;
+                    this.client.Close();
+                    this.ListeningFlag = false;
+                }
             }
             return true;
         }
@@ -114,8 +120,14 @@ namespace TelleVex
 	    }
 	    catch
 	    {
-		    // Returns without calling BeginReceive again, so no further packets are received after
-		    // a receive failure.
+		    // A receive ended by StopListen, or left from a socket since replaced, just ends.
+		    // Otherwise the socket is closed, so that StartListen can listen anew.
+		    if (this.StopFlag || intrAR != this.myAR)
+		    {
+			    return;
+		    }
+		    this.client.Close();
+		    this.ListeningFlag = false;
 		    OnListenerError();
 		    return;
 	    }
@@ -132,17 +144,20 @@ namespace TelleVex
 			}
 
 
-            // The stop request is checked only after a datagram has arrived.
-            if(this.StopFlag == true)
+            // A stop requested while the datagram was handled has closed the socket already.
+            lock (this)
             {
-                // ここで Udpパケット受信停止
-                this.client.Close();
-                this.ListeningFlag = false;
-                return;
+                if(this.StopFlag == true)
+                {
+                    // ここで Udpパケット受信停止
+                    this.client.Close();
+                    this.ListeningFlag = false;
+                    return;
+                }
+                //  明示的なStopListen命令もしくは、アプリケーションが死ぬまで
+                // BeginReceiveが呼ばれ続ける
+                this.BeginReceive();
             }
-            //  明示的なStopListen命令もしくは、アプリケーションが死ぬまで
-            // BeginReceiveが呼ばれ続ける
-            this.BeginReceive();
         }
 
 

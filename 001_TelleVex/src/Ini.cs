@@ -5,8 +5,8 @@ using System.IO;
 namespace TelleVex
 {
     /// <summary>
-    /// Section and key names compare case-insensitively with the current culture. Sections is never
-    /// cleared, so a second load into the same reader adds to the first.
+    /// Section and key names compare case-insensitively with the current culture. Each load replaces
+    /// the sections of the one before.
     /// </summary>
     public class IniReader
     {
@@ -68,6 +68,7 @@ namespace TelleVex
             // Without allowOutSection, every line before the first [section] header is ignored.
             bool inSection = allowOutSection;   // 真なら暗黙的な default セクションとしてデータの扱いを始める
 
+            Sections.Clear();
             if (allowOutSection)
                 Sections.Create(currentSection);
 

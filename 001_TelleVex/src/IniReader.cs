@@ -43,6 +43,7 @@ namespace TelleVex
 			// Unless allowOutSection is true, key lines that come before the first section header
 			// are ignored.
 			var readySection = allowOutSection;
+			Sections.Clear();
 			if (allowOutSection)
 			{
 				Sections.Create(sectionName);

@@ -129,11 +129,9 @@ namespace TelleVex
 		public Boolean ConvertFromString(string MacAddrString)
 		{
 			if (!CheckStringFormat(MacAddrString)) { return false; }
-			// After removing ':', ' ' and '-', the twelve hex digits are parsed as one number. The
-			// count of 6 caps the pieces, and the last piece keeps any remaining separators, which
-			// makes the parse fail. Tabs and other whitespace pass the format check but are not
-			// removed.
-			return UInt64.TryParse(string.Join(string.Empty, MacAddrString.Split(new char[] { ':', ' ', '-' }, 6)), System.Globalization.NumberStyles.HexNumber, null, out this.i64);
+			// After removing every separator the format check allows (':', '-' and white space), the
+			// twelve hex digits are parsed as one number.
+			return UInt64.TryParse(string.Join(string.Empty, MacAddrString.Split(new char[] { ':', ' ', '-', '\t', '\r', '\n', '\v', '\f' })), System.Globalization.NumberStyles.HexNumber, null, out this.i64);
 		}
 
 		/// <summary>
@@ -213,8 +211,7 @@ namespace TelleVex
 		/// <returns></returns>
 		public bool Equals(MacAddress other)
 		{
-			// Throws on a null argument; only the object overload handles null.
-			return i64 == other.i64;
+			return !ReferenceEquals(other, null) && i64 == other.i64;
 		}
 		#endregion
 

@@ -104,9 +104,9 @@ namespace TelleVex
 			{
 				return false;
 			}
-			char[] splitChars = new char[]{':', ' ', '-'};
+			char[] splitChars = new char[]{':', ' ', '-', '\t', '\r', '\n', '\v', '\f'};
 			// Removes the separators, leaving twelve hex digits to parse as one number.
-			string joined = string.Join(string.Empty, MacAddrString.Split(splitChars,6));
+			string joined = string.Join(string.Empty, MacAddrString.Split(splitChars));
 			return UInt64.TryParse(joined, NumberStyles.HexNumber ,null ,out i64);
 		}
 
@@ -158,7 +158,7 @@ namespace TelleVex
 
 		public bool Equals(MacAddress other)
 		{
-			if(i64 == other.i64)
+			if(!ReferenceEquals(other, null) && i64 == other.i64)
 			{
 				return true;
 			}

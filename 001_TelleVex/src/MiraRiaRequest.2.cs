@@ -694,6 +694,8 @@ namespace TelleVex
             {
                 // HTTPのプロトコルエラーは、HTTPステータスコードをそのまま結果コードとする。
                 resultCode = (MiraRiaResultCode)((HttpWebResponse)e.Response).StatusCode;
+                // The error response holds its connection until it is closed.
+                e.Response.Close();
             }
             else
             {
@@ -753,7 +755,7 @@ namespace TelleVex
 
         public static MiraRiaResultCode GetMiraRiaResultCode(string s)
         {
-            if (s.Length < 3)
+            if (s.Length < 2)
             {
                 return MiraRiaResultCode.None;
             }

@@ -718,6 +718,8 @@ namespace TelleVex
 				// HTTPのレベルでサーバーと接続できて、コードも帰ってきたけどコードが帰ってきたけど200でない
 				MiraRiaResultCode tmpResultCode = (MiraRiaResultCode)((HttpWebResponse)e.Response).StatusCode;
 				resultCode = tmpResultCode;
+				// The error response holds its connection until it is closed.
+				e.Response.Close();
 			}
 			else
 			{
@@ -772,9 +774,9 @@ namespace TelleVex
 
 		public static MiraRiaResultCode GetMiraRiaResultCode(string s)
 		{
-			// Needs at least three characters but reads only the first two as a decimal code, e.g.
-			// "12\n" gives 12. A non-numeric start gives None, which callers treat as unparseable.
-			if (s.Length < 3)
+			// Reads the first two characters as a decimal code, e.g. "12\n" or a multiple-target
+			// field "12" gives 12. A non-numeric start gives None, which callers treat as unparseable.
+			if (s.Length < 2)
 				return MiraRiaResultCode.None;
 
 			string s_rpccode = s.Substring(0, 2);

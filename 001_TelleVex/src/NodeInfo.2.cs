@@ -242,7 +242,7 @@ namespace TelleVex
                 }
                 else
                 {
-                    if (IsVideoOutput == true) { return AvStatusId.RxVdsVideoPlaying;    }
+                    if (IsVideoOutput == true) { return CheckMonitorConnectionStatusBeforeReturnState(AvStatusId.RxVdsVideoPlaying); }
                     else if (IsVideoInputDetected == true) { return AvStatusId.RxVdsVideoBuffering; }
                     else if (IsAudioOutput == true) { return AvStatusId.RxVdsAudioPlaying; }
                     else if (IsAudioInputDetected == true) { return AvStatusId.RxVdsAudioBuffering; }
@@ -306,8 +306,8 @@ namespace TelleVex
                 if (isAsyncQuery != false)
                 {
                     // A forwarded async query is accepted only while this parent is waiting on a
-                    // child's async call. The code then falls through to the route check, which
-                    // overwrites the state again unless the route is Remote.
+                    // child's async call. It keeps the query state through the route check, so the
+                    // release returns the parent to waiting.
                     if (Operation == OperationState.RemoteAsyncWaiting) { Operation = OperationState.RemoteAsyncQuery; }
                     else { return false; }
                 } else {
@@ -332,7 +332,7 @@ namespace TelleVex
                 return true;
             }
 
-            if (isForwardRequest != false) { Operation = OperationState.RemoteAccessActive; }
+            if (isForwardRequest != false) { if (isAsyncQuery == false) { Operation = OperationState.RemoteAccessActive; } }
             else { Operation = OperationState.DirectAccessActive; }
             return true;
         }

@@ -449,7 +449,7 @@ namespace TelleVex
                 }
 
                 if (IsVideoOutput)
-                    return AvStatusId.RxVdsVideoPlaying;
+                    return CheckMonitorConnectionStatusBeforeReturnState(AvStatusId.RxVdsVideoPlaying);
                 if (IsVideoInputDetected)
                     return AvStatusId.RxVdsVideoBuffering;
                 if (IsAudioOutput)
@@ -531,8 +531,8 @@ namespace TelleVex
             else if (isAsyncQuery)
             {
                 // A forwarded async query is accepted only while this parent is in
-                // RemoteAsyncWaiting. It then falls through to the route step below, which sets
-                // the final state.
+                // RemoteAsyncWaiting. It keeps RemoteAsyncQuery through the route step below, so
+                // the release returns the parent to waiting.
                 if (Operation == OperationState.RemoteAsyncWaiting)
                     Operation = OperationState.RemoteAsyncQuery;
                 else
@@ -561,7 +561,10 @@ namespace TelleVex
             else
             {
                 if (isForwardRequest)
-                    Operation = OperationState.RemoteAccessActive;
+                {
+                    if (!isAsyncQuery)
+                        Operation = OperationState.RemoteAccessActive;
+                }
                 else
                     Operation = OperationState.DirectAccessActive;
             }

@@ -93,7 +93,8 @@ namespace TelleVex
 
         public void MargeRemoteRoutingInformation(RoutingInformation targetRi)
         {
-            if(targetRi.IsRemoteNode)
+            // A remote bit set by SetForceRemoteFlag has no parent to take.
+            if(targetRi.IsRemoteNode && targetRi.ParentNode != null)
             {
                 this.SetParentNode(targetRi.ParentNode);
             }

@@ -157,8 +157,8 @@ namespace TelleVex
 		public void MargeRemoteRoutingInformation(RoutingInformation targetRi)
 		{
 			// SetParentNode chooses the flag from the node's Type, not from which route bit was
-			// set in targetRi.
-			if (targetRi.IsRemoteNode)
+			// set in targetRi. A remote bit set by SetForceRemoteFlag has no parent to take.
+			if (targetRi.IsRemoteNode && targetRi.ParentNode != null)
 			{
 				SetParentNode(targetRi.ParentNode);
 			}
@@ -358,13 +358,13 @@ namespace TelleVex
 			{
 				if(BridgeNode == null)
 				{
-					ClearStaticRoute();
+					ClearBridgeRoute();
 				}
 				else
 				{
 					if (!BridgeNode.Routing.IsOnlineAccessable)
 					{
-						ClearStaticRoute();
+						ClearBridgeRoute();
 					}
 				}
 			}

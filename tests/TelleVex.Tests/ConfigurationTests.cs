@@ -80,11 +80,13 @@ namespace TelleVex.Tests
         [Theory]
         [InlineData("0106,Apply,INT,T,W,W,0,1", "1", "2")]
         [InlineData("0501,Group,DWORD,T,RW,RW,0,255", "0x10", "300")]
+        [InlineData("0501,Group,DWORD,T,RW,RW,0,255", "0", "zz")]
         [InlineData("0404,Label,STR,T,RW,RW,1,16", "abc", "")]
         [InlineData("0403,Host Name,STR,T,RW,RW,1,16", "cam-1", "a.b")]
         [InlineData("5074,PIN,STR,T,RW,RW,4,5", "1234", "12a4")]
         [InlineData("0601,Language,ENUM,R,RW,RW,2,English,Japanese", "1", "2")]
         [InlineData("5044,Video Mode,ENUM,T,RW,RW,6,1080p60,5,8000,720p60,5,4000", "2", "-1")]
+        [InlineData("5044,Video Mode,ENUM,T,RW,RW,6,1080p60,5,8000,720p60,5,4000", "0", "3")]
         [InlineData("0102,IP Address,IPV4,T,RW,RW", "10.0.0.1", "10.0.0")]
         [InlineData("3019,WEP Key,STR,T,W,W,0,27", "abcde", "abcd")]
         public void EachRangeValidates(string record, string valid, string invalid)
@@ -105,6 +107,7 @@ namespace TelleVex.Tests
             Assert.Equal("Custom", mode.ValueToString("0"));
             Assert.Equal("720p60", mode.ValueToString("2"));
             Assert.Equal(2, ((ConfigVideoModeEnumItemRange)mode.Range).FindPresetIndex("4000", "5"));
+            Assert.Equal("720p60", ((ConfigEnumItemRange)mode.Range).GetEnumString("2"));
             Assert.Equal("4142", Parse("3019,WEP Key,STR,T,W,W,0,26").ValueToString("\\x41\\x42"));
         }
     }

@@ -41,7 +41,9 @@ namespace TelleVex.Tests
             Assert.Equal(MiraRiaResultCode.CompleteAsyncCmd, standIn.Run(new RestartSystem(standIn.Slave1)));
             Assert.Equal(restarts + 1, Count(slave1, "Restarts"));
 
-            Assert.Equal(MiraRiaResultCode.OK, standIn.Run(new VideoControl(standIn.Master, VideoControlSubcommand.StartMaintenanceMode)));
+            var start = new VideoControl(standIn.Master, VideoControlSubcommand.StartMaintenanceMode);
+            Assert.Equal("Maintenance mode START", start.GetCommandDescription());
+            Assert.Equal(MiraRiaResultCode.OK, standIn.Run(start));
             Assert.Equal(0x10, master.VideoStatus & 0x10);
             Assert.Equal(MiraRiaResultCode.OK, standIn.Run(new VideoControl(standIn.Master, VideoControlSubcommand.StopMaintenanceMode)));
             Assert.Equal(0, master.VideoStatus & 0x10);

@@ -90,6 +90,16 @@ namespace TelleVex.Tests
             write.SetTransferRange(1500, 1600);
             Assert.Equal(MiraRiaResultCode.GeneralFileIoError, standIn.Run(new MiraRiaJob(5, write) { RetryLimit = 0 }));
             Assert.Equal(MiraRiaResultCode.FileNotFound, standIn.Run(new ReadFile(standIn.Slave1, Local("none.bin"), "/no/such.bin")));
+            // The local file ends before the range does.
+            write = new WriteFile(standIn.Slave1, Local("short.bin", Bytes(100)), "/short.bin");
+            write.SetTransferRange(0, 500);
+            Assert.Equal(MiraRiaResultCode.SendFailure, standIn.Run(new MiraRiaJob(5, write) { RetryLimit = 0 }));
+
+            // Cancelled between two blocks (a bandwidth limit of 1000 bytes a second sends blocks of 1000).
+            write = new WriteFile(standIn.Slave1, Local("slow.bin", Bytes(5000)), "/slow.bin") { BandWidthLimitBytesPerSecond = 1000 };
+            write.OnTransferProgressUpdate += (s, e) => write.CancelRequest();
+            Assert.Equal(MiraRiaResultCode.Canceled, write.Request());
+            Assert.Equal(MiraRiaResultCode.Canceled, write.ResultCode);
 
             Assert.Throws<InvalidOperationException>(() => new ReadFile(standIn.Slave1, file, "/part.bin").SetTransferRange(300, 100));
             Assert.Throws<InvalidOperationException>(() => done.SetTransferRange(0, 10)); // after a transfer
@@ -157,9 +167,10 @@ namespace TelleVex.Tests
         {
             var create = new CreateDirectory(standIn.Slave1);
             Assert.Equal(MiraRiaResultCode.DataBodyMissing, create.Request());
-            create.Directories.AddRange(new[] { "/tree/one", "/tree/two" });
+            create.Directories.AddRange(new[] { "/tree/one", "/tree/two", "/tree/日本語" });
             Assert.Equal(MiraRiaResultCode.OK, standIn.Run(create));
             Assert.True(Directory.Exists(OnDevice("/tree/two")));
+            Assert.True(Directory.Exists(OnDevice("/tree/日本語")));
 
             Assert.Equal(MiraRiaResultCode.OK, standIn.Run(new WriteFile(standIn.Slave1, Local("m.bin", Bytes(10)), "/tree/one/m.bin")));
             var move = new MoveFile(standIn.Slave1);

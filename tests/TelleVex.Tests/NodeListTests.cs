@@ -85,6 +85,14 @@ namespace TelleVex.Tests
             Assert.True(pkt.Parse(DeviceStandIn.Announcement(Device("RX", "00:11:22:33:44:55", ""), 0, 1)));
             Assert.Equal("[5G]", pkt.ModelName);
             Assert.Equal(NodeType.RX, pkt.Type);
+
+            // A v100 packet, with an SDP longer than the 1400-byte buffer leaves room for, reads back.
+            var v100 = new InformationPacket(0x00010000) { PacketType = InformationPacketType.DeviceAnnounce, HostName = "cam", Sdp = "x=" + new string('a', 1300) + "\r\nd=fw-1.0.0:pd-VX-T1" };
+            var built = v100.BuildInformationPacket();
+            Assert.Equal(224 + v100.Sdp.Length, built.Length);
+            Assert.True(pkt.Parse(built));
+            Assert.Equal(InformationPacketType.DeviceAnnounce, pkt.PacketType);
+            Assert.Equal("VX-T1", pkt.ModelName);
         }
 
         [Fact]
@@ -121,6 +129,43 @@ namespace TelleVex.Tests
             request.Fail();
             Assert.False(slave1.Routing.IsOnline);
             Assert.True(master.Routing.IsOnline);
+
+            // A route forced remote has no parent to merge.
+            var forced = new RoutingInformation();
+            forced.SetForceRemoteFlag();
+            slave1.Routing.MargeRoutingInformation(forced);
+            Assert.True(slave1.Routing.IsForceRemote);
+        }
+
+        [Fact]
+        public void RelayedAsyncCallsKeepTheMasterWaiting()
+        {
+            var nodes = new NodeInfoCollection();
+            var master = nodes.UpdateItem(Announce("127.0.0.2", "TX", "00:11:22:33:44:55", 0));
+            var request = new RepliedGetNodeList(master, Header + MasterRow + Slave1Row + Slave2Row);
+            request.UpdateNodeInformationEvent += nodes.GetNodeList_Callback;
+            request.Receive();
+            var slave1 = nodes[new MacAddress("00:11:22:33:44:66").GetLong()];
+            var slave2 = nodes[new MacAddress("00:11:22:33:44:77").GetLong()];
+
+            // slave1's command runs on (30): the master waits for its polls.
+            Assert.True(slave1.LockMiraRiaAccess(false, false));
+            slave1.EnterAsyncWaitMode();
+            slave1.ReleaseMiraRiaAccess();
+            Assert.Equal(OperationState.RemoteAsyncWaiting, master.Operation);
+            Assert.False(master.LockMiraRiaAccess(false, false));
+
+            // A poll for slave2 through the waiting master leaves it waiting for slave1.
+            Assert.True(slave2.LockMiraRiaAccess(false, true));
+            slave2.ReleaseMiraRiaAccess();
+            Assert.Equal(OperationState.RemoteAsyncWaiting, master.Operation);
+
+            // slave1's last poll ends the wait on both.
+            Assert.True(slave1.LockMiraRiaAccess(false, true));
+            slave1.ExitAsyncWaitMode();
+            slave1.ReleaseMiraRiaAccess();
+            Assert.Equal(OperationState.Ready, master.Operation);
+            Assert.Equal(OperationState.Ready, slave1.Operation);
         }
 
         [Fact]

@@ -45,6 +45,10 @@ namespace TelleVex.Tests
             Assert.True(outside.LoadString("Key=1\r\n[Other]\r\nKey=2", true));
             Assert.Equal("1", outside.GetString("default", "Key"));
             Assert.Equal("2", outside.GetString("Other", "Key"));
+
+            // Loading again replaces what the reader held.
+            Assert.True(outside.LoadString("Key=3\r\n[Other]\r\nKey=4", true));
+            Assert.Equal("4", outside.GetString("Other", "Key"));
         }
     }
 }

@@ -37,6 +37,15 @@ namespace TelleVex.Tests
             Assert.Equal(SxsJobState.WaitLinkedJob, second.State);
             Assert.True(SpinWait.SpinUntil(() => second.State == SxsJobState.Complete, 20000));
             Assert.True(second.LastStateChangeTime >= first.LastStateChangeTime);
+
+            // Each group added wakes its first waiting jobs, whatever the group before it holds.
+            var queuedInGroup = new MiraRiaJob(5, new GetNodeStatus(standIn.Master));
+            queuedInGroup.SetGroupJob(7);
+            queuedInGroup.State = SxsJobState.Queued;
+            var waitingInGroup = new MiraRiaJob(5, new GetNodeStatus(standIn.Master));
+            waitingInGroup.SetGroupJob(8);
+            new SxsScheduler().AddNewJobRange(new SxsJob[] { queuedInGroup, waitingInGroup });
+            Assert.Equal(SxsJobState.Queued, waitingInGroup.State);
         }
 
         [Fact]
@@ -92,6 +101,7 @@ namespace TelleVex.Tests
 
             var adaptive = new MiraRiaAdaptiveAsyncJob(5, new RestartSystem(standIn.Master));
             Assert.Equal(new[] { 100, 200, 400, 800, 1000 }, Enumerable.Range(0, 5).Select(i => adaptive.GetAsyncInterval(1000)));
+            Assert.All(Enumerable.Range(0, 40).Select(i => adaptive.GetAsyncInterval(1000)), interval => Assert.Equal(1000, interval));
         }
 
         [Fact]
@@ -127,6 +137,13 @@ namespace TelleVex.Tests
             var refusedConfig = new MiraRiaJob(5, bad) { RetryLimit = 3 };
             Assert.Equal(MiraRiaResultCode.DataBodyError, standIn.Run(refusedConfig));
             Assert.Equal(1u, refusedConfig.ErrorCount);
+        }
+
+        /// <summary>A multiple-target reply, fed to the request's own parser.</summary>
+        class RepliedRestart : RestartSystem
+        {
+            public RepliedRestart(NodeInfo node, string reply) : base(node) { rawResultString = reply; }
+            public int Parse() { return ParseMultipleResult(); }
         }
 
         /// <summary>What a caller of GroupJobBuilder writes: the request for one node.</summary>
@@ -170,6 +187,11 @@ namespace TelleVex.Tests
             Assert.Equal(new[] { "00:11:22:33:44:66", "00:11:22:33:44:77" }, restart.Request.MResults.Select(r => r.MacAddr.ToString()));
             Assert.All(restart.Request.MResults, r => Assert.Equal(MiraRiaResultCode.OK, r.ResultCode));
             Assert.Equal(restarts + 1, ControlTests.Count(standIn.Device("slave2"), "Restarts"));
+
+            // A target's line may hold the code alone.
+            var replied = new RepliedRestart(standIn.Master, "32\r\n001122334466,20\r\n001122334477,41\r\n");
+            Assert.Equal(2, replied.Parse());
+            Assert.Equal(new[] { MiraRiaResultCode.OK, MiraRiaResultCode.NodeNotFound }, replied.MResults.Select(r => r.ResultCode).ToArray());
         }
     }
 }

@@ -26,9 +26,8 @@ namespace TelleVex.MiraRia {
 
             String reqstr = String.Join("\r\n", Directories);
             reqstr += "\r\n";
-            // This is ASCII, unlike DeleteFile's UTF-8, so non-ASCII characters in a path are not
-            // sent as they were given.
-            byte[] ba = Encoding.ASCII.GetBytes(reqstr);
+            // UTF-8, as DeleteFile sends it.
+            byte[] ba = Encoding.UTF8.GetBytes(reqstr);
 
             return HttpPostRequest(ba);
         }

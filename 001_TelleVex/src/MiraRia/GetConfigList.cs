@@ -20,15 +20,15 @@ namespace TelleVex.MiraRia
         protected override bool AfterReceiveResult()
         {
             Csvr = new CsvReader();
-            // If the CSV fails to load, Items keeps its earlier value and the call still reports
-            // success.
+            // If the CSV fails to load, Items keeps its earlier value and the call reports failure.
             if (Csvr.LoadString(rawResultString))
             {
                 // Csvr stays public so callers can read the raw records next to the parsed items.
                 Items = ConfigItem.CreateConfigItemArrFromCsvr(Csvr);
+                return true;
             }
 
-            return true;
+            return false;
         }
 
         public override string GetCommandDescription()

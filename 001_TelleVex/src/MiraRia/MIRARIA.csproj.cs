@@ -573,7 +573,7 @@ namespace TelleVex.MiraRia
 
                 sw.Stop();
 
-                OnTransferProgressUpdate -= writeFileReq_OnTransferProgressUpdate;
+                writeFileReq.OnTransferProgressUpdate -= writeFileReq_OnTransferProgressUpdate;
 
                 long proceedBytes = writeFileReq.GetProceesDataLength();
 

@@ -146,7 +146,10 @@ namespace TelleVex.MiraRia
 
                     if (this.CancelPending)
                     {
-                        return MiraRiaResultCode.Canceled;
+                        this.WebReq.Abort();
+                        this.resultCode = MiraRiaResultCode.Canceled;
+                        this.AfterRequest();
+                        return this.resultCode;
                     }
                 }
                 // The request stream must be closed before the response can be fetched.
@@ -348,8 +351,13 @@ namespace TelleVex.MiraRia
                     {
                         nextStep = transferBlockSize;
                     }
-                    // Read may return fewer bytes than asked; only those are sent and counted.
+                    // Read may return fewer bytes than asked; only those are sent and counted. The
+                    // file ending before the range does is a file IO failure.
                     nextStep = (uint)srcFs.Read(buf, 0, (int)nextStep);
+                    if (nextStep == 0)
+                    {
+                        throw new System.IO.EndOfStreamException();
+                    }
 
                     r = this.WriteToWebReqStream(reqStream, buf, 0, (int)nextStep);
                     if (r != MiraRiaResultCode.None)
@@ -365,7 +373,10 @@ namespace TelleVex.MiraRia
 
                     if (this.CancelPending)
                     {
-                        return MiraRiaResultCode.Canceled;
+                        this.WebReq.Abort();
+                        this.resultCode = MiraRiaResultCode.Canceled;
+                        this.AfterRequest();
+                        return this.resultCode;
                     }
 
                     // Sleeps the rest of the interval so each block takes at least

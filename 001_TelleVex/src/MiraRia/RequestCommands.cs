@@ -664,7 +664,7 @@ namespace TelleVex.MiraRia
 
                 sw.Stop();
 
-                this.OnTransferProgressUpdate -= new EventHandler<MiraRiaDataTransferProgressEventArgs>(writeFileReq_OnTransferProgressUpdate);
+                this.writeFileReq.OnTransferProgressUpdate -= new EventHandler<MiraRiaDataTransferProgressEventArgs>(writeFileReq_OnTransferProgressUpdate);
 
                 long proceedLenInThisReq = this.writeFileReq.GetProceesDataLength();
                 if (resultCode == MiraRiaResultCode.OK)
@@ -1130,9 +1130,8 @@ namespace TelleVex.MiraRia
             string dirlist = String.Join("\r\n", this.Directories);
             dirlist += "\r\n";
 
-            // This body is encoded as ASCII, where characters outside ASCII become '?'. DeleteFile
-            // sends UTF-8 instead.
-            byte[] dirlist_bytedata = System.Text.Encoding.ASCII.GetBytes(dirlist);
+            // UTF-8, as DeleteFile sends it.
+            byte[] dirlist_bytedata = System.Text.Encoding.UTF8.GetBytes(dirlist);
 
             return HttpPostRequest(dirlist_bytedata);
         }

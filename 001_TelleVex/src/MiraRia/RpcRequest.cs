@@ -283,7 +283,12 @@ namespace TelleVex.MiraRia
                     ProceedDataLength += sendBytesLen;
                     // Cancellation is checked only between whole blocks.
                     if (CancelPending)
-                        return MiraRiaResultCode.Canceled;
+                    {
+                        WebReq.Abort();
+                        resultCode = MiraRiaResultCode.Canceled;
+                        AfterRequest();
+                        return resultCode;
+                    }
                 }
 
                 // Close
@@ -509,8 +514,10 @@ namespace TelleVex.MiraRia
                     if (sendBytesLen > transferBlockSize)
                         sendBytesLen = transferBlockSize;
 
-                    // File Read
+                    // File Read. The file ending before the range does is a file IO failure.
                     sendBytesLen = srcFs.Read(sendData, 0, (int)sendBytesLen);
+                    if (sendBytesLen == 0)
+                        throw new System.IO.EndOfStreamException();
 
                     // Write
                     ret = WriteToWebReqStream(stream, sendData, 0, (int)sendBytesLen);
@@ -528,7 +535,12 @@ namespace TelleVex.MiraRia
 
                     // Cancellation is checked after each block and before any pacing sleep.
                     if (CancelPending)
-                        return MiraRiaResultCode.Canceled;
+                    {
+                        WebReq.Abort();
+                        resultCode = MiraRiaResultCode.Canceled;
+                        AfterRequest();
+                        return resultCode;
+                    }
 
                     // 帯域制限が有る場合は、スリープロジックを適用する
                     if (sleepMsecForEachBlock > 0 && sw.ElapsedMilliseconds < sleepMsecForEachBlock)

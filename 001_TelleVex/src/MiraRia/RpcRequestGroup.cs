@@ -224,10 +224,11 @@ namespace TelleVex.MiraRia
         protected override bool AfterReceiveResult()
         {
             Csvr = new CsvReader();
-            // If the CSV text fails to load, Items keeps its earlier value, yet this step still
-            // reports success.
-            if (Csvr.LoadString(rawResultString))
-                Items = ConfigItem.CreateConfigItemArrFromCsvr(Csvr);
+            // If the CSV text fails to load, Items keeps its earlier value and this step reports
+            // failure.
+            if (!Csvr.LoadString(rawResultString))
+                return false;
+            Items = ConfigItem.CreateConfigItemArrFromCsvr(Csvr);
             return true;
         }
 

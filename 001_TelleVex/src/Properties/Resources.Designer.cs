@@ -1071,7 +1071,7 @@ namespace TelleVex.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Maintenance mode STOP.
+        ///   Looks up a localized string similar to Maintenance mode START.
         /// </summary>
         public static string MirariaCmd_VideoControl_MaintenanceModeStart {
             get {
@@ -1080,7 +1080,7 @@ namespace TelleVex.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Maintenance mode START.
+        ///   Looks up a localized string similar to Maintenance mode STOP.
         /// </summary>
         public static string MirariaCmd_VideoControl_MaintenanceModeStop {
             get {

@@ -16,7 +16,10 @@ namespace TelleVex.Scheduler {
 
         public override int GetAsyncInterval(int interval) {
             int retInterval = BaseInterval * ratio;
-            ratio = ratio * 2;
+            // Stops doubling once the given interval is reached, so the ratio cannot overflow.
+            if(retInterval < interval) {
+                ratio = ratio * 2;
+            }
             if(retInterval > interval) {
                 retInterval = interval;
             }

@@ -55,6 +55,7 @@ namespace TelleVex.Scheduler {
                 OnJobCompleteEventHandler(new SxsJobEventArgs(result, this));
             }
             catch(Exception ex) {
+                Request.UpdateProgressMessage -= Request_UpdateProgressMessage;
                 ProgressMessage = ex.Message;
                 MiraRiaResultCode result = MiraRiaResultCode.InternalSchedulerError;
 

@@ -21,6 +21,7 @@ namespace TelleVex.Scheduler
         protected int FreeJobCount;         // 현재 동시에 처리가능한 작업수, 총 가용량은 MaxJobCount
         protected int MaxJobCount;          // 최대 동시 처리가능 작업수
         protected bool RunningFlag;         // 가동 상태
+        protected volatile bool MainLoopRunning; // set from the start until the main loop has ended
         /// <summary>
         /// Read and incremented only through GetNextJobId, which keeps generated ids nonzero
         /// because zero means "assign one" in the Add methods.
@@ -86,10 +87,18 @@ namespace TelleVex.Scheduler
         {
             if (disposing)
             {
-                // Stops the loop and cancels jobs before the event is disposed, because
-                // OnJobComplete calls Set on this event and the main loop waits on it.
+                // Stops the loop and cancels jobs, and waits for the loop to end, before the event
+                // is disposed, because OnJobComplete calls Set on this event and the main loop
+                // waits on it.
                 StopProcess(true);
-                AJobCompleteEvent.Dispose();
+                while (MainLoopRunning)
+                {
+                    Thread.Sleep(100);
+                }
+                lock (JobList)
+                {
+                    AJobCompleteEvent.Dispose();
+                }
             }
         }
 
@@ -306,7 +315,10 @@ namespace TelleVex.Scheduler
         /// </summary>
         public SxsJob GetJobFromId(uint id)
         {
-            return JobList.Where(theJob => theJob.Id == id).FirstOrDefault();
+            lock (JobList)
+            {
+                return JobList.Where(theJob => theJob.Id == id).FirstOrDefault();
+            }
         }
 
 
@@ -415,6 +427,10 @@ namespace TelleVex.Scheduler
         /// <param name="maxThreads">최대 동시처리 Job수</param>
         public void StartOnCurrentThread(int maxThreads)
         {
+            // The check and the start are one step, so that of two threads starting at once only
+            // one runs the loop.
+            lock (JobList)
+            {
             if (RunningFlag)
             {
                 return;
@@ -424,6 +440,8 @@ namespace TelleVex.Scheduler
             MaxJobCount = maxThreads;
             FreeJobCount = MaxJobCount;
             RunningFlag = true;
+            MainLoopRunning = true;
+            }
 
             SchedulerMain(null);
         }
@@ -434,6 +452,8 @@ namespace TelleVex.Scheduler
         /// <returns> true 새로 개시됨, false 이미 실행 중 이었음</returns>
         public bool StartProcess(int maxThreads)
         {
+            lock (JobList)
+            {
             if (RunningFlag)
             {
                 return false;
@@ -441,6 +461,8 @@ namespace TelleVex.Scheduler
             MaxJobCount = maxThreads;
             FreeJobCount = MaxJobCount;
             RunningFlag = true;
+            MainLoopRunning = true;
+            }
 
             // The current thread is passed in so the loop can copy its UI culture.
             ThreadPool.QueueUserWorkItem(SchedulerMain, Thread.CurrentThread);
@@ -536,6 +558,7 @@ namespace TelleVex.Scheduler
                     }
                 }
             }//while(RunningFlag)
+            MainLoopRunning = false;
         }
 
 
@@ -572,8 +595,8 @@ namespace TelleVex.Scheduler
         /// <summary>
         /// Group 0 means no group. The next priority tier of a group is released only when no other
         /// job of the completed job's priority in that group is still incomplete, and only the jobs
-        /// with the smallest priority number above it are queued. This method reads JobList without
-        /// taking the lock.
+        /// with the smallest priority number above it are queued. This method reads JobList under
+        /// its lock.
         /// </summary>
         private int WakeupGroupWaitingJobs(SxsJob complatedJob)
         {
@@ -584,6 +607,8 @@ namespace TelleVex.Scheduler
             }
 
             int wokeupCount = 0;
+            lock (JobList)
+            {
             var waitGroupJobs = JobList.Where(job => job.JobGroup == group && (job.State == SxsJobState.WaitGroupJob));
 
             if (waitGroupJobs.Any() == false)
@@ -617,6 +642,7 @@ namespace TelleVex.Scheduler
                     wokeupCount++;
                 }
             }
+            }
             return wokeupCount;
         }
 
@@ -628,8 +654,8 @@ namespace TelleVex.Scheduler
         private int WakeupGroupFirstWaitingJobs(SxsJob[] requestJobArr)
         {
             // The caller must hold the JobList lock. For each group in the new jobs, this queues
-            // the waiting jobs with the smallest priority number. It returns 0 as soon as a group
-            // has no waiting jobs, and later groups are then not processed.
+            // the waiting jobs with the smallest priority number. A group with no waiting jobs is
+            // passed over.
             int wokeupCount = 0;
             var groups = requestJobArr.Where(job => job.JobGroup != 0).GroupBy(job => job.JobGroup).Select(g => g);
 
@@ -640,7 +666,7 @@ namespace TelleVex.Scheduler
 
                 if (waitGroupJobs.Any() == false)
                 {
-                    return 0;
+                    continue;
                 }
 
                 // 동일 그룹에서 Priority 숫자가 낮은 작업이 우선 순위가 높음
@@ -833,9 +859,13 @@ namespace TelleVex.Scheduler
             if (bFreeThread)
             {
                 // This returns a slot whenever the job did not go into async waiting, whether it
-                // completed, failed or is waiting to retry.
-                Interlocked.Increment(ref FreeJobCount);
-                AJobCompleteEvent.Set();
+                // completed, failed or is waiting to retry. Dispose takes the same lock, so it
+                // waits for the Set of the slot that StopProcess saw returned.
+                lock (JobList)
+                {
+                    Interlocked.Increment(ref FreeJobCount);
+                    AJobCompleteEvent.Set();
+                }
 
             }
             OnJobListChanged();

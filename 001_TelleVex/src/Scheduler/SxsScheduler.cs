@@ -42,6 +42,7 @@ namespace TelleVex.Scheduler
 		protected int	FreeJobCount;
 		protected int MaxJobCount;
 		protected bool RunningFlag;
+		protected volatile bool MainLoopRunning; // set from the start until the main loop has ended
 		protected int JobSequencialCounter;
 		private uint schedulerTick;
 
@@ -93,7 +94,12 @@ namespace TelleVex.Scheduler
 		{
 			if (disposing) {
 				StopProcess(true);
-				AJobCompleteEvent.Dispose();
+				// The main loop and the last job's Set must be done with the event first.
+				while (MainLoopRunning)
+					Thread.Sleep(100);
+				lock (JobList) {
+					AJobCompleteEvent.Dispose();
+				}
 			}
 		}
 
@@ -303,12 +309,15 @@ namespace TelleVex.Scheduler
 		{
 			//--- Both Miraria and Main Service controller request main() run scheduler.
 			//---  So we should exit this function if another thread already called this function.
-			if (RunningFlag)
-				return;
+			lock (JobList) {
+				if (RunningFlag)
+					return;
 
-			MaxJobCount = maxThreads;
-			FreeJobCount = MaxJobCount;
-			RunningFlag = true;
+				MaxJobCount = maxThreads;
+				FreeJobCount = MaxJobCount;
+				RunningFlag = true;
+				MainLoopRunning = true;
+			}
 			SchedulerMain(null);
 			return;
 		}
@@ -317,12 +326,15 @@ namespace TelleVex.Scheduler
 		{
 			//--- Both Miraria and Main Service controller request main() run scheduler.
 			//---  So we should exit this function if another thread already called this function.
-			if (RunningFlag)
-				return false;
+			lock (JobList) {
+				if (RunningFlag)
+					return false;
 
-			MaxJobCount = maxThreads;
-			FreeJobCount = MaxJobCount;
-			RunningFlag = true;
+				MaxJobCount = maxThreads;
+				FreeJobCount = MaxJobCount;
+				RunningFlag = true;
+				MainLoopRunning = true;
+			}
 			// The caller's thread is passed so the scheduler thread can copy its UI culture.
 			ThreadPool.QueueUserWorkItem(SchedulerMain, Thread.CurrentThread);
 			return RunningFlag;
@@ -387,6 +399,7 @@ namespace TelleVex.Scheduler
 					}
 				}
 			}
+			MainLoopRunning = false;
 		}
 
 		private void WakeupSuspendedJobs()
@@ -419,6 +432,7 @@ namespace TelleVex.Scheduler
 			if (targetGroup == 0)
 				return 0;
 
+			lock (JobList) {
 			var groupedJobs = JobList.Where(job => job.JobGroup == targetGroup && job.State == SxsJobState.WaitGroupJob);
 			if (!groupedJobs.Any())
 				return 0;
@@ -451,6 +465,7 @@ namespace TelleVex.Scheduler
 			}
 
 			return wokenUpJobs;
+			}
 		}
 
 		private int WakeupGroupFirstWaitingJobs(SxsJob[] newJobArr)
@@ -468,7 +483,7 @@ namespace TelleVex.Scheduler
 				ulong targetGroup = theGroup.Key;
 				var groupedJobs = JobList.Where(job => job.JobGroup == targetGroup && job.State == SxsJobState.WaitGroupJob);
 				if (!groupedJobs.Any())
-					return 0;
+					continue;
 
 				var orderedJobs = from job in groupedJobs
 								  orderby job.Priority
@@ -611,8 +626,10 @@ namespace TelleVex.Scheduler
 			// GetRequestToken.
 			e.Job.ReleaseRequestToken();
 			if (anotherThread) {
-				Interlocked.Increment(ref FreeJobCount);
-				AJobCompleteEvent.Set();
+				lock (JobList) {
+					Interlocked.Increment(ref FreeJobCount);
+					AJobCompleteEvent.Set();
+				}
 			}
 			OnJobListChanged();
 		}

@@ -55,6 +55,12 @@ namespace TelleVex
         protected bool suspendEventFlag;
 
         /// <summary>
+        /// How many suspensions have not been flushed yet: the last flush raises the queued events.
+        /// It, the flag and the lists change under CollectionLockObject.
+        /// </summary>
+        protected int suspendEventCount;
+
+        /// <summary>
         /// バックグラウンドスレッドで例外が発生した場合に通知するイベント
         /// </summary>
         public event EventHandler<ThreadExceptionEventArgs> ThreadException;
@@ -90,9 +96,9 @@ namespace TelleVex
         public void StartBackgroundService(int interval)
         {
             // The interval arrives boxed as an object; a non-int value makes the worker fall back
-            // to 1000 ms. BackgroundServiceRunning only becomes true once the pool thread actually
-            // starts, so a shutdown called immediately after this returns may see false and skip
-            // the wait.
+            // to 1000 ms. BackgroundServiceRunning is set before the pool thread starts, so a
+            // shutdown called immediately after this returns still stops and waits for it.
+            BackgroundServiceRunning = true;
             ThreadPool.QueueUserWorkItem(UpdateOnlineStatusThreadMain, interval);
         }
 
@@ -165,7 +171,7 @@ namespace TelleVex
         /// </summary>
         protected void UpdateAllNodeOnlineStatus()
         {
-
+            bool flushed = false;
             try
             {
                 // Events are collected during the whole pass and raised together by
@@ -196,13 +202,9 @@ namespace TelleVex
                         {
                             // Offline
                             // オフラインになったことを通知
-                            if (this.suspendEventFlag == false)
+                            if (this.QueueWhileSuspended(NodeOnlineStateChangedList, node) == false)
                             {
                                 this.OnOnlineStatusChanged(new NodeOnlineStateChangedEventArgs(node));
-                            }
-                            else
-                            {
-                                NodeOnlineStateChangedList.Add(node);
                             }
                             // 未到達のインタフェース番号
                             node.InterfaceNumber = 0xFF;
@@ -220,19 +222,25 @@ namespace TelleVex
                         }
                     }
                 }
-                // If any step above throws, the flush is skipped and the queued lists are kept
-                // until the next successful flush; the finally block still re-enables immediate
-                // events.
+                flushed = true;
                 this.FlushEventReport();
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                // Reported as the worker reports its own exceptions; the next pass runs as usual.
+                if (this.ThreadException != null)
+                {
+                    this.ThreadException(this, new ThreadExceptionEventArgs(e));
+                }
             }
             finally
             {
-                // Also ends any suspension started by another caller concurrently, because the
-                // flag is shared and not counted.
-                this.suspendEventFlag = false;
+                // When a step above threw before the flush, this pass's suspension still ends
+                // here, and what it queued is raised unless another batch is still running.
+                if (!flushed)
+                {
+                    this.FlushEventReport();
+                }
             }
         }
         #endregion
@@ -247,75 +255,82 @@ namespace TelleVex
             // Suspends events for the whole reply; the flush at the end raises the added, online
             // and video-status events collected while processing it.
             this.SuspendEventReport();
-
-            // グループが切り替わった際の、以前の含まれていたノードのルートを消去
-            // 関係する送信機のノードを取得
-            // 状態に応じてBRを通るルートとそうでないルートを消去
-            this.DropGroupChildrenRoute(e);
-
-            var parent = e.ParentNodeInfo;
-            var pre = parent;
-            // When the reply comes from a bridge, its entries only refresh RX nodes already in the
-            // collection; unknown nodes are not added through a bridge.
-            var preBridge = parent.Type == NodeType.BR ? parent : null;
-
-            for (int i = 0; i < e.NodeInfoArr.Length; i++)
+            try
             {
-                var node = e.NodeInfoArr[i];
-                // Every node delivered in a node-list reply is given interface number 9, which is
-                // then recorded through the InterfaceNumber flag.
-                node.InterfaceNumber = 9;
 
-                if (preBridge != null )
+                // グループが切り替わった際の、以前の含まれていたノードのルートを消去
+                // 関係する送信機のノードを取得
+                // 状態に応じてBRを通るルートとそうでないルートを消去
+                this.DropGroupChildrenRoute(e);
+
+                var parent = e.ParentNodeInfo;
+                var pre = parent;
+                // When the reply comes from a bridge, its entries only refresh RX nodes already in the
+                // collection; unknown nodes are not added through a bridge.
+                var preBridge = parent.Type == NodeType.BR ? parent : null;
+
+                for (int i = 0; i < e.NodeInfoArr.Length; i++)
                 {
-                    // BR経由のルートを追加
-                    if( this.Contains(node.MacAddr.GetLong()) )
+                    var node = e.NodeInfoArr[i];
+                    // Every node delivered in a node-list reply is given interface number 9, which is
+                    // then recorded through the InterfaceNumber flag.
+                    node.InterfaceNumber = 9;
+
+                    if (preBridge != null )
                     {
-                        NodeInfo oldNode = this[node.MacAddr.GetLong()];
-                        if (oldNode.Type == NodeType.RX)
+                        // BR経由のルートを追加
+                        if( this.Contains(node.MacAddr.GetLong()) )
                         {
-                            oldNode.Routing.SetParentNode(preBridge);
-                            oldNode.UpdateFrom(node, e.RecordFlags);
+                            NodeInfo oldNode = this[node.MacAddr.GetLong()];
+                            if (oldNode.Type == NodeType.RX)
+                            {
+                                oldNode.Routing.SetParentNode(preBridge);
+                                oldNode.UpdateFrom(node, e.RecordFlags);
+                            }
                         }
                     }
-                }
-                else
-                {
-                    // A node equal to the previous TX, such as the parent repeating itself, does
-                    // not get itself as parent.
-                    if (!pre.MacAddr.Equals(node.MacAddr))
+                    else
                     {
+                        // A node equal to the previous TX, such as the parent repeating itself, does
+                        // not get itself as parent.
+                        if (!pre.MacAddr.Equals(node.MacAddr))
+                        {
+                            if (node.Type == NodeType.TX)
+                            {
+                                // TX entries hang directly off the queried parent, while other entries
+                                // hang off the most recent TX before them, so the list order defines
+                                // the tree: for the sequence parent, TX1, RX1, TX2, RX2, RX1 gets TX1
+                                // and RX2 gets TX2.
+                                node.Routing.SetParentNode(parent);
+                            }
+                            else
+                            {
+                                node.Routing.SetParentNode(pre);
+                            }
+                        }
+                        var updated = this.UpdateItem(node, e.RecordFlags | NodeInfoRecordFlags.Routing | NodeInfoRecordFlags.InterfaceNumber, true);
                         if (node.Type == NodeType.TX)
                         {
-                            // TX entries hang directly off the queried parent, while other entries
-                            // hang off the most recent TX before them, so the list order defines
-                            // the tree: for the sequence parent, TX1, RX1, TX2, RX2, RX1 gets TX1
-                            // and RX2 gets TX2.
-                            node.Routing.SetParentNode(parent);
-                        }
-                        else
-                        {
-                            node.Routing.SetParentNode(pre);
+                            // The collection's instance is kept rather than the reply's copy so that
+                            // later entries reference the stored node as their parent.
+                            pre = updated;
                         }
                     }
-                    var updated = this.UpdateItem(node, e.RecordFlags | NodeInfoRecordFlags.Routing | NodeInfoRecordFlags.InterfaceNumber, true);
-                    if (node.Type == NodeType.TX)
-                    {
-                        // The collection's instance is kept rather than the reply's copy so that
-                        // later entries reference the stored node as their parent.
-                        pre = updated;
-                    }
-                }
 
-                // An RX in first place means the reply describes a receiver, whose list is not
-                // expanded; only that first entry is applied.
-                if (i == 0 && node.Type == NodeType.RX)
-                {
-                    // 先頭がRXノードの場合は以降を処理しない
-                    break;
+                    // An RX in first place means the reply describes a receiver, whose list is not
+                    // expanded; only that first entry is applied.
+                    if (i == 0 && node.Type == NodeType.RX)
+                    {
+                        // 先頭がRXノードの場合は以降を処理しない
+                        break;
+                    }
                 }
             }
-            this.FlushEventReport();
+            finally
+            {
+                // Ends the suspension even when a step above throws.
+                this.FlushEventReport();
+            }
         }
        
 
@@ -399,9 +414,12 @@ namespace TelleVex
         /// </summary>
         public bool SuspendEventReport()
         {
-            // This is a single flag rather than a counter: nested or concurrent suspensions are
-            // ended by the first flush.
-            this.suspendEventFlag = true;
+            // Suspensions are counted: nested or concurrent ones end with the last flush.
+            lock (this.CollectionLockObject)
+            {
+                this.suspendEventCount++;
+                this.suspendEventFlag = true;
+            }
             return suspendEventFlag;
         }
 
@@ -410,36 +428,66 @@ namespace TelleVex
         /// </summary>
         public bool FlushEventReport()
         {
-            // Without a prior suspension there is nothing queued to deliver, and false tells the
-            // caller that no flush happened.
-            if (suspendEventFlag == false)
+            NodeVideoStatusChangeInfo[] statusChanges;
+            NodeInfo[] added;
+            NodeInfo[] onlineChanges;
+            lock (this.CollectionLockObject)
             {
-                return false;
-            }
+                // Without a prior suspension there is nothing queued to deliver, and false tells
+                // the caller that no flush happened.
+                if (suspendEventFlag == false)
+                {
+                    return false;
+                }
+                // While another suspension is open, its flush raises what was queued.
+                if (--this.suspendEventCount > 0)
+                {
+                    return true;
+                }
 
+                // The lists are emptied here and their events raised outside the lock.
+                statusChanges = this.NodeStatusChangeInfoList.ToArray();
+                this.NodeStatusChangeInfoList.Clear();
+                added = this.NodeAddedInfoList.ToArray();
+                this.NodeAddedInfoList.Clear();
+                onlineChanges = this.NodeOnlineStateChangedList.ToArray();
+                this.NodeOnlineStateChangedList.Clear();
+                this.suspendEventFlag = false;
+            }
 
             // Batched events are raised in this order: video status first, then additions, then
-            // online changes. Each list is emptied after its event is raised.
-            if (this.NodeStatusChangeInfoList.Count > 0)
+            // online changes.
+            if (statusChanges.Length > 0)
             {
-                this.OnNodeVideoStatusChanged(new NodeVideoStatusChangedEventArgs(this.NodeStatusChangeInfoList.ToArray()));
-                this.NodeStatusChangeInfoList.Clear();
+                this.OnNodeVideoStatusChanged(new NodeVideoStatusChangedEventArgs(statusChanges));
             }
 
-            if (this.NodeAddedInfoList.Count > 0)
+            if (added.Length > 0)
             {
-                this.OnNodeInfoAdded(new NodeInfoUpdateEventArgs(this.NodeAddedInfoList.ToArray(), true));
-                this.NodeAddedInfoList.Clear();
+                this.OnNodeInfoAdded(new NodeInfoUpdateEventArgs(added, true));
             }
 
-            if (this.NodeOnlineStateChangedList.Count > 0)
+            if (onlineChanges.Length > 0)
             {
-                this.OnOnlineStatusChanged(new NodeOnlineStateChangedEventArgs(this.NodeOnlineStateChangedList.ToArray()));
-                this.NodeOnlineStateChangedList.Clear();
+                this.OnOnlineStatusChanged(new NodeOnlineStateChangedEventArgs(onlineChanges));
             }
 
-            this.suspendEventFlag = false;
             return true;
+        }
+
+        /// <summary>
+        /// Queues item while events are suspended; false when its event is to be raised now.
+        /// </summary>
+        protected bool QueueWhileSuspended<T>(List<T> list, T item)
+        {
+            lock (this.CollectionLockObject)
+            {
+                if (this.suspendEventFlag)
+                {
+                    list.Add(item);
+                }
+                return this.suspendEventFlag;
+            }
         }
 
 
@@ -580,14 +628,9 @@ namespace TelleVex
                 // オフライン→オンライン（未到達→到達）
                 if ((uFlags & NodeInfoRecordFlags.Routing) != 0 && wasOnline == false && oldItem.Routing.IsOnline == true)
                 {
-                    if (suspendEventFlag == false)
+                    if (this.QueueWhileSuspended(NodeOnlineStateChangedList, oldItem) == false)
                     {
                         this.OnOnlineStatusChanged(new NodeOnlineStateChangedEventArgs(oldItem));
-                    }
-                    else
-                    {
-                        NodeOnlineStateChangedList.Add(oldItem);
-
                     }
                 }
 
@@ -601,13 +644,9 @@ namespace TelleVex
                     // at once can fail here despite the earlier Contains check.
                     this.Add(newItem);
                 }
-                if (suspendEventFlag == false)
+                if (this.QueueWhileSuspended(NodeAddedInfoList, newItem) == false)
                 {
                     this.OnNodeInfoAdded(new NodeInfoUpdateEventArgs(newItem, true));
-                }
-                else
-                {
-                    NodeAddedInfoList.Add(newItem);
                 }
 
                 return newItem;
@@ -642,16 +681,12 @@ namespace TelleVex
 
             if (oldStatusWrapper != newStatusWrapper)
             {
-                if (suspendEventFlag == false)
+                if (this.QueueWhileSuspended(this.NodeStatusChangeInfoList, new NodeVideoStatusChangeInfo(oldInfo, newStatusWrapper)) == false)
                 {
                     // The event carries the stored node together with the new id; it is raised
                     // before UpdateFrom, so the node still shows the previous status when handlers
                     // run.
                     this.OnNodeVideoStatusChanged(new NodeVideoStatusChangedEventArgs(oldInfo, newStatusWrapper));
-                }
-                else
-                {
-                    this.NodeStatusChangeInfoList.Add(new NodeVideoStatusChangeInfo(oldInfo, newStatusWrapper));
                 }
             }
         }

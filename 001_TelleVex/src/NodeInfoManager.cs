@@ -34,6 +34,11 @@ namespace TelleVex
     public event EventHandler<ThreadExceptionEventArgs> ThreadException;
     protected bool suspendEventFlag;
     /// <summary>
+    /// Suspensions not flushed yet: the last flush raises the queued events. It, the flag and the
+    /// lists change under CollectionLockObject.
+    /// </summary>
+    protected int suspendEventCount;
+    /// <summary>
     /// constructor
     /// </summary>
     public NodeInfoCollection()
@@ -61,8 +66,9 @@ namespace TelleVex
     /// <param name="interval">Recalcurate interval [ms]</param>
     public void StartBackgroundService(int interval)
     {
-      // The interval travels as the work-item state. BackgroundServiceRunning is set by the worker
-      // itself once the pool thread starts, not here.
+      // The interval travels as the work-item state. BackgroundServiceRunning is set here, before
+      // the pool thread starts, so that a shutdown right after this still stops the worker.
+      BackgroundServiceRunning = true;
       ThreadPool.QueueUserWorkItem(UpdateOnlineStatusThreadMain, interval);
     }
 
@@ -120,12 +126,12 @@ namespace TelleVex
 
     protected void UpdateAllNodeOnlineStatus()
     {
+      bool flushed = false;
       try
       {
         NodeInfo[] nodeArray;
-        // Changes found in this pass are queued and raised together by FlushEventReport. The
-        // finally clears the flag even if the pass throws. Items already queued then stay until
-        // the next flush.
+        // Changes found in this pass are queued and raised together by FlushEventReport. If the
+        // pass throws, the finally still ends its suspension.
         SuspendEventReport();
         lock (CollectionLockObject)
         {
@@ -146,11 +152,7 @@ namespace TelleVex
             {
               // When events are not suspended, handlers run before the node is reset below. Queued
               // nodes are reported after the reset.
-              if (suspendEventFlag)
-              {
-                NodeOnlineStateChangedList.Add(node);
-              }
-              else
+              if (!QueueWhileSuspended(NodeOnlineStateChangedList, node))
               {
                 OnOnlineStatusChanged(new NodeOnlineStateChangedEventArgs(node));
               }
@@ -167,14 +169,20 @@ namespace TelleVex
             }
           }
         }
+        flushed = true;
         FlushEventReport();
       }
-      catch (Exception)
+      catch (Exception e)
       {
+        // Reported as the worker reports its own exceptions; the next pass runs as usual.
+        if (ThreadException != null)
+          ThreadException(this, new ThreadExceptionEventArgs(e));
       }
       finally
       {
-        suspendEventFlag = false;
+        // Ends this pass's suspension when a step above threw before the flush.
+        if (!flushed)
+          FlushEventReport();
       }
     }
 
@@ -189,67 +197,74 @@ namespace TelleVex
     public void GetNodeList_Callback(object sender, UpdateNodeInformationEventArgs e)
     {
       SuspendEventReport();
-      DropGroupChildrenRoute(e);
-
-      NodeInfo parentNodeInfo = e.ParentNodeInfo;
-      NodeInfo preNodeInfo = parentNodeInfo;
-      NodeInfo brNode;
-
-      if (parentNodeInfo.Type == NodeType.BR)
-        brNode = parentNodeInfo;
-      else
-        brNode = null;
-
-      for (int i = 0; i < e.NodeInfoArr.Length; i++)
+      try
       {
-        NodeInfo rcvinfo = e.NodeInfoArr[i];
-        rcvinfo.InterfaceNumber = 9;
+        DropGroupChildrenRoute(e);
 
-        if (brNode != null)
+        NodeInfo parentNodeInfo = e.ParentNodeInfo;
+        NodeInfo preNodeInfo = parentNodeInfo;
+        NodeInfo brNode;
+
+        if (parentNodeInfo.Type == NodeType.BR)
+          brNode = parentNodeInfo;
+        else
+          brNode = null;
+
+        for (int i = 0; i < e.NodeInfoArr.Length; i++)
         {
-          if (Contains(rcvinfo.MacAddr.GetLong()))
+          NodeInfo rcvinfo = e.NodeInfoArr[i];
+          rcvinfo.InterfaceNumber = 9;
+
+          if (brNode != null)
           {
-            NodeInfo cnode = this[rcvinfo.MacAddr.GetLong()];
-            if (cnode.Type == NodeType.RX)
+            if (Contains(rcvinfo.MacAddr.GetLong()))
             {
-              cnode.Routing.SetParentNode(brNode);
-              cnode.UpdateFrom(rcvinfo, e.RecordFlags);
+              NodeInfo cnode = this[rcvinfo.MacAddr.GetLong()];
+              if (cnode.Type == NodeType.RX)
+              {
+                cnode.Routing.SetParentNode(brNode);
+                cnode.UpdateFrom(rcvinfo, e.RecordFlags);
+              }
             }
           }
-        }
-        else
-        {
-          // An entry with the same MAC as the current predecessor is not reparented, so a node
-          // never becomes its own parent.
-          if (!preNodeInfo.MacAddr.Equals(rcvinfo.MacAddr))
+          else
           {
+            // An entry with the same MAC as the current predecessor is not reparented, so a node
+            // never becomes its own parent.
+            if (!preNodeInfo.MacAddr.Equals(rcvinfo.MacAddr))
+            {
+              if (rcvinfo.Type == NodeType.TX)
+              {
+                rcvinfo.Routing.SetParentNode(parentNodeInfo);
+              }
+              else
+              {
+                rcvinfo.Routing.SetParentNode(preNodeInfo);
+              }
+            }
+
+            NodeInfo addedNode = UpdateItem(rcvinfo,
+              e.RecordFlags | NodeInfoRecordFlags.Routing | NodeInfoRecordFlags.InterfaceNumber, true);
             if (rcvinfo.Type == NodeType.TX)
             {
-              rcvinfo.Routing.SetParentNode(parentNodeInfo);
-            }
-            else
-            {
-              rcvinfo.Routing.SetParentNode(preNodeInfo);
+              // Later entries attach to the stored instance of this TX, not to the received copy.
+              preNodeInfo = addedNode;
             }
           }
 
-          NodeInfo addedNode = UpdateItem(rcvinfo,
-            e.RecordFlags | NodeInfoRecordFlags.Routing | NodeInfoRecordFlags.InterfaceNumber, true);
-          if (rcvinfo.Type == NodeType.TX)
+          // If the first entry is an RX, the list is treated as that single node and the rest is
+          // ignored.
+          if (i == 0 && rcvinfo.Type == NodeType.RX)
           {
-            // Later entries attach to the stored instance of this TX, not to the received copy.
-            preNodeInfo = addedNode;
+            break;
           }
-        }
-
-        // If the first entry is an RX, the list is treated as that single node and the rest is
-        // ignored.
-        if (i == 0 && rcvinfo.Type == NodeType.RX)
-        {
-          break;
         }
       }
-      FlushEventReport();
+      finally
+      {
+        // Ends the suspension even when a step above throws.
+        FlushEventReport();
+      }
     }
 
     /// <summary>
@@ -323,41 +338,74 @@ namespace TelleVex
 
     public bool SuspendEventReport()
     {
-      suspendEventFlag = true;
+      // Counted: nested or concurrent suspensions end with the last flush.
+      lock (CollectionLockObject)
+      {
+        suspendEventCount++;
+        suspendEventFlag = true;
+      }
       return suspendEventFlag;
     }
 
     /// <summary>
     /// Raises queued events in a fixed order: video status, then additions, then online changes.
-    /// Returns false and raises nothing when events are not suspended. If a handler throws, its
-    /// list and the flag are left unchanged.
+    /// Returns false and raises nothing when events are not suspended, and raises nothing while
+    /// another suspension is still open. The lists are emptied before their events are raised.
     /// </summary>
     public bool FlushEventReport()
     {
-      if (!suspendEventFlag)
+      NodeVideoStatusChangeInfo[] statusChanges;
+      NodeInfo[] added;
+      NodeInfo[] onlineChanges;
+      lock (CollectionLockObject)
       {
-        return false;
-      }
-
-      if (NodeStatusChangeInfoList.Count > 0)
-      {
-        OnNodeVideoStatusChanged(new NodeVideoStatusChangedEventArgs(NodeStatusChangeInfoList.ToArray()));
+        if (!suspendEventFlag)
+        {
+          return false;
+        }
+        if (--suspendEventCount > 0)
+        {
+          return true;
+        }
+        statusChanges = NodeStatusChangeInfoList.ToArray();
         NodeStatusChangeInfoList.Clear();
-      }
-
-      if (NodeAddedInfoList.Count > 0)
-      {
-        OnNodeInfoAdded(new NodeInfoUpdateEventArgs(NodeAddedInfoList.ToArray(), true));
+        added = NodeAddedInfoList.ToArray();
         NodeAddedInfoList.Clear();
+        onlineChanges = NodeOnlineStateChangedList.ToArray();
+        NodeOnlineStateChangedList.Clear();
+        suspendEventFlag = false;
       }
 
-      if (NodeOnlineStateChangedList.Count > 0)
+      if (statusChanges.Length > 0)
       {
-        OnOnlineStatusChanged(new NodeOnlineStateChangedEventArgs(NodeOnlineStateChangedList.ToArray()));
-        NodeOnlineStateChangedList.Clear();
+        OnNodeVideoStatusChanged(new NodeVideoStatusChangedEventArgs(statusChanges));
       }
-      suspendEventFlag = false;
+
+      if (added.Length > 0)
+      {
+        OnNodeInfoAdded(new NodeInfoUpdateEventArgs(added, true));
+      }
+
+      if (onlineChanges.Length > 0)
+      {
+        OnOnlineStatusChanged(new NodeOnlineStateChangedEventArgs(onlineChanges));
+      }
       return true;
+    }
+
+    /// <summary>
+    /// Queues item while events are suspended; false when its event is to be raised now.
+    /// </summary>
+    protected bool QueueWhileSuspended<T>(List<T> list, T item)
+    {
+      lock (CollectionLockObject)
+      {
+        if (suspendEventFlag)
+        {
+          list.Add(item);
+        }
+        return suspendEventFlag;
+      }
     }
 
     /// <summary>
@@ -464,11 +512,7 @@ namespace TelleVex
         {
           if (!preOnlineState && oldInfo.Routing.IsOnline)
           {
-            if (suspendEventFlag)
-            {
-              NodeOnlineStateChangedList.Add(oldInfo);
-            }
-            else
+            if (!QueueWhileSuspended(NodeOnlineStateChangedList, oldInfo))
             {
               OnOnlineStatusChanged(new NodeOnlineStateChangedEventArgs(oldInfo));
             }
@@ -487,11 +531,7 @@ namespace TelleVex
             Add(newItem);
           }
 
-          if (suspendEventFlag)
-          {
-            NodeAddedInfoList.Add(newItem);
-          }
-          else
+          if (!QueueWhileSuspended(NodeAddedInfoList, newItem))
           {
             OnNodeInfoAdded(new NodeInfoUpdateEventArgs(newItem, true));
           }
@@ -521,11 +561,7 @@ namespace TelleVex
 
       if (oldVs != newVs)
       {
-        if (suspendEventFlag)
-        {
-          NodeStatusChangeInfoList.Add(new NodeVideoStatusChangeInfo(oldInfo, newVs));
-        }
-        else
+        if (!QueueWhileSuspended(NodeStatusChangeInfoList, new NodeVideoStatusChangeInfo(oldInfo, newVs)))
         {
           OnNodeVideoStatusChanged(new NodeVideoStatusChangedEventArgs(oldInfo, newVs));
         }

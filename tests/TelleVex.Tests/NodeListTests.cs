@@ -69,6 +69,16 @@ namespace TelleVex.Tests
             nodes.UpdateItem(Announce("127.0.0.9", "TX", "00:11:22:33:44:55", 0));
             Assert.Single(nodes);
             Assert.Equal("127.0.0.9", node.IpAddress.ToString());
+
+            // Two batches at once, as the background pass and a node-list reply: the events wait
+            // for the one that ends last.
+            nodes.SuspendEventReport();
+            nodes.SuspendEventReport();
+            nodes.UpdateItem(Announce("127.0.0.3", "RX", "00:11:22:33:44:66", 0));
+            Assert.True(nodes.FlushEventReport());
+            Assert.Equal(1, added);
+            Assert.True(nodes.FlushEventReport());
+            Assert.Equal(2, added);
         }
 
         [Fact]
@@ -178,6 +188,11 @@ namespace TelleVex.Tests
             var node = nodes.UpdateItem(Announce("127.0.0.2", "TX", "00:11:22:33:44:55", 1));
             node.Visible = true;
 
+            // A subscriber's exception in the pass is reported, and the pass goes on next time.
+            Exception failure = null;
+            EventHandler<NodeOnlineStateChangedEventArgs> failing = (s, e) => { throw new InvalidOperationException(); };
+            nodes.NodeOnlineStatusChangedEvent += failing;
+            nodes.ThreadException += (s, e) => failure = e.Exception;
             nodes.StartBackgroundService(200);
             try
             {
@@ -186,10 +201,12 @@ namespace TelleVex.Tests
             finally
             {
                 nodes.ShutdownBackgroundService();
+                nodes.NodeOnlineStatusChangedEvent -= failing;
             }
             Assert.Equal(new[] { node }, reported);
             Assert.False(node.Routing.IsOnline);
             Assert.Equal("Offline", node.GetStatusString());
+            Assert.IsType<InvalidOperationException>(failure);
 
             // Coming back is held back until the flush, like every other event.
             reported = null;

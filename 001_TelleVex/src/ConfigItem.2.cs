@@ -71,12 +71,13 @@ namespace TelleVex
         }
         /// <summary>
         /// Fields: 0 hex id, 1 label, 2 type, 3 models (T/R/B), 4 permissions (R/W/I/T), 5 bulk
-        /// (R/W), 6 and on range data. Only 6 fields are checked, but most types read strs[6] and
-        /// strs[7], so a short record throws IndexOutOfRangeException.
+        /// (R/W), 6 and on range data. Every type but IPV4 reads strs[6] and strs[7], so it needs 8
+        /// fields; an ENUM with fewer items than its count still throws IndexOutOfRangeException.
         /// </summary>
         public bool ParseConfigRecord(string[] strs)
         {
             if (strs.Length < 6) return false;
+            if (strs.Length < 8 && strs[2] != "IPV4" && strs[2] != "IPAD") return false;
             // The id is hex; for example, "5044" parses to 0x5044.
             if (uint.TryParse(strs[0], System.Globalization.NumberStyles.HexNumber, null, out this.varId) == false) return false;
             this.label = strs[1];

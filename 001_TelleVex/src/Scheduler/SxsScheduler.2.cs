@@ -431,16 +431,16 @@ namespace TelleVex.Scheduler
             // one runs the loop.
             lock (JobList)
             {
-            if (RunningFlag)
-            {
-                return;
-            }
-            // The same slot setup as StartProcess, except that this call blocks the calling thread
-            // until RunningFlag becomes false.
-            MaxJobCount = maxThreads;
-            FreeJobCount = MaxJobCount;
-            RunningFlag = true;
-            MainLoopRunning = true;
+                if (RunningFlag)
+                {
+                    return;
+                }
+                // The same slot setup as StartProcess, except that this call blocks the calling thread
+                // until RunningFlag becomes false.
+                MaxJobCount = maxThreads;
+                FreeJobCount = MaxJobCount;
+                RunningFlag = true;
+                MainLoopRunning = true;
             }
 
             SchedulerMain(null);
@@ -454,14 +454,14 @@ namespace TelleVex.Scheduler
         {
             lock (JobList)
             {
-            if (RunningFlag)
-            {
-                return false;
-            }
-            MaxJobCount = maxThreads;
-            FreeJobCount = MaxJobCount;
-            RunningFlag = true;
-            MainLoopRunning = true;
+                if (RunningFlag)
+                {
+                    return false;
+                }
+                MaxJobCount = maxThreads;
+                FreeJobCount = MaxJobCount;
+                RunningFlag = true;
+                MainLoopRunning = true;
             }
 
             // The current thread is passed in so the loop can copy its UI culture.
@@ -609,39 +609,39 @@ namespace TelleVex.Scheduler
             int wokeupCount = 0;
             lock (JobList)
             {
-            var waitGroupJobs = JobList.Where(job => job.JobGroup == group && (job.State == SxsJobState.WaitGroupJob));
+                var waitGroupJobs = JobList.Where(job => job.JobGroup == group && (job.State == SxsJobState.WaitGroupJob));
 
-            if (waitGroupJobs.Any() == false)
-            {
-                return wokeupCount;
-            }
-
-            // 남아 있는 동일 우선 순위 작업이 있는지 확인함, 남아 있다면 다음 우선 순위를 깨우지 않음
-            var samePriorityJobs = JobList.Where(job => job.JobGroup == group && job.Priority == complatedJob.Priority && job.State != SxsJobState.Complete);
-
-            if (samePriorityJobs.Any())
-                return wokeupCount;
-
-
-            // 동일 그룹의 대기 중인 작업 중 (우선순위는 낮은 숫자가 높다, 따라서 숫자가 높은 쪽이 우선순위가 낮음)
-            // (1) Priority 숫자가 complatedJob보다 큰 작업들을 선택한 후
-            // (2) 그 중 Priority 숫자가 가장 작은 작업들을 깨움
-            var candidateJobs = waitGroupJobs.Where(job=>job.Priority > complatedJob.Priority).OrderBy(job => job.Priority);
-
-            var selectedJob =candidateJobs.FirstOrDefault();
-            if(selectedJob == null)
-                return wokeupCount;
-
-            int priority = selectedJob.Priority;
-
-            foreach (var selectedjob in candidateJobs)
-            {
-                if (priority == selectedjob.Priority)
+                if (waitGroupJobs.Any() == false)
                 {
-                    selectedjob.State = SxsJobState.Queued;
-                    wokeupCount++;
+                    return wokeupCount;
                 }
-            }
+
+                // 남아 있는 동일 우선 순위 작업이 있는지 확인함, 남아 있다면 다음 우선 순위를 깨우지 않음
+                var samePriorityJobs = JobList.Where(job => job.JobGroup == group && job.Priority == complatedJob.Priority && job.State != SxsJobState.Complete);
+
+                if (samePriorityJobs.Any())
+                    return wokeupCount;
+
+
+                // 동일 그룹의 대기 중인 작업 중 (우선순위는 낮은 숫자가 높다, 따라서 숫자가 높은 쪽이 우선순위가 낮음)
+                // (1) Priority 숫자가 complatedJob보다 큰 작업들을 선택한 후
+                // (2) 그 중 Priority 숫자가 가장 작은 작업들을 깨움
+                var candidateJobs = waitGroupJobs.Where(job=>job.Priority > complatedJob.Priority).OrderBy(job => job.Priority);
+
+                var selectedJob =candidateJobs.FirstOrDefault();
+                if(selectedJob == null)
+                    return wokeupCount;
+
+                int priority = selectedJob.Priority;
+
+                foreach (var selectedjob in candidateJobs)
+                {
+                    if (priority == selectedjob.Priority)
+                    {
+                        selectedjob.State = SxsJobState.Queued;
+                        wokeupCount++;
+                    }
+                }
             }
             return wokeupCount;
         }

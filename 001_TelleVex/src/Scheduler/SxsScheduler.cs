@@ -433,38 +433,38 @@ namespace TelleVex.Scheduler
 				return 0;
 
 			lock (JobList) {
-			var groupedJobs = JobList.Where(job => job.JobGroup == targetGroup && job.State == SxsJobState.WaitGroupJob);
-			if (!groupedJobs.Any())
-				return 0;
+				var groupedJobs = JobList.Where(job => job.JobGroup == targetGroup && job.State == SxsJobState.WaitGroupJob);
+				if (!groupedJobs.Any())
+					return 0;
 
-			// A group moves one priority level at a time. With priorities 1, 1, 2, 2, 3, both 2s
-			// are queued only after both 1s complete, and 3 stays waiting.
-			var waitForHigherJobs = JobList.Where(job => job.JobGroup == targetGroup && job.Priority == complatedJob.Priority &&
-													job.State != SxsJobState.Complete);
+				// A group moves one priority level at a time. With priorities 1, 1, 2, 2, 3, both 2s
+				// are queued only after both 1s complete, and 3 stays waiting.
+				var waitForHigherJobs = JobList.Where(job => job.JobGroup == targetGroup && job.Priority == complatedJob.Priority &&
+														job.State != SxsJobState.Complete);
 
-			if (waitForHigherJobs.Any()) // if there is an incomplete job of the same priority...
-				return 0;            // then this group jobes should wait until completing those jobs.
+				if (waitForHigherJobs.Any()) // if there is an incomplete job of the same priority...
+					return 0;            // then this group jobes should wait until completing those jobs.
 
-			var orderedWaitingJobs = from job in groupedJobs
-									 where (job.Priority > complatedJob.Priority)
-									 orderby job.Priority
-									 select job;
+				var orderedWaitingJobs = from job in groupedJobs
+										 where (job.Priority > complatedJob.Priority)
+										 orderby job.Priority
+										 select job;
 
-			SxsJob firstJob = orderedWaitingJobs.FirstOrDefault();
-			if (firstJob == null)
-				return 0;
+				SxsJob firstJob = orderedWaitingJobs.FirstOrDefault();
+				if (firstJob == null)
+					return 0;
 
-			int targetPriority = firstJob.Priority;
+				int targetPriority = firstJob.Priority;
 
-			int wokenUpJobs = 0;
-			foreach (var job in orderedWaitingJobs) {
-				if (targetPriority == job.Priority) {
-					job.State = SxsJobState.Queued;
-					++wokenUpJobs;
+				int wokenUpJobs = 0;
+				foreach (var job in orderedWaitingJobs) {
+					if (targetPriority == job.Priority) {
+						job.State = SxsJobState.Queued;
+						++wokenUpJobs;
+					}
 				}
-			}
 
-			return wokenUpJobs;
+				return wokenUpJobs;
 			}
 		}
 

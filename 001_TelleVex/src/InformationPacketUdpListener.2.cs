@@ -34,6 +34,7 @@ namespace TelleVex
             {
                 return InformationPacketListenerResult.OK;
             }
+            bool firstStart = (this.client == null);
             try
             {
                 // Fails if another process already holds the port; the caller gets
@@ -48,7 +49,8 @@ namespace TelleVex
             this.StopFlag = false;
             this.ListeningFlag = true;
             this.BeginReceive();
-            NetworkChange.NetworkAddressChanged +=new NetworkAddressChangedEventHandler(NetworkChange_NetworkAddressChanged);
+            // Subscribed at the first start only: the subscription stays through a stop.
+            if (firstStart) NetworkChange.NetworkAddressChanged +=new NetworkAddressChangedEventHandler(NetworkChange_NetworkAddressChanged);
         
             return InformationPacketListenerResult.OK;
         }
@@ -66,7 +68,6 @@ namespace TelleVex
                 {
                     // Closing the client ends the pending receive, whose callback then returns.
                     this.StopFlag = true;
-                    NetworkChange.NetworkAddressChanged -= NetworkChange_NetworkAddressChanged;
                     this.client.Close();
                     this.ListeningFlag = false;
                 }

@@ -40,6 +40,7 @@ namespace TelleVex
 			{
 				return InformationPacketListenerResult.OK;
 			}
+			bool firstStart = (this.client == null);
 			try
 			{
 				this.client = new UdpClient(infopacketUdpLocalPortNumber);
@@ -53,9 +54,11 @@ namespace TelleVex
 			this.ListeningFlag = true;
 			this.BeginReceive();
 
-			// Address changes are forwarded as ListenerAddressChangeReportEvent.
-			System.Net.NetworkInformation.NetworkChange.NetworkAddressChanged +=
-				new NetworkAddressChangedEventHandler(NetworkChange_NetworkAddressChanged);
+			// Address changes are forwarded as ListenerAddressChangeReportEvent. The subscription,
+			// made at the first start, stays through a stop and a start again.
+			if (firstStart)
+				System.Net.NetworkInformation.NetworkChange.NetworkAddressChanged +=
+					new NetworkAddressChangedEventHandler(NetworkChange_NetworkAddressChanged);
 			return InformationPacketListenerResult.OK;
 		}
 
@@ -75,7 +78,6 @@ namespace TelleVex
                 {
                     // Closing the socket ends the pending receive, whose callback then returns.
                     this.StopFlag = true;
-                    NetworkChange.NetworkAddressChanged -= NetworkChange_NetworkAddressChanged;
                     this.client.Close();
                     this.ListeningFlag = false;
                 }

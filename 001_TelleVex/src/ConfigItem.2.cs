@@ -120,12 +120,12 @@ namespace TelleVex
 
                     break;
                case "ENUM":
-                    if (this.varId == 0x5044)
+                    if (this.varId == (uint)VarIdMap.VIDEO_MODE_TABLE)
                     {
                         enumRange = new ConfigVideoModeEnumItemRange(strs[6]);
                         this.valueType = ConfigItemValueType.VideoModeEnum;
                     }
-                    else if (this.varId == 0x50EA)
+                    else if (this.varId == (uint)VarIdMap.VIDEO_MODE_XR_TABLE)
                     {
                         enumRange = new ConfigVideoModeEnumItemRange(strs[6]);
                         this.valueType = ConfigItemValueType.VideoModeEnumX5;

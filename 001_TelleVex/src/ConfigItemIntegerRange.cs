@@ -399,7 +399,7 @@ namespace TelleVex
 		}
 		public static bool IsWepkeyVarId(UInt32 varid)
 		{
-			if ((0x3019 <= varid) && (varid <= 0x301C))
+			if (((uint)VarIdMap.DOT11_WEP_KEY0 <= varid) && (varid <= (uint)VarIdMap.DOT11_WEP_KEY3))
 			{
 				return true;
 			}

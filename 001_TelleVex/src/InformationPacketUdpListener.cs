@@ -112,9 +112,8 @@ namespace TelleVex
 
 		public void ReceivePacket(IAsyncResult intrAR)
 		{
-            int intrPort = 50000;
             // EndReceive overwrites ep with the sender's endpoint; the initial value is not used.
-            IPEndPoint ep = new IPEndPoint( IPAddress.Any, intrPort  );
+            IPEndPoint ep = new IPEndPoint( IPAddress.Any, infopacketUdpLocalPortNumber );
             Byte[] received;
 	    try
 	    {

@@ -36,7 +36,7 @@ namespace TelleVex
         /// </summary>
         public static bool IsNumverStrVarId(uint varid)
         {
-            if (varid == 20596u) { return true; }
+            if (varid == (uint)VarIdMap.PINCODE) { return true; }
             return false;
         }
 
@@ -75,7 +75,7 @@ namespace TelleVex
         public ConfigHostnameStringItemRange(String smin, String smax) : base(smin, smax) { }
         public static bool IsHostnameVarId(uint varid)
         {
-            if (varid == 1027u) { return true; }
+            if (varid == (uint)VarIdMap.HOST_NAME) { return true; }
             return false;
         }
 

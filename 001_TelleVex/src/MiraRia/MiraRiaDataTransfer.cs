@@ -12,7 +12,7 @@ namespace TelleVex.MiraRia
     /// </summary>
     public class MiraRiaDataGetRequest : MiraRiaDataTransferRequest
     {
-        static protected int transferBlockSize = 262144;
+        static protected int transferBlockSize = 256 * 1024;
         static protected int firstTransferBlockSize = 128;
 
 

@@ -469,7 +469,7 @@ namespace TelleVex.MiraRia
         {
             // Multi-target support depends only on the node's reported MiraRia version, checked
             // against this fixed value.
-            if (MirariaVersionConverter.IsHigherVersion(this.Node.MiraRiaVersion, 131073u))
+            if (MirariaVersionConverter.IsHigherVersion(this.Node.MiraRiaVersion, 0x00020001))
             {
                 return true;
             }

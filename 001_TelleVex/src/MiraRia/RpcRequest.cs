@@ -29,9 +29,9 @@ namespace TelleVex.MiraRia
         /// These three are static, so a change through SetTransferBlockLength applies to every
         /// request in the process.
         /// </summary>
-        protected static long MinimumTransferBlockLength = 65536;
-        protected static long DefaultTransferBlockLength = 524288;
-        protected static long MaximumTransferBlockLength = 536870912;
+        protected static long MinimumTransferBlockLength = 64 * 1024;
+        protected static long DefaultTransferBlockLength = 512 * 1024;
+        protected static long MaximumTransferBlockLength = 512 * 1024 * 1024;
 
         public long GetTotalDataLength()
         {
@@ -122,7 +122,7 @@ namespace TelleVex.MiraRia
         /// <summary>
         /// Size of each write, and also the unit the bandwidth limit is metered in.
         /// </summary>
-        static protected readonly uint DEFAULT_TRANSFER_BLOCK_SIZE = 131072; // 128KByte
+        static protected readonly uint DEFAULT_TRANSFER_BLOCK_SIZE = 128 * 1024; // 128KByte
 
         public MiraRiaDataPostRequest(NodeInfo tn, MiraRiaCommand ci) : base(tn, ci)
         {

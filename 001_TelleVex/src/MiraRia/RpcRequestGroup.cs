@@ -88,7 +88,7 @@ namespace TelleVex.MiraRia
         /// </summary>
         public override bool IsMultipleTargetSupport() {
             // Old models do not support 「N=」parameter. More than HW SX3.1 are supported
-            if (MirariaVersionConverter.IsHigherVersion(Node.MiraRiaVersion, 131073u)) {
+            if (MirariaVersionConverter.IsHigherVersion(Node.MiraRiaVersion, 0x00020001)) {
                 return true;
             }
             return false;

@@ -38,7 +38,7 @@ namespace TelleVex.MiraRia
         {
             //make InformationPacket
 
-            this.myInfoPkt = new InformationPacket(131072u);
+            this.myInfoPkt = new InformationPacket(0x00020000);
             myInfoPkt.Type = NodeType.Software;
             // Seconds since year 1 exceed 32 bits, so the cast keeps only the low 32 bits. This
             // only seeds the counter.

@@ -177,8 +177,7 @@ namespace TelleVex
 			var q = from val in this
 					where val.IsChecked && val.VarId != 0
 					select val;
-			int rslt = q.Count();
-			return rslt;
+			return q.Count();
 		}
 
 		/// <summary>

@@ -452,15 +452,15 @@ namespace TelleVex
 			BinaryDataset Ds = new BinaryDataset(1400);
 
 			// ヘッダ
-			Ds.SetDwordBE(0, (UInt32)0x00010000);			// バージョン 32bit
+			Ds.SetDwordBE(0, 0x00010000);			// バージョン 32bit
 			// The v100 sub-version, which ParseV100 requires to be 1.
-			Ds.SetWordBE(4, (UInt16)1);						// バージョン
-			Ds.SetWordBE(6, (UInt16)1);						// インフォメーションパケットの大きさ
+			Ds.SetWordBE(4, 1);						// バージョン
+			Ds.SetWordBE(6, 1);						// インフォメーションパケットの大きさ
 			Ds.SetDwordBE(8, this.SequenceNumber);			// シーケンスナンバ
 			Ds.SetDwordBE(12, (UInt32)this.PacketType);		// パケットタイプ
 
 			MacAddr.ConvertToByteArray(Ds.ByteArray, 32);	// MACアドレス
-			Ds.SetWordBE(38, (UInt16)3);					// (Padding)
+			Ds.SetWordBE(38, 3);					// (Padding)
 			Ds.SetWordBE(46, (UInt16)Status);
 
 			// At most 16 characters are written; a 16-character name leaves no NUL terminator in
@@ -523,7 +523,7 @@ namespace TelleVex
 			// A default DateTime (year 1) is before 1900, so the span is negative and the cast to
 			// UInt32 does not give a meaningful time.
 			Ds.SetDwordBE(40, (UInt32)Said.TotalSeconds);
-			Double NtpFraction = ((Double)Said.Milliseconds) / 1000.0;
+			Double NtpFraction = Said.Milliseconds / 1000.0;
 			NtpFraction = NtpFraction * 4294967296.0;
 			Ds.SetDwordBE(44, (UInt32)NtpFraction);
 

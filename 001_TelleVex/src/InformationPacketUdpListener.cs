@@ -45,9 +45,8 @@ namespace TelleVex
 			{
 				this.client = new UdpClient(infopacketUdpLocalPortNumber);
 			}
-			catch(Exception e)
+			catch(Exception)
 			{
-				Type t = e.GetType();
 				return InformationPacketListenerResult.UdpSocketOpenFailed;
 			}
 			this.StopFlag = false;

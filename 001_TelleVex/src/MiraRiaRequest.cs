@@ -716,16 +716,14 @@ namespace TelleVex
 			if (e.Status == WebExceptionStatus.ProtocolError)
 			{
 				// HTTPのレベルでサーバーと接続できて、コードも帰ってきたけどコードが帰ってきたけど200でない
-				MiraRiaResultCode tmpResultCode = (MiraRiaResultCode)((HttpWebResponse)e.Response).StatusCode;
-				resultCode = tmpResultCode;
+				resultCode = (MiraRiaResultCode)((HttpWebResponse)e.Response).StatusCode;
 				// The error response holds its connection until it is closed.
 				e.Response.Close();
 			}
 			else
 			{
 				// 例えばDNSが見つからないとか、タイムアウトとか、リモートホストに拒絶されたとか
-				MiraRiaResultCode tmpResultCode = (MiraRiaResultCode)((int)e.Status + 900);
-				resultCode = tmpResultCode;
+				resultCode = (MiraRiaResultCode)((int)e.Status + 900);
 			} // else
 		} // protected void WebExceptionHandler(WebException e)
 

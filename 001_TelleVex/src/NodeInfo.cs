@@ -201,8 +201,7 @@ namespace TelleVex
 
             if ((targetFlags & NodeInfoRecordFlags.GroupNumber) != 0)
             {
-                uint oldValue = GroupNumber;
-                if (!oldValue.Equals(ni.GroupNumber))
+                if (!this.GroupNumber.Equals(ni.GroupNumber))
                 {
                     this.GroupNumber = ni.GroupNumber;
                     updatedFlags |= NodeInfoRecordFlags.GroupNumber;
@@ -211,8 +210,7 @@ namespace TelleVex
 
             if ((targetFlags & NodeInfoRecordFlags.FpgaVersion) != 0)
             {
-                uint oldValue = FpgaVersion;
-                if (!oldValue.Equals(ni.FpgaVersion))
+                if (!this.FpgaVersion.Equals(ni.FpgaVersion))
                 {
                     this.FpgaVersion = ni.FpgaVersion;
                     updatedFlags |= NodeInfoRecordFlags.FpgaVersion;

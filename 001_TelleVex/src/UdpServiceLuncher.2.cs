@@ -51,10 +51,9 @@ namespace TelleVex
 				// wait a sec until svc up...
 				System.Threading.Thread.Sleep(1000);
 			}
-			catch (Exception e0)
+			catch (Exception)
 			{
 				// sxuが何らかの理由で起動できなかった。
-				string m = e0.GetType().ToString();
 				return false;
 			}
 			return true;

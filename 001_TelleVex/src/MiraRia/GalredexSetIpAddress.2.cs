@@ -113,7 +113,7 @@ namespace TelleVex.MiraRia
             MsgBuff[3] = 0x01;
 
             byte[] tempCmdHead = Encoding.ASCII.GetBytes("SET IP_ADDR:");
-            tempCmdHead.CopyTo((Array) MsgBuff, 4);
+            tempCmdHead.CopyTo(MsgBuff, 4);
 
             MsgBuff[16] = 1; // [16] : TLV Count
 

@@ -77,11 +77,10 @@ namespace TelleVex.MiraRia
 
         protected override bool AfterReceiveResult()
         {
-            string ResultString = rawResultString;
             CsvReader Csr = new CsvReader();
             // Record 0 is skipped, record 1 is the column header and device rows start at record
             // 2, so fewer than 3 records means no devices.
-            if (!Csr.LoadString(ResultString) || Csr.Records.Count < 3)
+            if (!Csr.LoadString(rawResultString) || Csr.Records.Count < 3)
             {
                 return AfterRequestError();
             }
@@ -120,8 +119,7 @@ namespace TelleVex.MiraRia
             // and keeps row order.
             Parallel.For(2, Csr.Records.Count, (i) =>
             {
-                NodeInfo NewNodeInfo = ParseTextRecord(IndexRecord, Csr.Records[i]);
-                NodeInfoArr[i - 2] = NewNodeInfo;
+                NodeInfoArr[i - 2] = ParseTextRecord(IndexRecord, Csr.Records[i]);
             });
 
             // With zero rows no event is raised at all, unlike the error path, which raises an

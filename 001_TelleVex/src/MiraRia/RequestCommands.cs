@@ -592,7 +592,7 @@ namespace TelleVex.MiraRia
             // first. Example: rwTimeout 30000 ms gives 18 s, and at 100000 bytes/s that is
             // 1,800,000 bytes. That figure is used only if the limit is positive and the result is
             // below DefaultTransferBlockLength; otherwise the default applies.
-            int readWriteTimeoutSec = (int)((double)rwTimeout * 0.6 / 1000.0);
+            int readWriteTimeoutSec = (int)(rwTimeout * 0.6 / 1000.0);
 
             if (0 < bandwidthLimitBytesPerSecond &&
                 bandwidthLimitBytesPerSecond * readWriteTimeoutSec < DefaultTransferBlockLength)

@@ -236,7 +236,6 @@ namespace TelleVex.MiraRia
             if (WebReq == null)
                 return MiraRiaResultCode.None;
 
-            Encoding encoding = Encoding.UTF8;
             WebReq.Method = "POST";
             // 進捗表示を行うため、WebRequestのバッファリングを無効化する
             WebReq.AllowWriteStreamBuffering = false;
@@ -394,7 +393,6 @@ namespace TelleVex.MiraRia
             if (WebReq == null)
                 return MiraRiaResultCode.None;
 
-            Encoding encoding = Encoding.UTF8;
             WebReq.Method = "POST";
             // 転送速度表示を行うため、WebRequestのバッファリングを無効化する
             WebReq.AllowWriteStreamBuffering = false;
@@ -415,7 +413,7 @@ namespace TelleVex.MiraRia
                 {
                     // Otherwise 128 KB blocks are kept and spaced out. For example, 262144 B/s is
                     // 2 blocks per second, so 500 ms per block.
-                    sleepMsecForEachBlock = (int)(1000.0 / ((double)bandwidthLimitBytesPerSecond / (double)DEFAULT_TRANSFER_BLOCK_SIZE));
+                    sleepMsecForEachBlock = (int)(1000.0 / ((double)bandwidthLimitBytesPerSecond / DEFAULT_TRANSFER_BLOCK_SIZE));
                     transferBlockSize = DEFAULT_TRANSFER_BLOCK_SIZE;
                 }
             }
@@ -465,7 +463,7 @@ namespace TelleVex.MiraRia
                         throw new System.IO.InvalidDataException("File is too large");
                     // This writes into the field, so the range stays set on this instance after
                     // the call.
-                    RangeEndPos = (long)srcFs.Length;
+                    RangeEndPos = srcFs.Length;
                 }
                 TotalDataLength = RangeEndPos - RangeStartPos;
                 // The content length counts the target list line plus the range bytes, and must be

@@ -47,7 +47,7 @@ namespace TelleVex.MiraRia
             // This placeholder stays only when no interface that is up has a non-loopback address.
             myInfoPkt.MacAddr = new MacAddress(0x000000000001UL);
             myInfoPkt.NtpUpdateTimestamp = DateTime.UtcNow;
-            myInfoPkt.NtpSourceRank = (UInt16)0x1010;
+            myInfoPkt.NtpSourceRank = 0x1010;
             myInfoPkt.HostName = Dns.GetHostName();
             myInfoPkt.ModelName = "MiraRia.DLL";
             myInfoPkt.FirmwareVer = "1.1.0";
@@ -88,7 +88,7 @@ namespace TelleVex.MiraRia
             myInfoPkt.SysUptime = (UInt32)Environment.TickCount;
             myInfoPkt.RtcDateTime = DateTime.UtcNow;
             // A tick is 100 ns, so the factor gives 90,000 counts per second of DateTime ticks.
-            myInfoPkt.FPGATime = (uint)((double)(myInfoPkt.RtcDateTime.Ticks) * (double)0.009);
+            myInfoPkt.FPGATime = (uint)(myInfoPkt.RtcDateTime.Ticks * 0.009);
         }
         protected void SendTo(string destination)
         {

@@ -94,7 +94,7 @@ namespace TelleVex.Scheduler {
         public MiraRiaJob[] BuildJobList(NodeInfo[] targetNodes, int priority, bool groupingPriority) {
             // Nodes are grouped by GroupNumber, and only groups with more than one target are
             // considered for merging.
-            var nodeGroup = targetNodes.GroupBy(node => node.GroupNumber).Select(g => g);
+            var nodeGroup = targetNodes.GroupBy(node => node.GroupNumber);
 
             foreach(var g in nodeGroup) {
                 // Group Check

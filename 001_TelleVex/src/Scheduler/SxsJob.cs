@@ -57,9 +57,7 @@ namespace TelleVex.Scheduler {
             catch(Exception ex) {
                 Request.UpdateProgressMessage -= Request_UpdateProgressMessage;
                 ProgressMessage = ex.Message;
-                MiraRiaResultCode result = MiraRiaResultCode.InternalSchedulerError;
-
-                OnJobCompleteEventHandler(new SxsJobEventArgs(result, this));
+                OnJobCompleteEventHandler(new SxsJobEventArgs(MiraRiaResultCode.InternalSchedulerError, this));
             }
         }
 

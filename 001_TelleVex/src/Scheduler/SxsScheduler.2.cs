@@ -657,7 +657,7 @@ namespace TelleVex.Scheduler
             // the waiting jobs with the smallest priority number. A group with no waiting jobs is
             // passed over.
             int wokeupCount = 0;
-            var groups = requestJobArr.Where(job => job.JobGroup != 0).GroupBy(job => job.JobGroup).Select(g => g);
+            var groups = requestJobArr.Where(job => job.JobGroup != 0).GroupBy(job => job.JobGroup);
 
             foreach (var g in groups)
             {
@@ -827,7 +827,7 @@ namespace TelleVex.Scheduler
                             NotifyJobStateChange(MirariaSchedulerEventCode.RetryQueued, e.ResultCode, e.Job);
                         }
                     }
-                    else if (((long)e.Job.ErrorCount <= e.Job.RetryLimit) && MiraRiaResultParser.IsTemporaryError(e.ResultCode) && ! e.Job.IsCancelPending)
+                    else if ((e.Job.ErrorCount <= e.Job.RetryLimit) && MiraRiaResultParser.IsTemporaryError(e.ResultCode) && ! e.Job.IsCancelPending)
                     {
                         e.Job.RunTime = DateTime.Now.AddSeconds(CommunicationRetryInterval);
                         e.Job.State = SxsJobState.WaitForRetry;

@@ -41,7 +41,7 @@ namespace TelleVex
 
 		protected bool LoadLines()
 		{
-			string[] tlx;
+			string[] fields;
 			char[] comma;
 
 			// Records are appended and never cleared, so loading twice keeps both sets.
@@ -50,9 +50,9 @@ namespace TelleVex
 				comma = new char[] { ',' };
 				// At most 1024 fields, and the last one keeps any further commas. Quotes are not
 				// handled, so a quoted comma still splits.
-				tlx = item.Split(comma, 1024, StringSplitOptions.None);
+				fields = item.Split(comma, 1024, StringSplitOptions.None);
 
-				this.Records.Add(tlx);
+				this.Records.Add(fields);
 			}
 			return true;
 		}

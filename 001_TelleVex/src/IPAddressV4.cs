@@ -128,14 +128,14 @@ namespace TelleVex
             }
             
             char[] delimiterChars = { '.' };
-            string[] dastr = s.Split(delimiterChars, 4);
+            string[] octets = s.Split(delimiterChars, 4);
 
             UInt32 ret = 0;
             UInt32 num = 0;
 
             for (int i = 0; i <= 3; i++)
             {
-                num = UInt32.Parse(dastr[i]);
+                num = UInt32.Parse(octets[i]);
                 ret <<= 8;
                 ret += num;
             }

@@ -519,16 +519,16 @@ namespace TelleVex
 			// NTP time counts seconds from 1900-01-01 UTC. The seconds go at offset 40 and the
 			// fraction at 44, as ms/1000·2^32; e.g. 500 ms gives 0x80000000.
 			DateTime NtpRef = new DateTime(1900, 01, 01, 00, 00, 00, DateTimeKind.Utc);
-			TimeSpan Said = RtcDateTime.Subtract(NtpRef);
+			TimeSpan SinceNtpRef = RtcDateTime.Subtract(NtpRef);
 			// A default DateTime (year 1) is before 1900, so the span is negative and the cast to
 			// UInt32 does not give a meaningful time.
-			Ds.SetDwordBE(40, (UInt32)Said.TotalSeconds);
-			Double NtpFraction = Said.Milliseconds / 1000.0;
+			Ds.SetDwordBE(40, (UInt32)SinceNtpRef.TotalSeconds);
+			Double NtpFraction = SinceNtpRef.Milliseconds / 1000.0;
 			NtpFraction = NtpFraction * 4294967296.0;
 			Ds.SetDwordBE(44, (UInt32)NtpFraction);
 
-			Said = NtpUpdateTimestamp.Subtract(NtpRef);
-			Ds.SetDwordBE(48, (UInt32)Said.TotalSeconds);                                             // ntpソースの更新日時
+			SinceNtpRef = NtpUpdateTimestamp.Subtract(NtpRef);
+			Ds.SetDwordBE(48, (UInt32)SinceNtpRef.TotalSeconds);                                             // ntpソースの更新日時
 			Ds.SetWordBE(52, NtpSourceRank);                                                          // ntpソースランク
 
 			int hostLength = HostName.Length;

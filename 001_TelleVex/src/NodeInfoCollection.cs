@@ -676,17 +676,17 @@ namespace TelleVex
         {
             // The comparison uses the combined AV status id, so any change covered by
             // GetAvStatusId counts, not only VideoStatus.
-            var oldStatusWrapper = oldInfo.GetAvStatusId();
-            var newStatusWrapper = newInfo.GetAvStatusId();
+            var oldStatusId = oldInfo.GetAvStatusId();
+            var newStatusId = newInfo.GetAvStatusId();
 
-            if (oldStatusWrapper != newStatusWrapper)
+            if (oldStatusId != newStatusId)
             {
-                if (this.QueueWhileSuspended(this.NodeStatusChangeInfoList, new NodeVideoStatusChangeInfo(oldInfo, newStatusWrapper)) == false)
+                if (this.QueueWhileSuspended(this.NodeStatusChangeInfoList, new NodeVideoStatusChangeInfo(oldInfo, newStatusId)) == false)
                 {
                     // The event carries the stored node together with the new id; it is raised
                     // before UpdateFrom, so the node still shows the previous status when handlers
                     // run.
-                    this.OnNodeVideoStatusChanged(new NodeVideoStatusChangedEventArgs(oldInfo, newStatusWrapper));
+                    this.OnNodeVideoStatusChanged(new NodeVideoStatusChangedEventArgs(oldInfo, newStatusId));
                 }
             }
         }

@@ -70,9 +70,9 @@ namespace TelleVex.MiraRia
             // "100-199/1000" sets RangeEndPos to 199 and remoteFileSize to 1000. A start other
             // than RangeStartPos throws InvalidDataException, which the WebException handler below
             // does not catch.
-            int slashPos = this.rawResultString.IndexOf('\n') + 1;
-            int hyphenPos = this.rawResultString.IndexOf('-', slashPos);
-            string valueStr = this.rawResultString.Substring(slashPos, hyphenPos - slashPos);
+            int valueStart = this.rawResultString.IndexOf('\n') + 1;
+            int valueEnd = this.rawResultString.IndexOf('-', valueStart);
+            string valueStr = this.rawResultString.Substring(valueStart, valueEnd - valueStart);
             long longValue;
             if (long.TryParse(valueStr, out longValue))
             {
@@ -81,16 +81,16 @@ namespace TelleVex.MiraRia
                     throw new InvalidDataException();
                 }
             }
-            slashPos = hyphenPos + 1;
-            hyphenPos = this.rawResultString.IndexOf('/', slashPos);
-            valueStr = this.rawResultString.Substring(slashPos, hyphenPos - slashPos);
+            valueStart = valueEnd + 1;
+            valueEnd = this.rawResultString.IndexOf('/', valueStart);
+            valueStr = this.rawResultString.Substring(valueStart, valueEnd - valueStart);
             if (long.TryParse(valueStr, out longValue))
             {
                 this.RangeEndPos = longValue;
             }
-            slashPos = hyphenPos + 1;
-            hyphenPos = this.rawResultString.IndexOf('\r', slashPos);
-            valueStr = this.rawResultString.Substring(slashPos, hyphenPos - slashPos);
+            valueStart = valueEnd + 1;
+            valueEnd = this.rawResultString.IndexOf('\r', valueStart);
+            valueStr = this.rawResultString.Substring(valueStart, valueEnd - valueStart);
             if (long.TryParse(valueStr, out longValue))
             {
                 this.remoteFileSize = longValue;

@@ -150,9 +150,9 @@ namespace TelleVex.Scheduler {
                 return;
             }
             // The second non-empty line of the in-progress reply is shown as the progress text.
-            var a = Request.RawResultString.Split(new char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
-            if(a.Length >= 2) {
-                ProgressMessage = a[1];
+            var lines = Request.RawResultString.Split(new char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
+            if(lines.Length >= 2) {
+                ProgressMessage = lines[1];
             }
             else {
                 ProgressMessage = "";

@@ -505,10 +505,10 @@ namespace TelleVex.Scheduler
         protected void SchedulerMain(Object state)
         {
             SxsJob.NameCurrentThread("MiraRia Scheduler Main");
-            var maintdThread = state as Thread;
-            if (maintdThread != null)
+            var mainThread = state as Thread;
+            if (mainThread != null)
             {
-                Thread.CurrentThread.CurrentUICulture = maintdThread.CurrentUICulture;
+                Thread.CurrentThread.CurrentUICulture = mainThread.CurrentUICulture;
             }
             while (RunningFlag)
             {

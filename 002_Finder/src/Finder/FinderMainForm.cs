@@ -88,7 +88,7 @@ namespace Finder
             myInfoPacketListener.informationPacketReceiveEvent += OnInformationPacketReceive;
             myInfoPacketListener.ListenerAddressChangeReportEvent += myInfoPacketListener_ListenerAddressChangeReportEvent;
             // The argument works out to 2000.
-            MasterNodeList.StartBackgroundService((int)1000 * 2);
+            MasterNodeList.StartBackgroundService(1000 * 2);
             forceUpdateTimer.Enabled = true;
         }
 

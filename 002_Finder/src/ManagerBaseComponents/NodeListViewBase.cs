@@ -134,8 +134,6 @@ namespace ManagerBaseComponents
                 // area, so a short bar stays mostly lime.
                 int cx = (int)Math.Floor(rect.Width * dlRatio);
 
-                rect = new Rectangle(rect.Left, rect.Top, rect.Width, rect.Height);
-
                 LinearGradientBrush brush = new LinearGradientBrush(
                     rect, Color.FromKnownColor(KnownColor.Lime), Color.FromKnownColor(KnownColor.White),
                     LinearGradientMode.Horizontal);
@@ -209,7 +207,7 @@ namespace ManagerBaseComponents
                         Win32ApiHelper.HeaderItem item = new Win32ApiHelper.HeaderItem();
                         item.Mask = Win32ApiHelper.HeaderItemMask.Format;
 
-                        Win32ApiHelper.SendMessage(header, 0x120B, i, ref item);
+                        Win32ApiHelper.SendMessage(header, (int)Win32ApiHelper.HeaderMessage.GetItem, i, ref item);
                         item.Format &=
                             ~(Win32ApiHelper.ListViewColumnFormat.SortDown |
                             Win32ApiHelper.ListViewColumnFormat.SortUp);
@@ -226,7 +224,7 @@ namespace ManagerBaseComponents
                             }
                         }
 
-                        Win32ApiHelper.SendMessage(header, 0x120C, i, ref item);
+                        Win32ApiHelper.SendMessage(header, (int)Win32ApiHelper.HeaderMessage.SetItem, i, ref item);
                     }
                 }
             }

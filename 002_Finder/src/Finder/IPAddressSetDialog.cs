@@ -54,13 +54,13 @@ namespace Finder
             // chain, in list order.
             List<SxsJob> JobChainList = new List<SxsJob>(2);
 
-            GalredexSetIpAddress jcpip = new GalredexSetIpAddress(MyNodeInfo, 
+            GalredexSetIpAddress galredexIp = new GalredexSetIpAddress(MyNodeInfo, 
                 NewIpAddr);
 
             // The first job in the chain carries the parsed address; its callback reports only
             // failure.
             MiraRiaJob jobIp = new MiraRiaJob(Finder.Properties.Settings.Default.JobPriority_SetCommandDefault,
-                jcpip);
+                galredexIp);
             jobIp.OnJobCompleteEvent +=
                 new EventHandler<SxsJobEventArgs>(galredexIp_OnJobCompleteEvent);
             JobChainList.Add(jobIp);

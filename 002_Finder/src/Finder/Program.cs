@@ -129,9 +129,9 @@ namespace Finder
             uint pidWindow; 
             NativeMethods.GetWindowThreadProcessId(hWnd, out pidWindow);
             Process currentProcess = Process.GetCurrentProcess();
-            Process thisProcess = Process.GetProcessById((int)pidWindow);
+            Process windowProcess = Process.GetProcessById((int)pidWindow);
 
-            if (thisProcess.ProcessName != currentProcess.ProcessName || thisProcess.Id == currentProcess.Id)
+            if (windowProcess.ProcessName != currentProcess.ProcessName || windowProcess.Id == currentProcess.Id)
             {
                 return 1;
             }

@@ -61,7 +61,7 @@ namespace ManagerBaseComponents
             Left = 0x0000,  // same as LVCFMT_LEFT
             Right = 0x0001,  // same as LVCFMT_RIGHT
             Center = 0x0002,  // same as LVCFMT_CENTER
-            JustifyMark = 0x0003,  // Same as LVCFMT_JUSTIFYMASK
+            JustifyMask = 0x0003,  // Same as LVCFMT_JUSTIFYMASK
             RightToLeftReading = 0x0004,
             Bitmap = 0x2000, // bitmap_format
             String = 0x4000,
